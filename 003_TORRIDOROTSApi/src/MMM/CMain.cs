@@ -1,0 +1,165 @@
+using System;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+using System.Web.Script.Serialization;
+
+namespace TORRIDOR.OTSApi.MMM
+{
+    public class CMain
+    {
+        public static bool CheckConn(bool pShowMessege = true, int pTimeOut = 0)
+        {
+            bool retVal = false;
+
+            Header header = new Header { PV = "01", TT = "200", RS = "00" };
+            try
+            {
+                Response pResponse = new Response();
+
+                RequestConn request = new RequestConn();
+                request.TC = "1500";
+                request.TR = DateTime.Now.ToString("yyyyMMddhhmmssff");
+                request.TD = DateTime.Now.ToString("yyyyMMddhhmmss");
+                string json = Newtonsoft.Json.JsonConvert.SerializeObject(request, Formatting.Indented,
+                    new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+
+                Result pResult = CApi.SendRequest(ref header, json, pTimeOut);
+                if (pResult.retType == 0)
+                {
+                    JavaScriptSerializer serializer = new JavaScriptSerializer();
+                    pResponse = serializer.Deserialize<Response>(pResult.retDesc);
+                    if (pResponse.RC == "0") retVal = true;
+                    else if (pShowMessege == true)
+                        MessageBox.Show(pResponse.RC + ": " + pResponse.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+                else if (pShowMessege == true) MessageBox.Show(pResult.retDesc, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+
+            }
+            catch (Exception ex)
+            {
+                if (pShowMessege == true)
+                    MessageBox.Show("TORRIDOR.OTSApi Системд алдаа гарлаа." + Environment.NewLine + ex.Message, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                Func.WriteLog("C:\\TORRIDOR.OTSApi" + DateTime.Now.ToString("_yyyyMMdd") + ".log", ex.ToString());
+            }
+
+            return retVal;
+        }
+
+        //POS-оос login хийх
+        public static bool LoginPOS(RequestLogin pReq)
+        {
+            bool retVal = false;
+
+            Header header = new Header { PV = "02", TT = "200", RS = "00" };
+            try
+            {
+                string json = Newtonsoft.Json.JsonConvert.SerializeObject(CEncrypter.EncryptLogin(pReq), Formatting.Indented,
+                    new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+
+                Response pResponse = new Response();
+                Result pResult = CApi.SendRequest(ref header, json, 0);
+                if (pResult.retType == 0)
+                {
+                    JavaScriptSerializer serializer = new JavaScriptSerializer();
+                    pResponse = serializer.Deserialize<Response>(pResult.retDesc);
+                    if (pResponse.RC == "0") retVal = true;
+                    else
+                        MessageBox.Show(pResponse.RC + ": " + pResponse.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+                else MessageBox.Show(pResult.retDesc, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("TORRIDOR.OTSApi Системд алдаа гарлаа." + Environment.NewLine + ex.Message, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                Func.WriteLog("C:\\TORRIDOR.OTSApi" + DateTime.Now.ToString("_yyyyMMdd") + ".log", ex.ToString());
+            }
+
+            return retVal;
+        }
+
+        public static Result Sell(RequestSell pReq, ref string resJson, bool pShowMessege = true)
+        {
+            Result retVal = new Result();
+
+            Header header = new Header { PV = "02", TT = "200", RS = "00" };
+            try
+            {
+                string json = Newtonsoft.Json.JsonConvert.SerializeObject(CEncrypter.EncryptSell(pReq), Formatting.Indented,
+                    new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+
+                ResponseSell pResponse = new ResponseSell();
+                retVal = CApi.SendRequest(ref header, json, 0);
+                if (retVal.retType == 0)
+                {
+                    resJson = retVal.retDesc;
+                    JavaScriptSerializer serializer = new JavaScriptSerializer();
+                    pResponse = serializer.Deserialize<ResponseSell>(resJson);
+                    if (pResponse.RC == "0")
+                    {
+                        if (pShowMessege == true)
+                            MessageBox.Show("Гүйлгээ амжилттай." + Environment.NewLine + "Гүйлгээний дугаар: " + pResponse.RN, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    }
+                    else
+                    {
+                        retVal = new Result(Func.ToInt(pResponse.RC), pResponse.RD);
+                        if (pShowMessege == true)
+                            MessageBox.Show("Гүйлгээ амжилтгүй." + Environment.NewLine + "Гүйлгээний хариу: " + pResponse.RC + ": " + pResponse.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
+                }
+                else if (pShowMessege == true) MessageBox.Show(retVal.retDesc, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            catch (Exception ex)
+            {
+                retVal.retType = 37000;
+                retVal.retDesc = "TORRIDOR.OTSApi Системд алдаа гарлаа." + Environment.NewLine + ex.Message;
+                Func.WriteLog("C:\\TORRIDOR.OTSApi" + DateTime.Now.ToString("_yyyyMMdd") + ".log", ex.ToString());
+                if (pShowMessege == true) MessageBox.Show(ex.Message, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+
+            return retVal;
+        }
+
+        public static Result Refund(RequestRefund pReq, ref string resJson, bool pShowMessege = true)
+        {
+            Result retVal = new Result();
+
+            Header header = new Header { PV = "02", TT = "200", RS = "00" };
+            try
+            {
+                string json = Newtonsoft.Json.JsonConvert.SerializeObject(CEncrypter.EncryptRefund(pReq), Formatting.Indented,
+                    new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+
+                ResponseRefund pResponse = new ResponseRefund();
+                retVal = CApi.SendRequest(ref header, json, 0);
+                if (retVal.retType == 0)
+                {
+                    resJson = retVal.retDesc;
+                    JavaScriptSerializer serializer = new JavaScriptSerializer();
+                    pResponse = serializer.Deserialize<ResponseRefund>(resJson);
+                    if (pResponse.RC == "0")
+                    {
+                        if (pShowMessege == true)
+                            MessageBox.Show("Гүйлгээ амжилттай." + Environment.NewLine + "Гүйлгээний дугаар: " + pResponse.RN, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    }
+                    else
+                    {
+                        retVal = new Result(Func.ToInt(pResponse.RC), pResponse.RD);
+                        if (pShowMessege == true)
+                            MessageBox.Show("Гүйлгээ амжилтгүй." + Environment.NewLine + "Гүйлгээний хариу: " + pResponse.RC + ": " + pResponse.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
+                }
+                else if (pShowMessege == true) MessageBox.Show(retVal.retDesc, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            catch (Exception ex)
+            {
+                retVal.retType = 37000;
+                retVal.retDesc = "TORRIDOR.OTSApi Системд алдаа гарлаа." + Environment.NewLine + ex.Message;
+                Func.WriteLog("C:\\TORRIDOR.OTSApi" + DateTime.Now.ToString("_yyyyMMdd") + ".log", ex.ToString());
+                if (pShowMessege == true) MessageBox.Show(ex.Message, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+
+            return retVal;
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+
+
+namespace mivolor
+{
+    public class IsOkAttribute : Attribute
+    {
+        public bool IsOkProperty { get; }
+
+        public IsOkAttribute(bool isOkProperty)
+        {
+            IsOkProperty = isOkProperty;
+        }
+    }
+
+    public static class ResponseCodesExtensions
+    {
+        /// <summary>
+        /// A code counts as OK only when its member has IsOk(true); unmarked or unnamed values are
+        /// not OK.
+        /// </summary>
+        public static bool IsOk(this ResponseCodes value)
+        {
+            var isOkPropertyAttributes = (IsOkAttribute)Attribute.GetCustomAttribute(
+                typeof(ResponseCodes).GetField(value.ToString()),
+                typeof(IsOkAttribute));
+
+            return isOkPropertyAttributes != null && isOkPropertyAttributes.IsOkProperty;
+        }
+    }
+}

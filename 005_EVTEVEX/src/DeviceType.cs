@@ -1,0 +1,8 @@
+namespace EVTEVEX
+{
+    public enum DeviceType
+    {
+        SP30,
+        SP300
+    }
+}

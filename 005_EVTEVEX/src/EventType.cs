@@ -1,0 +1,7 @@
+namespace EVTEVEX
+{
+    public enum EventType
+    {
+        Insertion, Removal
+    }
+}

@@ -1,0 +1,145 @@
+using System;
+using System.Text;
+using System.Security.Cryptography.X509Certificates;
+using System.Net;
+using System.IO;
+using EVTEVEX.Entity;
+using Newtonsoft.Json;
+using System.Net.Security;
+using TORRIDOR.OTSApi;
+
+namespace EVTEVEX
+{
+    class Ippos
+    {
+        private string url;
+
+        private string operCode;
+        private string operCodeFont;
+        private string cookie;
+        private string posName = "IPPOS(v1.0)_sign.bin";
+        private string fontName = "S300_Font.bin";
+
+        public Ippos()
+        {
+            this.url = "https://203.0.113.106/nesWeb/NesFront";
+            this.operCode = "16002079";
+            this.operCodeFont = "16002081";
+            this.cookie = "YOUR_SESSION_COOKIE";
+        }
+
+        public bool AcceptAllCertifications(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        {
+            return sslPolicyErrors == SslPolicyErrors.None;
+        }
+
+        public void getBinFile(string flag)
+        {
+            string sendData = "[" + flag + "]";
+            byte[] data = Encoding.UTF8.GetBytes(sendData);
+
+            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+            req.Credentials = CredentialCache.DefaultCredentials;
+            req.Method = "POST";
+            req.ContentType = "application/json; charset=utf-8";
+            req.ContentLength = data.Length;
+            req.KeepAlive = false;
+            req.UseDefaultCredentials = true;
+
+            req.Headers.Add("Cookie", "NESSESSION=" + cookie);
+            req.Headers.Add("op", operCode);
+
+            Stream _writeData = req.GetRequestStream();
+            _writeData.Write(data, 0, data.Length);
+
+            _writeData.Flush();
+            _writeData.Close();
+
+            HttpWebResponse _serverResData = (HttpWebResponse)req.GetResponse();
+
+            string result = "";
+
+            using (var sr = new StreamReader(_serverResData.GetResponseStream(), Encoding.UTF8))
+            {
+                result = sr.ReadToEnd();
+            }
+
+            if (_serverResData.StatusCode == HttpStatusCode.OK)
+            {
+                if (result.StartsWith("\""))
+                    result = result.Substring(1);
+
+                if (result.EndsWith("\""))
+                    result = result.Substring(0, result.Length - 1);
+
+                if (result.Equals("{}"))
+                {
+                    return;
+                }
+
+                IpposPicture filedata = JsonConvert.DeserializeObject<IpposPicture>(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+                if (filedata != null)
+                {
+                    byte[] fileData = Convert.FromBase64String(filedata.fileValue);
+                    File.WriteAllBytes(CConst.GetWorkingFolder() + "\\" + posName, fileData);
+                }
+            }           
+        }
+
+        public void getFontFile()
+        {
+            string sendData = "[]";
+            byte[] data = Encoding.UTF8.GetBytes(sendData);
+
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+            req.Credentials = CredentialCache.DefaultCredentials;
+            req.Method = "POST";
+            req.ContentType = "application/json; charset=utf-8";
+            req.ContentLength = data.Length;
+            req.KeepAlive = false;
+            req.UseDefaultCredentials = true;
+
+            req.Headers.Add("Cookie", "NESSESSION=" + cookie);
+            req.Headers.Add("op", operCodeFont);
+
+            Stream _writeData = req.GetRequestStream();
+            _writeData.Write(data, 0, data.Length);
+
+            _writeData.Flush();
+            _writeData.Close();
+
+            HttpWebResponse _serverResData = (HttpWebResponse)req.GetResponse();
+
+            string result = "";
+
+            using (var sr = new StreamReader(_serverResData.GetResponseStream(), Encoding.UTF8))
+            {
+                result = sr.ReadToEnd();
+            }
+
+            if (_serverResData.StatusCode == HttpStatusCode.OK)
+            {
+                if (result.StartsWith("\""))
+                    result = result.Substring(1);
+
+                if (result.EndsWith("\""))
+                    result = result.Substring(0, result.Length - 1);
+
+                if (result.Equals("{}"))
+                {
+                    return;
+                }
+
+                IpposPicture filedata = JsonConvert.DeserializeObject<IpposPicture>(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+                if (filedata != null)
+                {
+                    byte[] fileData = Convert.FromBase64String(filedata.fileValue);
+                    File.WriteAllBytes(CConst.GetWorkingFolder() + "\\" + fontName, fileData);
+                }
+            }
+        }
+    }
+}
