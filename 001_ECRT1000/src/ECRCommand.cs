@@ -151,6 +151,8 @@ namespace ECRT1000
     class ECRCommand
     {
         public const Byte ClassType = 0x01;
+        public const Byte FN_PING = 0x02;
+        public const Byte FN_ISO8583 = 0x08;
 
         private byte CommandType;
         private Dictionary<ECRField, object> fields;
