@@ -451,6 +451,7 @@ namespace TORRIDOR.Cid
         {
             int size = Marshal.SizeOf(any);
             IntPtr buffer = Marshal.AllocHGlobal(size);
+            Marshal.Copy(new byte[size], 0, buffer, size); // array fields left null are not written by StructureToPtr
             // false means the unmanaged block has no previous contents whose nested allocations
             // need freeing, which holds for freshly allocated memory.
             Marshal.StructureToPtr(any, buffer, false);

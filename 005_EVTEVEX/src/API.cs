@@ -139,7 +139,7 @@ namespace EVTEVEX
 
 
         
-        private API(string merchId, string termNo, string devPort, string host, int port, bool termNoSend = false, bool useSSL = true)
+        public API(string merchId, string termNo, string devPort, string host, int port, bool termNoSend = false, bool useSSL = true)
         {
             SSL = useSSL;
 
@@ -2018,7 +2018,7 @@ namespace EVTEVEX
         {
             return Purchase(amount, extra, "");
         }
-        private string Purchase(decimal amount, string extra, string TraceNumber)
+        public string Purchase(decimal amount, string extra, string TraceNumber)
         {
             Response response = new Response();
 

@@ -3,6 +3,7 @@ namespace EVTEVEX
     public enum DeviceType
     {
         SP30,
-        SP300
+        SP300,
+        S90
     }
 }

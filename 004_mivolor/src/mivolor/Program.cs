@@ -64,10 +64,10 @@ namespace mivolor
                 HttpListenerContext context = listener.GetContext();
                 HttpListenerRequest request = context.Request;
                 HttpListenerResponse response = context.Response;
-                
+                response.ContentType = "text/html; charset=UTF-8";
+
                 ExecQuery(request, response);
 
-                response.ContentType = "text/html; charset=UTF-8";
                 // AUTHDONE sets isDone, so the loop stops after its response has been sent.
                 if (isDone)
                     break;
@@ -115,19 +115,19 @@ namespace mivolor
 
                 XElement Response = new XElement("AUTHTRANSACTIONRESULT");
                 TerminalXMLCall(Request, Response);
-                // Response code 200 is set after the body is written; if writing throws, the
-                // finally block still sees the earlier status.
+                // Response code 200 is set before the body is written: closing the output stream
+                // disposes the response under Mono, and a status set after it throws.
                 string strOutXml = new XDocument(Response).ToString();
                 Log.Information(strUrl + " OutXML: " + strOutXml + "\n");
 
                 byte[] buffer = System.Text.Encoding.UTF8.GetBytes(strOutXml);
+                response.StatusCode = 200;
                 // Get a response stream and write the response to it.
                 response.ContentLength64 = buffer.Length;
                 Stream output = response.OutputStream;
                 output.Write(buffer, 0, buffer.Length);
                 // You must close the output stream.
                 output.Close();
-                response.StatusCode = 200;
             }
             finally
             {
