@@ -97,7 +97,7 @@ namespace mivolor
                         catch (Exception Ex)
                         {
                             response.StatusCode = 400;
-                            response.StatusDescription = $"Request XML parse Exception {Ex}";
+                            response.StatusDescription = $"Request XML parse Exception {Ex.Message}";
                             return;
                         }
                         break;
