@@ -320,6 +320,7 @@ namespace TORRIDOR.Cid
             DateTime started = DateTime.Now;
             while (_queue.Count < size)
             {
+                DataReceived(port, null); // takes in waiting bytes where DataReceived is never raised (Mono)
                 if (DateTime.Now.Subtract(started).TotalSeconds > ReceiveTimeoutSeconds)
                     break;
 

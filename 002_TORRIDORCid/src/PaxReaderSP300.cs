@@ -435,6 +435,7 @@ namespace TORRIDOR.Cid
             // timeout.
             while (this._queue.Count < size)
             {
+                DataReceived(port, null); // takes in waiting bytes where DataReceived is never raised (Mono)
                 if (DateTime.Now.Subtract(tv).TotalSeconds > this.ReceiveTimeoutSeconds)
                 {
                     break;

@@ -66,10 +66,10 @@ namespace EVTEVEX
         public API(string host, int port, string devPort, bool useSSL)
         {
             SSL = useSSL;
-            card = new CardHost(option.CardHostIp, option.CardHostPort, useSSL);
             option.CardHostIp = host;
             option.CardHostPort = port;
             option.Save();
+            card = new CardHost(option.CardHostIp, option.CardHostPort, useSSL);
             
             if (devPort != null && devPort.Length > 0)
                 setDevice(devPort, false);
@@ -143,12 +143,12 @@ namespace EVTEVEX
         {
             SSL = useSSL;
 
-            card = new CardHost(option.CardHostIp, option.CardHostPort, SSL);
-
             option.CardHostMI = merchId;
             option.CardHostTN = termNo;
             option.CardHostIp = host;
             option.CardHostPort = port;
+
+            card = new CardHost(option.CardHostIp, option.CardHostPort, SSL);
 
             OTSApi.CApi.gUrlOts = option.OtsUrl;
             OTSApi.CApi.gPbKA = option.OtsKey;

@@ -223,9 +223,7 @@ namespace EVTEVEX
             bool isMatch = false;
             string getDataSourceFromSet = string.Empty;
 
-            X509Certificate2 certFile = new X509Certificate2();
-
-            certFile.Import(System.Text.Encoding.ASCII.GetBytes(this.cert));
+            X509Certificate2 certFile = new X509Certificate2(System.Text.Encoding.ASCII.GetBytes(this.cert));
 
             if (cert == null)
             {

@@ -12,13 +12,13 @@ namespace mivolor
         public string CardType { get; set; }
 
         [JsonProperty("amount")]
-        public long Amount { get; set; }
+        public decimal Amount { get; set; }
 
         [JsonProperty("count")]
         public int Count { get; set; }
 
         [JsonProperty("voidAmt")]
-        public long VoidAmt { get; set; }
+        public decimal VoidAmt { get; set; }
 
         [JsonProperty("voidCnt")]
         public int VoidCnt { get; set; }
@@ -36,13 +36,13 @@ namespace mivolor
         public int SettledCount { get; set; }
 
         [JsonProperty("settledAmnt")]
-        public long SettledAmnt { get; set; }
+        public decimal SettledAmnt { get; set; }
 
         [JsonProperty("TotalVoidCnt")]
         public int TotalVoidCnt { get; set; }
 
         [JsonProperty("TotalVoidAmt")]
-        public long TotalVoidAmt { get; set; }
+        public decimal TotalVoidAmt { get; set; }
 
         [JsonProperty("data")]
         public SettlementCardTypeData[] Data { get; set; }

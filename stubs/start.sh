@@ -1,0 +1,43 @@
+#!/usr/bin/env bash
+# Starts the stand-ins on loopback: the serial link (a socat pty pair), the PAX terminal stand-in
+# (pax.py) on one end, the card host stand-in (cardhost.py) on TCP and TLS. Writes hostcert.cer and
+# hostcertname.txt beside every built EVTEVEX.dll. Prints what to use; `start.sh stop` ends them.
+# Environment: RUN (state folder, default stubs/run), CARDHOST_PORT (default 7700; TLS is +1).
+set -euo pipefail
+STUBS=$(cd "$(dirname "$0")" && pwd)
+ROOT=$(dirname "$STUBS")
+RUN=${RUN:-$STUBS/run}
+mkdir -p "$RUN"
+if [ -f "$RUN/pids" ]; then kill $(cat "$RUN/pids") 2>/dev/null || true; rm -f "$RUN/pids"; fi
+[ "${1:-}" = stop ] && exit 0
+PORT=${CARDHOST_PORT:-7700}
+TLS_PORT=$((PORT + 1))
+
+[ -f "$RUN/hostcert.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=cardhost \
+    -keyout "$RUN/hostkey.pem" -out "$RUN/hostcert.pem" 2>/dev/null
+find "$ROOT" -path '*/bin/*' -name EVTEVEX.dll -printf '%h\n' | while read -r dir; do
+    cp "$RUN/hostcert.pem" "$dir/hostcert.cer"
+    printf cardhost > "$dir/hostcertname.txt"
+done
+
+socat pty,raw,echo=0,link="$RUN/pax-pos" pty,raw,echo=0,link="$RUN/pax-dev" >/dev/null 2>"$RUN/socat.log" &
+echo $! >> "$RUN/pids"
+for _ in $(seq 50); do [ -e "$RUN/pax-dev" ] && [ -e "$RUN/pax-pos" ] && break; sleep 0.1; done
+# holding the register's end open keeps the link up while the program closes and reopens the port
+sleep infinity 3<>"$RUN/pax-pos" >/dev/null 2>&1 &
+echo $! >> "$RUN/pids"
+
+python3 "$STUBS/cardhost.py" --tcp "$PORT" --tls "$TLS_PORT:$RUN/hostcert.pem:$RUN/hostkey.pem" >"$RUN/cardhost.log" 2>&1 &
+echo $! >> "$RUN/pids"
+python3 "$STUBS/pax.py" "$RUN/pax-dev" "$RUN" >"$RUN/pax.log" 2>&1 &
+echo $! >> "$RUN/pids"
+for _ in $(seq 50); do grep -q ready "$RUN/pax.log" 2>/dev/null && grep -q ready "$RUN/cardhost.log" && break; sleep 0.1; done
+
+cat > "$RUN/env" <<ENV
+DEVICE_PORT=$RUN/pax-pos
+CARDHOST_PORT=$PORT
+CARDHOST_TLS_PORT=$TLS_PORT
+ENV
+echo "Terminal serial port (DevicePort): $RUN/pax-pos"
+echo "Card host: 127.0.0.1 port $PORT (TCP), port $TLS_PORT (TLS, certificate name cardhost)"
+echo "Run programs that open the port through: bash $STUBS/shim.sh <command>"
