@@ -261,9 +261,10 @@ namespace TORRIDOR.Cid
             nint mode = (nint)2;
             // Requests protocol value 1, which is CardProtocols.T0.
             nint protocol = (nint)1;
-            // The protocol the card negotiates is written only into this local copy.
+            // The protocol the card negotiates comes back in active and is handed to the caller.
             nint active = (nint)activeprotocol;
             result = (uint)(long)SCardConnect(hContext, readername, mode, protocol, ref hCard, ref active);
+            activeprotocol = (int)active;
             return (result);
         }
 
