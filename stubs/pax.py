@@ -11,11 +11,12 @@ and keeps its batch, trace counter and identity in RUN/pax-state.json.
 Commands are registered with @command(N); modules named pax_*.py beside this file add more.
 Usage: pax.py SERIAL-DEVICE RUN-DIR
 """
-import glob, importlib, json, os, struct, sys, termios, time, tty
+import glob, hashlib, importlib, json, os, struct, sys, termios, time, tty
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 RUN = sys.argv[2] if len(sys.argv) > 2 else os.path.join(HERE, "run")
 HANDLERS = {}
+CURRENT_COMMAND = [0]
 
 REQ1 = [("Amount", 12), ("RRN", 12), ("ApprovalCode", 6), ("TraceNo", 12), ("ExtraSize", "H"), ("ExtraData", 64)]
 REQ2 = [("MsgType", "H"), ("DataSize", "H"), ("Data", 512)]
@@ -227,8 +228,32 @@ def settlement_result(state, payload):
     return resp2(state, 0, "", Amount=reply.get("88", ""), Trace=next_trace(state))
 
 
+def store_file(state, name, data):
+    """The terminal's file storage: RUN/storage/NAME, listed in the state with size and SHA-256."""
+    os.makedirs(os.path.join(RUN, "storage"), exist_ok=True)
+    with open(os.path.join(RUN, "storage", name), "wb") as f:
+        f.write(data)
+    state["storage"][name] = {"size": len(data), "sha256": hashlib.sha256(data).hexdigest()}
+
+
+@command(6052, 6056)
+def upload_file(state, payload, digest_size=32):
+    """6052: name (16, NUL-padded) + SHA-256 of the data + data; 6056: name + data."""
+    name = payload[:16].split(b"\0")[0].decode("latin-1")
+    if len(payload) < 16 or not name:
+        return resp2(state, 1009, "No file name")
+    body = payload[16:]
+    if CURRENT_COMMAND[0] == 6052:
+        digest, body = body[:digest_size], body[digest_size:]
+        if hashlib.sha256(body).digest() != digest:
+            return resp2(state, 1009, "File digest does not match")
+    store_file(state, name, body)
+    return resp2(state, 0, "")
+
+
 def dispatch(state, cmd, payload):
     """Returns (errno, reply payload)."""
+    CURRENT_COMMAND[0] = cmd
     handler = HANDLERS.get(cmd)
     if handler is None:
         return 0, resp1(state, 1010, "Operation not found")
