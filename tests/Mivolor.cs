@@ -10,7 +10,7 @@ namespace Tests
     /// <summary>Runs mivolor.exe under Mono on a port and posts to it as a cash register does.</summary>
     public sealed class Mivolor : IDisposable
     {
-        private static int nextPort = 21220;
+        private static int nextPort = Stubs.BasePort + 2;
         private readonly Process process;
         public readonly int Port;
 

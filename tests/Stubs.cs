@@ -14,8 +14,10 @@ namespace Tests
         public static readonly string Root = FindRoot();
         public static readonly string Run = Path.Combine(Path.GetTempPath(), "stubs-" + Process.GetCurrentProcess().Id);
         public static string DevicePort { get { Start(); return Path.Combine(Run, "pax-pos"); } }
-        public static int HostPort { get { Start(); return 27700; } }
-        public static int HostTlsPort { get { Start(); return 27701; } }
+        // ports from the process id, so that test runs side by side don't meet
+        public static readonly int BasePort = 20000 + Process.GetCurrentProcess().Id % 5000 * 8;
+        public static int HostPort { get { Start(); return BasePort; } }
+        public static int HostTlsPort { get { Start(); return BasePort + 1; } }
         private static bool started;
 
         private static string FindRoot()
@@ -30,7 +32,7 @@ namespace Tests
             var psi = new ProcessStartInfo("bash", Path.Combine(Root, "stubs", script) + " " + args)
             { UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["RUN"] = Run;
-            psi.EnvironmentVariables["CARDHOST_PORT"] = "27700";
+            psi.EnvironmentVariables["CARDHOST_PORT"] = BasePort.ToString();
             foreach (string e in env) psi.EnvironmentVariables[e.Split('=')[0]] = e.Substring(e.IndexOf('=') + 1);
             using (Process p = Process.Start(psi))
             {
