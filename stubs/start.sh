@@ -33,6 +33,12 @@ python3 "$STUBS/pax.py" "$RUN/pax-dev" "$RUN" >"$RUN/pax.log" 2>&1 &
 echo $! >> "$RUN/pids"
 for _ in $(seq 50); do grep -q ready "$RUN/pax.log" 2>/dev/null && grep -q ready "$RUN/cardhost.log" && break; sleep 0.1; done
 
+# the terminal maker's tool stand-ins (stubs/tools, built with Payment.sln) go beside every built EVTEVEX.dll,
+# with bpa.run telling bpa.exe where RUN is: a program using EVTEVEX runs them from its working directory
+find "$ROOT" -path '*/bin/*' -name EVTEVEX.dll -printf '%h\n' | while read -r dir; do
+    cp "$STUBS"/tools/bin/Debug/net48/*.exe "$dir/" 2>/dev/null && printf %s "$RUN" > "$dir/bpa.run" || true
+done
+
 cat > "$RUN/env" <<ENV
 DEVICE_PORT=$RUN/pax-pos
 CARDHOST_PORT=$PORT

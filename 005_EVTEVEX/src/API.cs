@@ -749,7 +749,7 @@ namespace EVTEVEX
                 if (!IsSafeArg(pictures[i].name))
                     continue;
 
-                string datPath = ".\\";
+                string datPath = "." + Path.DirectorySeparatorChar; // Mono's Process.Start drops backslashes from arguments
                 datPath += pictures[i].name;
                 if (!IsInWorkingFolder(datPath))
                     continue;
@@ -954,8 +954,6 @@ namespace EVTEVEX
                     isMc = true;
                 else if (clss[i].type.Equals("2"))
                     isPboc = true;
-                else
-                    isPboc = false;
 
 
                     sb.AppendLine(clss[i].type);
@@ -1002,7 +1000,7 @@ namespace EVTEVEX
         {
 
             string exeName = "bpa.exe";
-            string arg1 = ".\\"; 
+            string arg1 = "." + Path.DirectorySeparatorChar; // Mono's Process.Start drops backslashes from arguments
 
             arg1 += fileName;
             arg1 += ".dat";
@@ -1044,7 +1042,7 @@ namespace EVTEVEX
 
             Process p = new Process();
 
-            string datPath = ".\\";
+            string datPath = "." + Path.DirectorySeparatorChar; // Mono's Process.Start drops backslashes from arguments
             datPath += fileName;
             datPath += ".dat";
 
