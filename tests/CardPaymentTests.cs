@@ -51,6 +51,8 @@ namespace Tests
                 Assert.Equal("voided", (string)r.Descendants("AUTHOPERATION").Single().Attribute("transactionStatus"));
                 r = Call(m, voidXml);
                 Assert.Contains("TransactionAlreadyHasVoided", (string)r.Attribute("errorText"));
+                r = Call(m, voidXml.Replace("RRN=", "REF="));
+                Assert.Contains("Please input RRN", (string)r.Attribute("errorText"));
 
                 r = Call(m, "<AUTHCLOSESHIFT/>");
                 var lines = r.Descendants("TextLine").Select(l => (string)l.Attribute("Text")).ToList();

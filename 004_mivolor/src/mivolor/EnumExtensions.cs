@@ -13,6 +13,8 @@ namespace mivolor
         {
             var enumType = enumValue.GetType();
             var field = enumType.GetField(enumValue.ToString());
+            if (field == null)
+                return enumValue.ToString();
             var attributes = field.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false);
             if (attributes.Length > 0)
                 return ((System.ComponentModel.DescriptionAttribute)attributes[0]).Description;

@@ -21,8 +21,9 @@ namespace mivolor
         /// </summary>
         public static bool IsOk(this ResponseCodes value)
         {
-            var isOkPropertyAttributes = (IsOkAttribute)Attribute.GetCustomAttribute(
-                typeof(ResponseCodes).GetField(value.ToString()),
+            var field = typeof(ResponseCodes).GetField(value.ToString());
+            var isOkPropertyAttributes = field == null ? null : (IsOkAttribute)Attribute.GetCustomAttribute(
+                field,
                 typeof(IsOkAttribute));
 
             return isOkPropertyAttributes != null && isOkPropertyAttributes.IsOkProperty;
