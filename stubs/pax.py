@@ -17,6 +17,7 @@ HERE = os.path.dirname(os.path.abspath(__file__))
 RUN = sys.argv[2] if len(sys.argv) > 2 else os.path.join(HERE, "run")
 HANDLERS = {}
 CURRENT_COMMAND = [0]
+CURRENT_TRACENO = [0]  # the request header's traceno
 
 REQ1 = [("Amount", 12), ("RRN", 12), ("ApprovalCode", 6), ("TraceNo", 12), ("ExtraSize", "H"), ("ExtraData", 64)]
 REQ2 = [("MsgType", "H"), ("DataSize", "H"), ("Data", 512)]
@@ -252,7 +253,7 @@ def upload_file(state, payload, digest_size=32):
 
 
 def dispatch(state, cmd, payload):
-    """Returns (errno, reply payload)."""
+    """Returns (errno, reply payload) or (errno, reply payload, sw1)."""
     CURRENT_COMMAND[0] = cmd
     handler = HANDLERS.get(cmd)
     if handler is None:
@@ -278,14 +279,14 @@ def serve(device):
             if len(buf) < 8 + size:
                 break
             payload, buf = buf[8:8 + size], buf[8 + size:]
-            state = load_state()
+            state, CURRENT_TRACENO[0] = load_state(), traceno
             try:
-                errno, out = dispatch(state, cmd & 0xFFFF, payload)
+                errno, out, *sw1 = dispatch(state, cmd & 0xFFFF, payload)  # a handler may add sw1
             except Exception as e:  # a fault of the stand-in answers as a terminal error
                 print("pax: command %d failed: %r" % (cmd, e), file=sys.stderr, flush=True)
-                errno, out = 1, b""
+                errno, out, sw1 = 1, b"", []
             save_state(state)
-            os.write(fd, struct.pack("<hhhhiBB", len(out), 0, cmd, traceno, errno, 0x90, 0) + out)
+            os.write(fd, struct.pack("<hhhhiBB", len(out), 0, cmd, traceno, errno, (sw1 or [0x90])[0], 0) + out)
 
 
 if __name__ == "__main__":

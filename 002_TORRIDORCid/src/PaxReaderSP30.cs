@@ -559,7 +559,8 @@ namespace TORRIDOR.Cid
 
             if (!string.IsNullOrEmpty(portname))
             {
-                string[] portlist = SerialPort.GetPortNames();
+                // Mono lists only /dev/tty* devices, so a port named by an existing path (a pty) counts as found
+                string[] portlist = File.Exists(portname) ? new string[] { portname } : SerialPort.GetPortNames();
                 bool isnamefound = false;
                 foreach (string t in portlist)
                 {

@@ -743,7 +743,8 @@ namespace TORRIDOR.Cid
 
             if (!string.IsNullOrEmpty(this.portname))
             {
-                string[] portnames = SerialPort.GetPortNames();
+                // Mono lists only /dev/tty* devices, so a port named by an existing path (a pty) counts as found
+                string[] portnames = File.Exists(portname) ? new string[] { portname } : SerialPort.GetPortNames();
 
                 bool bfound = false;
                 foreach (string val in portnames)
