@@ -7,7 +7,7 @@ Messages are ISO8583-style text that the terminal stand-ins build: the MTI, then
 Rules: an amount over the limit (--limit, minor units) declines with 51, a PAN on the stop list
 (data/stoplist.txt) with 43; a void (processing code 02xxxx) needs an approved RRN (else 78) not
 voided yet (else 94); settlement (0500) answers the totals it approved for that terminal since the
-last settlement. Approved messages get a new RRN (field 37) and approval code (38); 39 is the result.
+last settlement; an authorization (0100) is approved alike but not kept for settlement. Approved messages get a new RRN (field 37) and approval code (38); 39 is the result.
 Usage: cardhost.py [--tcp PORT] [--tls PORT:CERT:KEY ...] [--limit N]
 """
 import os, socket, ssl, sys, threading, time
@@ -54,7 +54,7 @@ def handle(req):
             r["88"] = "%012d" % sum(v["amount"] for v in sales)
             r["39"] = "00"
             return r
-        if req["mti"] != "0200":
+        if req["mti"] not in ("0200", "0100"):
             r["39"] = "00"
             return r
         amount = int(req.get("4", "0") or 0)
@@ -74,7 +74,7 @@ def handle(req):
             rrn = time.strftime("%y%j") + "%07d" % counter[0]
             r["37"] = rrn
             r["38"] = "%06d" % (int(rrn) * 7919 % 1000000)
-            if not proc.startswith("02"):
+            if req["mti"] == "0200" and not proc.startswith("02"):
                 approved[rrn] = {"pan": req.get("2", ""), "amount": amount, "tid": tid,
                                  "voided": False, "settled": False}
         r["39"] = code

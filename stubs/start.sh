@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the stand-ins on loopback: the serial link (a socat pty pair), the PAX terminal stand-in
-# (pax.py) on one end, the card host stand-in (cardhost.py) on TCP and TLS. Writes hostcert.cer and
-# hostcertname.txt beside every built EVTEVEX.dll. Prints what to use; `start.sh stop` ends them.
+# (pax.py) on one end, the card host stand-in (cardhost.py) on TCP and TLS, the T1000 stand-in (t1000.py)
+# on a second pair. Writes hostcert.cer and hostcertname.txt beside every built EVTEVEX.dll. Prints what to use; `start.sh stop` ends them.
 # Environment: RUN (state folder, default stubs/run), CARDHOST_PORT (default 7700; TLS is +1).
 set -euo pipefail
 STUBS=$(cd "$(dirname "$0")" && pwd)
@@ -27,17 +27,38 @@ for _ in $(seq 50); do [ -e "$RUN/pax-dev" ] && [ -e "$RUN/pax-pos" ] && break; 
 sleep infinity 3<>"$RUN/pax-pos" >/dev/null 2>&1 &
 echo $! >> "$RUN/pids"
 
-python3 "$STUBS/cardhost.py" --tcp "$PORT" --tls "$TLS_PORT:$RUN/hostcert.pem:$RUN/hostkey.pem" >"$RUN/cardhost.log" 2>&1 &
+# T1000 relays: TLS for the name "pos" on port +2, a certificate Mono trusts (made once, kept in stubs/run)
+POS=$STUBS/run/t1000-pos
+mkdir -p "$STUBS/run"
+[ -f "$POS.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=pos -addext subjectAltName=DNS:pos \
+    -keyout "$POS-key.pem" -out "$POS.pem" 2>/dev/null
+[ -f "$POS-client.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=ecr -keyout /dev/null -out "$POS-client.pem" 2>/dev/null
+cert-sync --user "$POS.pem" >/dev/null 2>&1 || true
+find "$ROOT" -path '*/bin/*' -name ECRT1000.dll -printf '%h\n' | while read -r dir; do cp "$POS-client.pem" "$dir/t1000-client.cer"; done
+
+python3 "$STUBS/cardhost.py" --tcp "$PORT" --tls "$TLS_PORT:$RUN/hostcert.pem:$RUN/hostkey.pem" --tls "$((PORT + 2)):$POS.pem:$POS-key.pem" >"$RUN/cardhost.log" 2>&1 &
 echo $! >> "$RUN/pids"
 python3 "$STUBS/pax.py" "$RUN/pax-dev" "$RUN" >"$RUN/pax.log" 2>&1 &
 echo $! >> "$RUN/pids"
 for _ in $(seq 50); do grep -q ready "$RUN/pax.log" 2>/dev/null && grep -q ready "$RUN/cardhost.log" && break; sleep 0.1; done
 
+# T1000 terminal stand-in (t1000.py) on its own pty pair: register side RUN/t1000-pos, terminal side RUN/t1000-dev
+socat pty,raw,echo=0,link="$RUN/t1000-pos" pty,raw,echo=0,link="$RUN/t1000-dev" >/dev/null 2>>"$RUN/socat.log" &
+echo $! >> "$RUN/pids"
+for _ in $(seq 50); do [ -e "$RUN/t1000-dev" ] && [ -e "$RUN/t1000-pos" ] && break; sleep 0.1; done
+sleep infinity 3<>"$RUN/t1000-pos" >/dev/null 2>&1 &
+echo $! >> "$RUN/pids"
+python3 "$STUBS/t1000.py" "$RUN/t1000-dev" "$RUN" "$PORT" >"$RUN/t1000.log" 2>&1 &
+echo $! >> "$RUN/pids"
+for _ in $(seq 50); do grep -q ready "$RUN/t1000.log" 2>/dev/null && break; sleep 0.1; done
+
 cat > "$RUN/env" <<ENV
 DEVICE_PORT=$RUN/pax-pos
 CARDHOST_PORT=$PORT
 CARDHOST_TLS_PORT=$TLS_PORT
+T1000_PORT=$RUN/t1000-pos
 ENV
 echo "Terminal serial port (DevicePort): $RUN/pax-pos"
 echo "Card host: 127.0.0.1 port $PORT (TCP), port $TLS_PORT (TLS, certificate name cardhost)"
+echo "T1000 terminal serial port: $RUN/t1000-pos (card host TLS for the name pos: port $((PORT + 2)))"
 echo "Run programs that open the port through: bash $STUBS/shim.sh <command>"

@@ -238,7 +238,7 @@ namespace ECRT1000
             }
             else if (ECRHelper.isCurrency(type))
             {
-                data = ECRHelper.strToBcd(((Int64)(((double)value) * 100)).ToString().PadLeft(12, '0'));
+                data = ECRHelper.strToBcd(((Int64)Math.Round(((double)value) * 100)).ToString().PadLeft(12, '0'));
             }
 
 
