@@ -28,13 +28,14 @@ sleep infinity 3<>"$RUN/pax-pos" >/dev/null 2>&1 &
 echo $! >> "$RUN/pids"
 
 # T1000 relays: TLS for the name "pos" on port +2, a certificate Mono trusts (made once, kept in stubs/run)
-POS=$STUBS/run/t1000-pos
+POS=$STUBS/run/t1000-host
 mkdir -p "$STUBS/run"
 [ -f "$POS.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=pos -addext subjectAltName=DNS:pos \
     -keyout "$POS-key.pem" -out "$POS.pem" 2>/dev/null
-[ -f "$POS-client.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=ecr -keyout /dev/null -out "$POS-client.pem" 2>/dev/null
+[ -f "$STUBS/run/t1000-client.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=ecr \
+    -keyout /dev/null -out "$STUBS/run/t1000-client.pem" 2>/dev/null
 cert-sync --user "$POS.pem" >/dev/null 2>&1 || true
-find "$ROOT" -path '*/bin/*' -name ECRT1000.dll -printf '%h\n' | while read -r dir; do cp "$POS-client.pem" "$dir/t1000-client.cer"; done
+find "$ROOT" -path '*/bin/*' -name ECRT1000.dll -printf '%h\n' | while read -r dir; do cp "$STUBS/run/t1000-client.pem" "$dir/t1000-client.cer"; done
 
 python3 "$STUBS/cardhost.py" --tcp "$PORT" --tls "$TLS_PORT:$RUN/hostcert.pem:$RUN/hostkey.pem" --tls "$((PORT + 2)):$POS.pem:$POS-key.pem" >"$RUN/cardhost.log" 2>&1 &
 echo $! >> "$RUN/pids"

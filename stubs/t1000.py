@@ -97,11 +97,13 @@ class Link:
         try:
             while True:
                 e = self.event(10)
-                if isinstance(e, tuple):
+                if isinstance(e, tuple):   # the register went on: its ACK may have gone in its DiscardOutBuffer
                     self.frames.append(e)
-                elif e in (ACK, NACK):
+                    return True
+                if e in (ACK, NACK):
                     return e == ACK
         except TimeoutError:
+            print("t1000: %s no ACK" % time.strftime("%H:%M:%S"), flush=True)
             return False
 
 
@@ -354,7 +356,7 @@ def main():
             out = {"RespCode": "96"}
         with open(os.path.join(RUN, "t1000-state.json"), "w") as fh:
             json.dump(st, fh)
-        print("t1000: function %d -> %s" % (data[1], out.get("RespCode")), flush=True)
+        print("t1000: %s function %d -> %s" % (time.strftime("%H:%M:%S"), data[1], out.get("RespCode")), flush=True)
         link.send(seq, data[1], out)
 
 
