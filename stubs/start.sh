@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Starts the stand-ins on loopback: the serial link (a socat pty pair), the PAX terminal stand-in
 # (pax.py) on one end, the card host stand-in (cardhost.py) on TCP and TLS, the T1000 stand-in (t1000.py)
-# on a second pair. Writes hostcert.cer and hostcertname.txt beside every built EVTEVEX.dll. Prints what to use; `start.sh stop` ends them.
-# Environment: RUN (state folder, default stubs/run), CARDHOST_PORT (default 7700; TLS is +1).
+# on a second pair. Writes hostcert.cer and hostcertname.txt beside every built EVTEVEX.dll (t1000-client.cer
+# beside ECRT1000.dll). Prints what to use; `start.sh stop` ends them.
+# Environment: RUN (state folder, default stubs/run), CARDHOST_PORT (default 7700; TLS is +1, TLS for the T1000 +2).
 set -euo pipefail
 STUBS=$(cd "$(dirname "$0")" && pwd)
 ROOT=$(dirname "$STUBS")
