@@ -48,6 +48,13 @@ namespace Tests
             {
                 if (started) return;
                 started = true;
+                // the test host may be ended without ProcessExit: stop what runs of ended test hosts left
+                foreach (string dir in Directory.GetDirectories(Path.GetTempPath(), "stubs-*"))
+                    if (!Directory.Exists("/proc/" + dir.Substring(dir.LastIndexOf('-') + 1)))
+                    {
+                        Script("start.sh", "stop", "RUN=" + dir);
+                        Directory.Delete(dir, true);
+                    }
                 Script("start.sh");
                 AppDomain.CurrentDomain.ProcessExit += (s, e) => Script("start.sh", "stop");
             }
