@@ -99,17 +99,21 @@ def listen(port, context=None):
     srv.bind(("127.0.0.1", port))
     srv.listen(16)
 
+    def client(conn):
+        if context is not None:
+            try:
+                conn.settimeout(30)
+                conn = context.wrap_socket(conn, server_side=True)
+            except (OSError, ssl.SSLError) as e:
+                print("cardhost tls: %s" % e, file=sys.stderr)
+                conn.close()
+                return
+        serve_client(conn)
+
     def loop():
         while True:
             conn, _ = srv.accept()
-            if context is not None:
-                try:
-                    conn = context.wrap_socket(conn, server_side=True)
-                except (OSError, ssl.SSLError) as e:
-                    print("cardhost tls: %s" % e, file=sys.stderr)
-                    conn.close()
-                    continue
-            threading.Thread(target=serve_client, args=(conn,), daemon=True).start()
+            threading.Thread(target=client, args=(conn,), daemon=True).start()
     threading.Thread(target=loop, daemon=True).start()
 
 
