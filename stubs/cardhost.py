@@ -6,8 +6,8 @@ Messages are ISO8583-style text that the terminal stand-ins build: the MTI, then
 "N=value" joined by "|", e.g. 0200|2=PAN|3=000000|4=000000001234|11=000001|41=TID|42=MID.
 Rules: an amount over the limit (--limit, minor units) declines with 51, a PAN on the stop list
 (data/stoplist.txt) with 43; a void (processing code 02xxxx) needs an approved RRN (else 78) not
-voided yet (else 94); settlement (0500) answers the totals it approved for that terminal since the
-last settlement. Approved messages get a new RRN (field 37) and approval code (38); 39 is the result.
+voided yet (else 94); settlement (0500) answers the totals of the purchases (processing code 00)
+it approved for that terminal since the last settlement. Approved messages get a new RRN (field 37) and approval code (38); 39 is the result.
 Usage: cardhost.py [--tcp PORT] [--tls PORT:CERT:KEY ...] [--limit N]
 """
 import os, socket, ssl, sys, threading, time
@@ -49,7 +49,7 @@ def handle(req):
             rows = [v for v in approved.values() if v["tid"] == tid and not v["settled"]]
             for v in rows:
                 v["settled"] = True
-            sales = [v for v in rows if not v["voided"]]
+            sales = [v for v in rows if not v["voided"] and v["proc"].startswith("00")]
             r["74"] = str(len(sales))
             r["88"] = "%012d" % sum(v["amount"] for v in sales)
             r["39"] = "00"
@@ -75,7 +75,7 @@ def handle(req):
             r["37"] = rrn
             r["38"] = "%06d" % (int(rrn) * 7919 % 1000000)
             if not proc.startswith("02"):
-                approved[rrn] = {"pan": req.get("2", ""), "amount": amount, "tid": tid,
+                approved[rrn] = {"pan": req.get("2", ""), "amount": amount, "tid": tid, "proc": proc,
                                  "voided": False, "settled": False}
         r["39"] = code
     return r

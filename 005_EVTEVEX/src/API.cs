@@ -1203,6 +1203,8 @@ namespace EVTEVEX
             {
                 response = Response.GetError(Error.LargeAmount);
             }
+            if (response.code != 0)
+                return Response2Json(response);
 
 
             PAXRequest1 pAXRequest1 = new PAXRequest1()
@@ -1364,6 +1366,8 @@ namespace EVTEVEX
             {
                 response = Response.GetError(Error.LargeAmount);
             }
+            if (response.code != 0)
+                return Response2Json(response);
 
             PAXRequest1 pAXRequest1 = new PAXRequest1()
             {
@@ -1770,6 +1774,8 @@ namespace EVTEVEX
                 {
                     response.message = CUtil.GetStr(pAXResponse1.Data); ;
                 }
+                else
+                    response = Error1(pAXResponse1);
             }
             catch (Exception ex)
             {
@@ -3030,6 +3036,7 @@ namespace EVTEVEX
                 else
                 {
                     //terminalId,merchantId,serialNo
+                    response.code = pAXResponse1.ResponseCode;
                     ResponseError responseError = new ResponseError()
                     {
                         terminalId = CUtil.GetStr(pAXResponse1.TerminalCode),
@@ -3126,6 +3133,7 @@ namespace EVTEVEX
                 else
                 {
                     //terminalId,merchantId,serialNo
+                    response.code = pAXResponse1.ResponseCode;
                     ResponseError responseError = new ResponseError()
                     {
                         terminalId = CUtil.GetStr(pAXResponse1.TerminalCode),
