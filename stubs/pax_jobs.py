@@ -3,12 +3,11 @@ deposit, bill payment, PIN jobs, receipts and journal, terminal number and seria
 Card jobs go through the card host as pax.py's purchase does, with their own processing codes; balances
 come from the card file; keys (TMK in clear, TPK sent under the TMK) are kept with their check values.
 """
-import time
 from decimal import Decimal
 from cryptography.hazmat.decrepit.ciphers.algorithms import TripleDES
 from cryptography.hazmat.primitives.ciphers import Cipher, modes
 from pax import (command, pack, unpack, resp1, resp2, start_card_job, finish_card_job, host_message, parse_host,
-                 cards, next_trace, REQ1, REQ2, RESP1, RESP2, CURRENT_COMMAND)
+                 cards, REQ1, REQ2, RESP2, CURRENT_COMMAND)
 
 KINDS = {"sale": 0, "void": 1, "refund": 2, "cash": 3, "deposit": 4, "payment": 5}
 LITE = [("ResponseCode", "H"), ("PAN", 19), ("CardHolder", 27), ("Trace", 6), ("DateTime", 10), ("Amount", 12),
