@@ -98,10 +98,7 @@ def put_key(state, index, kind, key):
     return 0, b""
 
 
-@command(4000)
-def key_clear(state, payload):
-    state["ped"] = {}
-    return 0, b""
+# 4000 (clear all keys) is pax_jobs.delete_keys
 
 
 @command(4001)

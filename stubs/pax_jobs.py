@@ -172,5 +172,6 @@ def load_key(state, payload):
 
 @command(4000)
 def delete_keys(state, payload):
-    n, state["keys"] = len(state["keys"]), {}
+    """The one key store of the terminal: API keys and the PED keys of pax_cid.py go together."""
+    n, state["keys"], state["ped"] = len(state["keys"]) + len(state.get("ped", {})), {}, {}
     return resp1(state, 0, "", "%d keys deleted" % n)
