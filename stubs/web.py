@@ -10,7 +10,14 @@ ROUTES maps a path, less a trailing number (the TT), to fn(number, body, headers
   api/mmm/POSTTran (PV 01), api/mapi/TT200: MMM by TC: 1500 check, 1000 login MI/TN/PIN, 1608 sale, 1677 refund.
   api/bumm/TT{n} (PV 03): 1000 login (MM, BUMM), 1100 account lookup, 1219 params, 1300 transfer.
   api/win32/Win32Execute: txnCode 100 lists the session's sales, retParams [balance].
-  pay: {qr_code, mobileNo, VatID} pays a QR invoice as the payer's phone would."""
+  pay: {qr_code, mobileNo, VatID} pays a QR invoice as the payer's phone would.
+It also stands in for the NES profile service and the card VAT service, from data/nes_profiles.json:
+  nesWeb/NesFront: headers Cookie NESSESSION (the file's session), op; op 16003000 (with company, role) and body
+    [merchantNo, terminalNo] answers that terminal's profile ({web}, {cardhost}, {otskey} filled in with this
+    server's URL, CARDHOST_PORT or 7700, data/ots_key.xml; *File texts in base64, pic* as PNG pictures), else 404;
+    op 16002079 [posType] the terminal application {name, fileValue} ({} for an unknown type); op 16002081 the font.
+  payment_service.php: {username, password, rrn, mobileno, VatID, qrdata, ...} registers a card VAT receipt
+    once per rrn for a VAT user of the file: {rrn, code (0, 401 user, 400 request, 409 again), msg, issendmail, email}."""
 import base64, hashlib, itertools, json, os, re, secrets, struct, sys, threading, time, zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from cryptography.hazmat.primitives import padding as sympad, serialization
@@ -22,7 +29,8 @@ KEY = serialization.load_pem_private_key(open(DATA + '/ots_key.pem', 'rb').read(
 IV = bytes.fromhex('A1E2D5FEDA520A8F8A19AABB0AD055AC')
 S = json.load(open(DATA + '/ots_data.json'))
 CUST, PAYEE, TERM, ACC = S['customers'], S['payees'], S['terminals'], S['accounts']
-SALES, INV, VAT, SESS, LOGGED = {}, {}, {}, {}, {}  # refNo, qr_code, refNo, token -> msisdn, TN -> time
+NES = json.load(open(DATA + '/nes_profiles.json'))
+SALES, INV, VAT, SESS, LOGGED, CARDVAT = {}, {}, {}, {}, {}, {}  # refNo, qr_code, refNo, token -> msisdn, TN -> time
 NO, LOCK = itertools.count(100001), threading.Lock()
 CODES = {'env': ('9001', 'envelope does not open'), 'tt': ('9002', 'unknown transaction'), 'arg': ('9003', 'bad request'),
          'cust': ('1001', 'unknown customer'), 'pin': ('1002', 'wrong PIN or TAN'), 'funds': ('1003', 'insufficient funds'),
@@ -302,7 +310,41 @@ def run(fmt, f, b):
     return out
 
 
+def nes(n, b, h):
+    if h.get('Cookie', '').partition('NESSESSION=')[2] != NES['session']:
+        return 401, {'error': 'session expired'}
+    ids, op = [str(x).strip(' "') for x in (b if isinstance(b, list) else str(b).strip('[] ').split(','))], h.get('op')
+    if op == '16003000' and (h.get('company'), h.get('role')) == (NES['company'], NES['role']):
+        p = NES['terminals'].get('/'.join(ids))
+        if not p:
+            return 404, {'error': 'unknown terminal ' + '/'.join(ids)}
+        sub = {'{web}': 'http://%s/' % h['Host'], '{cardhost}': os.environ.get('CARDHOST_PORT', '7700'),
+               '{otskey}': open(DATA + '/ots_key.xml').read().strip()}
+        b64 = lambda k, v: base64.b64encode(png(v, 32) if k.startswith('pic') else v.encode()).decode()
+        return {k: b64(k, v) if k.endswith('File') else sub.get(v, v).replace('{web}', sub['{web}']) for k, v in p.items()}
+    if op in ('16002079', '16002081'):
+        a = NES['font'] if op == '16002081' else {'name': 'IPPOS(v1.0)_sign.bin', 'text': NES['apps'].get(ids[0])}
+        return {'name': a['name'], 'fileValue': base64.b64encode(a['text'].encode()).decode()} if a['text'] else {}
+    return 400, {'error': 'unknown operation'}
+
+
+def cardvat(n, b, h):
+    b = b if isinstance(b, dict) else {}
+    r = lambda code, msg, c={}: {'rrn': b.get('rrn'), 'code': code, 'msg': msg, 'issendmail': 1 if c.get('email') else 0,
+                                 'email': c.get('email', '')}
+    if not b.get('username') or b.get('password') != next((p['cardVatPassword'] for p in NES['terminals'].values()
+                                                             if p['cardVatUserName'] == b['username']), None):
+        return r(401, 'wrong user or password')
+    if not b.get('rrn') or not b.get('qrdata'):
+        return r(400, 'rrn and qrdata are required')
+    if b['rrn'] in CARDVAT:
+        return r(409, 'already registered')
+    CARDVAT[b['rrn']] = b
+    return r(0, 'registered', CUST.get(b.get('mobileno'), {}))
+
+
 ROUTES = {
+    'nesWeb/NesFront': nes, 'payment_service.php': cardvat,
     'api/mapi/TT': lambda n, b, h: run('mmm', mmm, b) if n == '200' else run('mapi', MAPI.get(n, tt), b),
     'api/mmm/POSTTran': lambda n, b, h: run('mmm', mmm, b),
     'api/bumm/TT': lambda n, b, h: run('mapi', {'1000': login, '1100': lookup, '1219': params, '1300': transfer}.get(n, tt), b),
@@ -321,14 +363,16 @@ class H(BaseHTTPRequestHandler):
     def do_POST(self):
         m = re.match(r'/*(.*?)(\d*)$', self.path.split('?')[0])
         f = ROUTES.get(m.group(1)) or ROUTES.get(m.group(0).lstrip('/'))
+        raw = self.rfile.read(int(self.headers.get('Content-Length') or 0))
         try:
-            b = json.loads(self.rfile.read(int(self.headers.get('Content-Length') or 0)) or 'null')
+            b = json.loads(raw or 'null')
         except ValueError:
-            b = None
+            b = raw.decode('utf-8', 'replace')
         with LOCK:
-            out = f(m.group(2), b, self.headers) if f else {}
+            out = f(m.group(2), b, self.headers) if f else (404, {})
+        code, out = out if isinstance(out, tuple) else (200, out)
         data = json.dumps(out, ensure_ascii=False).encode()
-        self.send_response(200 if f else 404)
+        self.send_response(code)
         for k, v in (('Content-Type', 'application/json; charset=utf-8'), ('Content-Length', len(data)), ('Connection', 'close'),
                      ('PV', self.headers.get('PV', '')), ('TT', self.headers.get('TT', '')), ('RS', '0')):
             self.send_header(k, v)

@@ -70,6 +70,8 @@ namespace EVTEVEX
             option.CardHostPort = port;
             option.Save();
             card = new CardHost(option.CardHostIp, option.CardHostPort, useSSL);
+            OTSApi.CApi.gUrlOts = option.OtsUrl;
+            OTSApi.CApi.gPbKA = option.OtsKey;
             
             if (devPort != null && devPort.Length > 0)
                 setDevice(devPort, false);
@@ -4198,8 +4200,8 @@ namespace EVTEVEX
 
             ResponseVatTalnevan vatTalnevan = CTran.RegisterVatps2TALNEVAN(new RequestVatTalnevan()
             {
-                username = option.TalnevanVatUser,
-                password = option.TalnevanVatPass,
+                username = username,
+                password = pswd,
                 rrn = rrn,
                 mobileno = mobileNo,
                 VatID = VatID,

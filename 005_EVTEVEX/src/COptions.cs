@@ -23,6 +23,16 @@ namespace EVTEVEX
         /// </summary>
         public static COptions Default => defaultInstance;
 
+        /// <summary>
+        /// Mono writes the settings not assigned in this process back empty, so each is assigned
+        /// its own value before the base class saves.
+        /// </summary>
+        public override void Save()
+        {
+            foreach (SettingsProperty p in Properties) this[p.Name] = this[p.Name];
+            base.Save();
+        }
+
         [UserScopedSetting]
         [DefaultSettingValue("203.0.113.10")]
         public string CardHostIp

@@ -12,20 +12,18 @@ namespace EVTEVEX
 {
     class Ippos
     {
-        private string url;
+        private string url => COptions.Default.IpPosUrl;
 
         private string operCode;
         private string operCodeFont;
-        private string cookie;
+        private string cookie => COptions.Default.IpPosCookie;
         private string posName = "IPPOS(v1.0)_sign.bin";
         private string fontName = "S300_Font.bin";
 
         public Ippos()
         {
-            this.url = "https://203.0.113.106/nesWeb/NesFront";
             this.operCode = "16002079";
             this.operCodeFont = "16002081";
-            this.cookie = "YOUR_SESSION_COOKIE";
         }
 
         public bool AcceptAllCertifications(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
