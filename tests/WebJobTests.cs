@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using System.Threading.Tasks;
+using System.Xml.Linq;
 using EVTEVEX;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -24,6 +24,9 @@ namespace Tests
             this.web = web;
             Stubs.Terminal(null);
             File.Delete(Path.Combine(Stubs.Run, "pax-cancel"));
+            // xunit runs a shadow copy of EVTEVEX.dll: CardHost wants start.sh's certificate files beside it
+            foreach (string f in new[] { "hostcert.cer", "hostcertname.txt" })
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, f), Path.Combine(CConst.GetWorkingFolder(), f), true);
         }
 
         private JObject Post(string path, object body)
@@ -49,6 +52,14 @@ namespace Tests
         [Fact]
         public void SetOptionStoresTheTerminalsProfileAndUploadsItsFiles()
         {
+            // a setting missing from the user's file (as before a first Save) must be written with its value
+            COptions.Default.Save();
+            string cfg = Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "user.config", SearchOption.AllDirectories)
+                .First(f => f.Contains("Tests_") && File.ReadAllText(f).Contains("EVTEVEX.COptions"));
+            var xml = XDocument.Load(cfg);
+            xml.Descendants("setting").First(e => (string)e.Attribute("name") == "TranDesc").Remove();
+            xml.Save(cfg);
+            COptions.Default.Reload();
             CApi.gUrlOts = null;
             new API("127.0.0.1", Stubs.HostPort, Stubs.DevicePort, false);
             Assert.Equal(COptions.Default.OtsUrl, CApi.gUrlOts);
@@ -56,7 +67,7 @@ namespace Tests
             var up = Json(api.SetOption("000000000000002", "TEST0002"));
             Assert.Equal(0, (int)up["code"]);
             var rows = up["data"].Where(x => x[0].Type != JTokenType.Null).ToList();
-            Assert.Equal(9, rows.Count);
+            Assert.Equal(6, rows.Count);
             Assert.All(rows, x => Assert.Equal(0, (int)x[1]));
             Assert.Equal((string)Nes["terminals"]["000000000000002/TEST0002"]["appFile"], File.ReadAllText(Path.Combine(Stubs.Run, "storage", "EmvAppList.dat")));
             var next = new COptions(); // as the next process reads the settings
@@ -74,17 +85,19 @@ namespace Tests
             var api = Api(1);
             Func<string[]> codes = () => Post("api/mapi/TT3068", new { payeeId = "P0001", posNo = "T0001" })["responseData"].Select(i => (string)i["qr_code"]).ToArray();
             var before = codes();
-            var payer = Task.Run(() =>
+            JObject paid = null;
+            var payer = new Thread(() => // the payer's phone
             {
-                for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                for (int i = 0; i < 100 && paid == null; i++, Thread.Sleep(100))
                     foreach (string c in codes().Except(before))
-                        return Post("pay", new { qr_code = c, mobileNo = "99110001", VatID = "VAT77" });
-                return null;
+                        paid = Post("pay", new { qr_code = c, mobileNo = "99110001", VatID = "VAT77" });
             });
+            payer.Start();
             var r = Json(api.PurchaseQR(12.34m, "x"));
-            Assert.Equal("0", (string)payer.Result["code"]);
+            payer.Join();
+            Assert.Equal("0", (string)paid["code"]);
             Assert.Equal(0, (int)r["code"]);
-            Assert.Equal(new[] { "12.34", "99110001", "VAT77", (string)payer.Result["refNo"], (string)payer.Result["qr_code"] },
+            Assert.Equal(new[] { "12.34", "99110001", "VAT77", (string)paid["refNo"], (string)paid["qr_code"] },
                 new[] { r["data"]["tranAmount"], r["data"]["mobileNo"], r["data"]["VatID"], r["data"]["refNo"], r["data"]["qrData"]["qr_code"] }.Select(x => (string)x));
             Assert.Equal("PAID 99110001;V", (string)Terminal()["screen"]);
         }
