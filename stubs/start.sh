@@ -1,9 +1,10 @@
 #!/usr/bin/env bash
 # Starts the stand-ins on loopback: the serial link (a socat pty pair), the PAX terminal stand-in
 # (pax.py) on one end, the card host stand-in (cardhost.py) on TCP and TLS, the T1000 stand-in (t1000.py)
-# on a second pair. Writes hostcert.cer and hostcertname.txt beside every built EVTEVEX.dll (t1000-client.cer
+# on a second pair, and the web stand-in (web.py). Writes hostcert.cer and hostcertname.txt beside every built EVTEVEX.dll (t1000-client.cer
 # beside ECRT1000.dll). Prints what to use; `start.sh stop` ends them.
-# Environment: RUN (state folder, default stubs/run), CARDHOST_PORT (default 7700; TLS is +1, TLS for the T1000 +2).
+# Environment: RUN (state folder, default stubs/run), CARDHOST_PORT (default 7700; TLS is +1, TLS for the T1000 +2),
+# WEB_PORT (web stand-in, default 8087).
 set -euo pipefail
 STUBS=$(cd "$(dirname "$0")" && pwd)
 ROOT=$(dirname "$STUBS")
@@ -13,6 +14,7 @@ if [ -f "$RUN/pids" ]; then kill $(cat "$RUN/pids") 2>/dev/null || true; rm -f "
 [ "${1:-}" = stop ] && exit 0
 PORT=${CARDHOST_PORT:-7700}
 TLS_PORT=$((PORT + 1))
+WEB_PORT=${WEB_PORT:-8087}
 
 [ -f "$RUN/hostcert.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=cardhost \
     -keyout "$RUN/hostkey.pem" -out "$RUN/hostcert.pem" 2>/dev/null
@@ -54,6 +56,10 @@ python3 "$STUBS/t1000.py" "$RUN/t1000-dev" "$RUN" "$PORT" >"$RUN/t1000.log" 2>&1
 echo $! >> "$RUN/pids"
 for _ in $(seq 50); do grep -q ready "$RUN/t1000.log" 2>/dev/null && break; sleep 0.1; done
 
+# the web stand-in: NES profile, OTS and card VAT services
+python3 "$STUBS/web.py" "$WEB_PORT" >"$RUN/web.log" 2>&1 &
+echo $! >> "$RUN/pids"
+
 cat > "$RUN/env" <<ENV
 DEVICE_PORT=$RUN/pax-pos
 CARDHOST_PORT=$PORT
@@ -63,4 +69,5 @@ ENV
 echo "Terminal serial port (DevicePort): $RUN/pax-pos"
 echo "Card host: 127.0.0.1 port $PORT (TCP), port $TLS_PORT (TLS, certificate name cardhost)"
 echo "T1000 terminal serial port: $RUN/t1000-pos (card host TLS for the name pos: port $((PORT + 2)))"
+echo "Web stand-in (NES, OTS, card VAT): http://127.0.0.1:$WEB_PORT/"
 echo "Run programs that open the port through: bash $STUBS/shim.sh <command>"

@@ -33,6 +33,7 @@ namespace Tests
             { UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["RUN"] = Run;
             psi.EnvironmentVariables["CARDHOST_PORT"] = BasePort.ToString();
+            psi.EnvironmentVariables["WEB_PORT"] = (BasePort + 7).ToString();
             foreach (string e in env) psi.EnvironmentVariables[e.Split('=')[0]] = e.Substring(e.IndexOf('=') + 1);
             using (Process p = Process.Start(psi))
             {
