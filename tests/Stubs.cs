@@ -33,6 +33,7 @@ namespace Tests
             { UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["RUN"] = Run;
             psi.EnvironmentVariables["CARDHOST_PORT"] = BasePort.ToString();
+            psi.EnvironmentVariables["WEB_PORT"] = (BasePort + 7).ToString();
             foreach (string e in env) psi.EnvironmentVariables[e.Split('=')[0]] = e.Substring(e.IndexOf('=') + 1);
             using (Process p = Process.Start(psi))
             {
@@ -48,6 +49,13 @@ namespace Tests
             {
                 if (started) return;
                 started = true;
+                // the test host may be ended without ProcessExit: stop what runs of ended test hosts left
+                foreach (string dir in Directory.GetDirectories(Path.GetTempPath(), "stubs-*"))
+                    if (!Directory.Exists("/proc/" + dir.Substring(dir.LastIndexOf('-') + 1)))
+                    {
+                        Script("start.sh", "stop", "RUN=" + dir);
+                        Directory.Delete(dir, true);
+                    }
                 Script("start.sh");
                 AppDomain.CurrentDomain.ProcessExit += (s, e) => Script("start.sh", "stop");
             }

@@ -70,6 +70,8 @@ namespace EVTEVEX
             option.CardHostPort = port;
             option.Save();
             card = new CardHost(option.CardHostIp, option.CardHostPort, useSSL);
+            OTSApi.CApi.gUrlOts = option.OtsUrl;
+            OTSApi.CApi.gPbKA = option.OtsKey;
             
             if (devPort != null && devPort.Length > 0)
                 setDevice(devPort, false);
@@ -1201,6 +1203,8 @@ namespace EVTEVEX
             {
                 response = Response.GetError(Error.LargeAmount);
             }
+            if (response.code != 0)
+                return Response2Json(response);
 
 
             PAXRequest1 pAXRequest1 = new PAXRequest1()
@@ -1362,6 +1366,8 @@ namespace EVTEVEX
             {
                 response = Response.GetError(Error.LargeAmount);
             }
+            if (response.code != 0)
+                return Response2Json(response);
 
             PAXRequest1 pAXRequest1 = new PAXRequest1()
             {
@@ -1768,6 +1774,8 @@ namespace EVTEVEX
                 {
                     response.message = CUtil.GetStr(pAXResponse1.Data); ;
                 }
+                else
+                    response = Error1(pAXResponse1);
             }
             catch (Exception ex)
             {
@@ -3028,6 +3036,7 @@ namespace EVTEVEX
                 else
                 {
                     //terminalId,merchantId,serialNo
+                    response.code = pAXResponse1.ResponseCode;
                     ResponseError responseError = new ResponseError()
                     {
                         terminalId = CUtil.GetStr(pAXResponse1.TerminalCode),
@@ -3124,6 +3133,7 @@ namespace EVTEVEX
                 else
                 {
                     //terminalId,merchantId,serialNo
+                    response.code = pAXResponse1.ResponseCode;
                     ResponseError responseError = new ResponseError()
                     {
                         terminalId = CUtil.GetStr(pAXResponse1.TerminalCode),
@@ -4196,8 +4206,8 @@ namespace EVTEVEX
 
             ResponseVatTalnevan vatTalnevan = CTran.RegisterVatps2TALNEVAN(new RequestVatTalnevan()
             {
-                username = option.TalnevanVatUser,
-                password = option.TalnevanVatPass,
+                username = username,
+                password = pswd,
                 rrn = rrn,
                 mobileno = mobileNo,
                 VatID = VatID,
