@@ -10,21 +10,27 @@ namespace Tests
 {
     /// <summary>EVTEVEX.API's terminal tool jobs: bpa.exe and the EMV converters (stand-ins, stubs/tools) run from the
     /// working directory against the PAX terminal stand-in's storage.</summary>
-    public class TerminalToolTests
+    public class TerminalToolTests : IDisposable
     {
         private readonly API api;
+        private readonly string home = Directory.GetCurrentDirectory();
 
         public TerminalToolTests()
         {
             Stubs.Start();
-            foreach (string f in Directory.GetFiles(Path.Combine(Stubs.Root, "stubs/tools/bin/Debug/net48"), "*.exe"))
-                File.Copy(f, Path.GetFileName(f), true);
+            // the program's folder (xunit's shadow copy of EVTEVEX.dll) is the working directory, as the README runs it:
+            // the tools run from there, NES downloads land there, and CardHost wants the certificate files there
+            string dir = CConst.GetWorkingFolder();
+            foreach (string f in Directory.GetFiles(Path.Combine(Stubs.Root, "stubs/tools/bin/Debug/net48"), "*.exe")
+                .Concat(new[] { "hostcert.cer", "hostcertname.txt" }.Select(f => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, f))))
+                File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
+            Directory.SetCurrentDirectory(dir);
             Environment.SetEnvironmentVariable("RUN", Stubs.Run);
-            string dll = Path.GetDirectoryName(typeof(API).Assembly.Location);   // a shadow copy: CardHost wants its certificate there
-            if (dll != Path.GetFullPath(".")) foreach (string f in new[] { "hostcert.cer", "hostcertname.txt" }) File.Copy(f, Path.Combine(dll, f), true);
             api = new API("127.0.0.1", Stubs.HostPort, Stubs.DevicePort, false);
             api.Reset();    // the terminal stand-in writes its state
         }
+
+        public void Dispose() { Directory.SetCurrentDirectory(home); }
 
         private static JObject Result(string json) { return JObject.Parse(json); }
         private static JObject Storage { get { return (JObject)JObject.Parse(File.ReadAllText(Path.Combine(Stubs.Run, "pax-state.json")))["storage"]; } }
@@ -47,6 +53,21 @@ namespace Tests
                 Assert.Equal(type, (string)Storage[file]["type"]);
             }
             File.Delete(file);
+        }
+
+        [Fact]
+        public void FirmwareAndFontComeFromNes()
+        {
+            JObject nes = JObject.Parse(File.ReadAllText(Path.Combine(Stubs.Root, "stubs/data/nes_profiles.json")));
+            COptions.Default.IpPosUrl = "http://127.0.0.1:" + (Stubs.BasePort + 7) + "/nesWeb/NesFront";
+            COptions.Default.IpPosCookie = (string)nes["session"];
+            foreach (string type in new[] { "300", "30" })
+            {
+                Assert.Equal("success", (string)Result(api.downloadPosBinFile(type))["message"]);
+                Assert.Equal((string)nes["apps"][type], Stored("IPPOS(v1.0)_sign.bin"));
+            }
+            Assert.Equal("success", (string)Result(api.downloadFontBinFile())["message"]);
+            Assert.Equal((string)nes["font"]["text"], Stored("S300_Font.bin"));
         }
 
         [Fact]
