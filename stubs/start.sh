@@ -63,7 +63,7 @@ echo $! >> "$RUN/pids"
 # the terminal maker's tool stand-ins (stubs/tools, built with Payment.sln) go beside every built EVTEVEX.dll,
 # with bpa.run telling bpa.exe where RUN is: a program using EVTEVEX runs them from its working directory
 find "$ROOT" -path '*/bin/*' -name EVTEVEX.dll -printf '%h\n' | while read -r dir; do
-    cp "$STUBS"/tools/bin/Debug/net48/*.exe "$dir/" 2>/dev/null && printf %s "$RUN" > "$dir/bpa.run" || true
+    cp -p "$STUBS"/tools/bin/Debug/net48/*.exe "$dir/" 2>/dev/null && printf %s "$RUN" > "$dir/bpa.run" || true
 done
 
 cat > "$RUN/env" <<ENV
