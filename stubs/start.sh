@@ -30,8 +30,8 @@ for _ in $(seq 50); do [ -e "$RUN/pax-dev" ] && [ -e "$RUN/pax-pos" ] && break; 
 sleep infinity 3<>"$RUN/pax-pos" >/dev/null 2>&1 &
 echo $! >> "$RUN/pids"
 
-# T1000 relays: TLS for the name "pos" on port +2, a certificate Mono trusts (made once, kept in stubs/run)
-POS=$STUBS/run/t1000-host
+# T1000 relays: TLS for the name "pos" on port +2, with the stand-in's certificate (stubs/data), which Mono must trust
+POS=$STUBS/data/t1000-host
 mkdir -p "$STUBS/run"
 [ -f "$POS.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=pos -addext subjectAltName=DNS:pos \
     -keyout "$POS-key.pem" -out "$POS.pem" 2>/dev/null
