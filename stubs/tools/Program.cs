@@ -62,7 +62,8 @@ static class Program
     {
         var a = args.Select(s => s.Split(new[] { '=' }, 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
         string Arg(string key) => a.TryGetValue(key, out string v) ? v : "";
-        if (Arg("com") == "" || !Arg("com").All(char.IsDigit) || !int.TryParse(Arg("baud"), out _) || Arg("type") != "s300" && Arg("type") != "s30")
+        // com= carries the digits of the port name, none for a pty path such as stubs/run/pax-pos
+        if (!a.ContainsKey("com") || !Arg("com").All(char.IsDigit) || !int.TryParse(Arg("baud"), out _) || Arg("type") != "s300" && Arg("type") != "s30")
             throw new ArgumentException("usage: bpa com=N baud=N type=s300|s30 act=... [file1name=F file1type=app|font|param file1appid=N]");
         string run = Environment.GetEnvironmentVariable("RUN") ?? File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bpa.run")).Trim();
         string statePath = Path.Combine(run, "pax-state.json"), dir = Path.Combine(run, "storage");
