@@ -14,10 +14,6 @@ namespace Tests
         {
             Stubs.Terminal(null);
             if (pan != null) Stubs.Terminal(pan);
-            // xunit runs a shadow copy of EVTEVEX.dll, and CardHost wants the host certificate beside it (else a MessageBox)
-            string dir = Path.GetDirectoryName(typeof(API).Assembly.Location);
-            File.Copy(Path.Combine(Stubs.Run, "hostcert.pem"), Path.Combine(dir, "hostcert.cer"), true);
-            File.WriteAllText(Path.Combine(dir, "hostcertname.txt"), "cardhost");
             return new API("127.0.0.1", Stubs.HostPort, Stubs.DevicePort, false);
         }
 

@@ -18,13 +18,9 @@ namespace Tests
         public TerminalToolTests()
         {
             Stubs.Start();
-            // the program's folder (xunit's shadow copy of EVTEVEX.dll) is the working directory, as the README runs it:
-            // the tools run from there, NES downloads land there, and CardHost wants the certificate files there
-            string dir = CConst.GetWorkingFolder();
-            foreach (string f in Directory.GetFiles(Path.Combine(Stubs.Root, "stubs/tools/bin/Debug/net48"), "*.exe")
-                .Concat(new[] { "hostcert.cer", "hostcertname.txt" }.Select(f => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, f))))
-                File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
-            Directory.SetCurrentDirectory(dir);
+            // the program's folder is the working directory, as the README runs it: start.sh put the tools there,
+            // and NES downloads land there
+            Directory.SetCurrentDirectory(CConst.GetWorkingFolder());
             Environment.SetEnvironmentVariable("RUN", Stubs.Run);
             api = new API("127.0.0.1", Stubs.HostPort, Stubs.DevicePort, false);
             api.Reset();    // the terminal stand-in writes its state

@@ -24,9 +24,6 @@ namespace Tests
             this.web = web;
             Stubs.Terminal(null);
             File.Delete(Path.Combine(Stubs.Run, "pax-cancel"));
-            // xunit runs a shadow copy of EVTEVEX.dll: CardHost wants start.sh's certificate files beside it
-            foreach (string f in new[] { "hostcert.cer", "hostcertname.txt" })
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, f), Path.Combine(CConst.GetWorkingFolder(), f), true);
         }
 
         private JObject Post(string path, object body)
@@ -165,7 +162,10 @@ namespace Tests
             File.Delete(font);
             api.downloadPosBinFile("9");
             Assert.False(File.Exists(bin));
-            Assert.Equal(-1, (int)Json(api.downloadPosBinFile("300"))["code"]); // no bpa.exe here to load it
+            string home = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Stubs.Run);   // a working directory without the tools
+            try { Assert.Equal(-1, (int)Json(api.downloadPosBinFile("300"))["code"]); } // no bpa.exe here to load it
+            finally { Directory.SetCurrentDirectory(home); }
             Assert.Equal((string)Nes["apps"]["300"], File.ReadAllText(bin));
             api.downloadFontBinFile();
             Assert.Equal((string)Nes["font"]["text"], File.ReadAllText(font));
