@@ -59,6 +59,7 @@ for _ in $(seq 50); do grep -q ready "$RUN/t1000.log" 2>/dev/null && break; slee
 # the web stand-in: NES profile, OTS and card VAT services
 python3 "$STUBS/web.py" "$WEB_PORT" >"$RUN/web.log" 2>&1 &
 echo $! >> "$RUN/pids"
+for _ in $(seq 50); do grep -q ready "$RUN/web.log" 2>/dev/null && break; sleep 0.1; done
 
 # the terminal maker's tool stand-ins (stubs/tools, built with Payment.sln) go beside every built EVTEVEX.dll,
 # with bpa.run telling bpa.exe where RUN is: a program using EVTEVEX runs them from its working directory

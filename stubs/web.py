@@ -384,4 +384,6 @@ class H(BaseHTTPRequestHandler):
 
 
 if __name__ == '__main__':
-    ThreadingHTTPServer(('127.0.0.1', int(sys.argv[1])), H).serve_forever()
+    server = ThreadingHTTPServer(('127.0.0.1', int(sys.argv[1])), H)
+    print('web ready', flush=True)
+    server.serve_forever()

@@ -1,11 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using TORRIDOR.OTSApi;
 using BUMM = TORRIDOR.OTSApi.BUMM;
 using MAPI = TORRIDOR.OTSApi.MAPI;
@@ -16,31 +12,13 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Runs stubs/web.py, the OTS web stand-in, on a free port; Use() points CApi at it.</summary>
-    public sealed class WebStandIn : IDisposable
+    /// <summary>The web stand-in (stubs/web.py) that stubs/start.sh runs for the test run; Use() points CApi at it.</summary>
+    public sealed class WebStandIn
     {
-        private readonly Process process;
-        public readonly string Url, Key;
-
-        public WebStandIn()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "web.py"))) dir = dir.Parent;
-            string stubs = Path.Combine(dir.FullName, "stubs");
-            process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(stubs, "web.py") + "\" " + port) { UseShellExecute = false });
-            Url = "http://127.0.0.1:" + port + "/";
-            Key = File.ReadAllText(Path.Combine(stubs, "data", "ots_key.xml"));
-            for (int i = 0; i < 100; i++)
-                try { new TcpClient("127.0.0.1", port).Close(); break; } catch (SocketException) { Thread.Sleep(100); }
-        }
+        public readonly string Url = "http://127.0.0.1:" + Stubs.WebPort + "/";
+        public readonly string Key = File.ReadAllText(Path.Combine(Stubs.Root, "stubs", "data", "ots_key.xml"));
 
         public void Use() { CApi.gUrlOts = Url; CApi.gPbKA = Key; }
-
-        public void Dispose() { if (!process.HasExited) process.Kill(); }
     }
 
     [CollectionDefinition("web")]

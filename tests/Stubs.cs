@@ -18,6 +18,7 @@ namespace Tests
         public static readonly int BasePort = 20000 + Process.GetCurrentProcess().Id % 5000 * 8;
         public static int HostPort { get { Start(); return BasePort; } }
         public static int HostTlsPort { get { Start(); return BasePort + 1; } }
+        public static int WebPort { get { Start(); return BasePort + 7; } }
         private static bool started;
 
         private static string FindRoot()
@@ -33,7 +34,7 @@ namespace Tests
             { UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["RUN"] = Run;
             psi.EnvironmentVariables["CARDHOST_PORT"] = BasePort.ToString();
-            psi.EnvironmentVariables["WEB_PORT"] = (BasePort + 7).ToString();
+            psi.EnvironmentVariables["WEB_PORT"] = (BasePort + 7).ToString();   // WebPort
             foreach (string e in env) psi.EnvironmentVariables[e.Split('=')[0]] = e.Substring(e.IndexOf('=') + 1);
             using (Process p = Process.Start(psi))
             {
