@@ -81,6 +81,8 @@ def ped(state):
 
 
 def des(key, data, decrypt=False):
+    """3DES ECB; a two-key (16-byte) key is used as K1 K2 K1."""
+    key = key + key[:8] if len(key) == 16 else key
     c = Cipher(TripleDES(key), modes.ECB())
     c = c.decryptor() if decrypt else c.encryptor()
     return c.update(data) + c.finalize()

@@ -4,8 +4,7 @@ Card jobs go through the card host as pax.py's purchase does, with their own pro
 come from the card file; keys (TMK in clear, TPK sent under the TMK) are kept with their check values.
 """
 from decimal import Decimal
-from cryptography.hazmat.decrepit.ciphers.algorithms import TripleDES
-from cryptography.hazmat.primitives.ciphers import Cipher, modes
+from pax_cid import des
 from pax import (command, pack, unpack, resp1, resp2, start_card_job, finish_card_job, host_message, parse_host,
                  cards, REQ1, REQ2, RESP2, CURRENT_COMMAND)
 
@@ -143,13 +142,6 @@ def set_terminal_no(state, payload):
     return resp1(state, 0, "", state["tid"])
 
 
-def des3(key, data, decrypt=False):
-    key = key + key[:8] if len(key) == 16 else key
-    c = Cipher(TripleDES(key), modes.ECB())
-    c = c.decryptor() if decrypt else c.encryptor()
-    return c.update(data) + c.finalize()
-
-
 @command(7202, 7204)
 def load_key(state, payload):
     """7202: TMK in clear (hex, 16 or 24 bytes); 7204: TPK encrypted under the TMK. Answers the key check value."""
@@ -164,8 +156,8 @@ def load_key(state, payload):
     if name == "TPK":
         if "TMK" not in state["keys"]:
             return resp1(state, 1012, "No master key")
-        key = des3(bytes.fromhex(state["keys"]["TMK"]["key"]), key, True)
-    kcv = des3(key, bytes(8))[:3].hex().upper()
+        key = des(bytes.fromhex(state["keys"]["TMK"]["key"]), key, True)
+    kcv = des(key, bytes(8))[:3].hex().upper()
     state["keys"][name] = {"key": key.hex(), "kcv": kcv}
     return resp1(state, 0, "", kcv)
 
