@@ -46,6 +46,8 @@ namespace Tests
                 Assert.Contains("Insufficient funds", (string)r.Attribute("errorText"));
                 Assert.Equal("new", (string)r.Descendants("AUTHOPERATION").Single().Attribute("transactionStatus"));
 
+                Stubs.Terminal("9496000011112222");   // a T Card sale between the VISA sale and its void
+                Assert.Equal("confirmed", (string)Call(m, Authorize("250")).Descendants("AUTHOPERATION").Single().Attribute("transactionStatus"));
                 string voidXml = "<AUTHTRANSACTION task=\"void\" orderId=\"7\"><AUTHOPERATIONS><AUTHOPERATION value=\"-12.34\">" + info + "</AUTHOPERATION></AUTHOPERATIONS></AUTHTRANSACTION>";
                 r = Call(m, voidXml);
                 Assert.Equal("voided", (string)r.Descendants("AUTHOPERATION").Single().Attribute("transactionStatus"));
@@ -56,8 +58,9 @@ namespace Tests
 
                 r = Call(m, "<AUTHCLOSESHIFT/>");
                 var lines = r.Descendants("TextLine").Select(l => (string)l.Attribute("Text")).ToList();
-                Assert.Contains("Saled : 1 5.00", lines);
-                Assert.Contains("Voided: 1 12.34", lines);
+                Assert.Equal(new[] { "Saled : 2 255.00", "Voided: 1 12.34" }, lines.Skip(2).Take(2));
+                int t = lines.IndexOf("T Card");   // each void is booked to its own card type
+                Assert.Equal(new[] { "T Card", "Saled : 1 250.0", "Voided: 0 0.0", "VISA", "Saled : 1 5.00", "Voided: 1 12.34" }, lines.Skip(t).Take(6));
                 r = Call(m, "<AUTHCLOSESHIFT/>");
                 Assert.Equal("2", (string)r.Attribute("hardErrorCode"));
             }

@@ -110,6 +110,7 @@ namespace Tests
             Assert.Equal(0, (int)p["code"]);
             Assert.Equal("bill 9", (string)p["data"]["ExtraData"]);
             Assert.Equal((string)p["data"]["RRN"], (string)J(api.TranLog())["data"].Single()["RRN"]);
+            Assert.Equal(51, (int)J(api.posPayment(2500m, "{\"vendor\":\"UB water\",\"userNo\":\"12345\",\"extra\":\"\",\"curr\":\"\",\"TraceNo\":\"\"}"))["code"]);
             Assert.Equal(-1, (int)J(api.posPayment(1m, "{\"vendor\":\"\",\"userNo\":\"1\",\"extra\":\"\",\"curr\":\"\",\"TraceNo\":\"\"}"))["code"]);
         }
 

@@ -1584,9 +1584,9 @@ namespace EVTEVEX
                     Buffer.BlockCopy(reqBytes, 0, pAXRequest2.Data, 0, reqBytes.Length);
 
                     posPaymentResponse2 pos = dev.SendPosPayment2(7101, pAXRequest2);
+                    response.code = pos.ResponseCode;
                     if (pos.ResponseCode == 0)
                     {
-                        response.code = pos.ResponseCode;
                         string amountStr = CUtil.GetStr(pos.Amount);
 
                         ResponsePurchase responsePurchase = new ResponsePurchase()
@@ -2679,7 +2679,7 @@ namespace EVTEVEX
                                 }
                             }
 
-                            if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
+                            else if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
                             {
                                 if (tranLogs.ElementAt(0).RRN.Length > 0)
                                 {
@@ -2711,7 +2711,7 @@ namespace EVTEVEX
                                 }
                             }
 
-                            if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
+                            else if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
                             {
                                 if (tranLogs.ElementAt(0).RRN.Length > 0)
                                 {
@@ -2743,7 +2743,7 @@ namespace EVTEVEX
                                 }
                             }
 
-                            if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
+                            else if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
                             {
                                 if (tranLogs.ElementAt(0).RRN.Length > 0)
                                 {
@@ -2774,7 +2774,7 @@ namespace EVTEVEX
                                     flagMatch = true;
                                 }
                             }
-                            if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
+                            else if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
                             {
                                 if (tranLogs.ElementAt(0).RRN.Length > 0)
                                 {
@@ -2806,7 +2806,7 @@ namespace EVTEVEX
                                 }
                             }
 
-                            if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
+                            else if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
                             {
                                 if (tranLogs.ElementAt(0).RRN.Length > 0)
                                 {
@@ -2837,7 +2837,7 @@ namespace EVTEVEX
                                     flagMatch = true;
                                 }
                             }
-                            if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
+                            else if (tranLogs.Count > 0 && tranLogs.ElementAt(0).TranType == voidTran)
                             {
                                 if (tranLogs.ElementAt(0).RRN.Length > 0)
                                 {
