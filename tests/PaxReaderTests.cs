@@ -53,9 +53,12 @@ namespace Tests
         [Theory, MemberData(nameof(Models))]
         public void ReadsTheIdCardsTextAndPhoto(Type t)
         {
+            string log = Path.Combine(Path.GetDirectoryName(t.Assembly.Location), "torridor.cidlib.log");
+            long before = File.Exists(log) ? new FileInfo(log).Length : 0;
             foreach (string name in new[] { "idcard1", "idcard2" })
             {
                 ICidReader r = Open(t, idcard: name);
+                r.SettingsSet(Stubs.DevicePort + ";115200;5;1");   // file log on, beside the assembly
                 string[] lines = File.ReadAllLines(Path.Combine(Data, name + ".txt"), Encoding.UTF8);
                 Func<string, string> f = k => lines.First(l => l.StartsWith(k + "=")).Substring(k.Length + 1);
                 Assert.Equal(States.Inserted, r.GetStatus());
@@ -66,6 +69,7 @@ namespace Tests
                 Assert.Equal(0u, r.ReadPicture());
                 Assert.Equal(File.ReadAllBytes(Path.Combine(Data, f("Photo"))), r.PictureData);
             }
+            Assert.True(new FileInfo(log).Length > before);
         }
 
         [Theory, MemberData(nameof(Models))]

@@ -14,8 +14,9 @@ namespace Tests
         public static readonly string Root = FindRoot();
         public static readonly string Run = Path.Combine(Path.GetTempPath(), "stubs-" + Process.GetCurrentProcess().Id);
         public static string DevicePort { get { Start(); return Path.Combine(Run, "pax-pos"); } }
-        // ports from the process id, so that test runs side by side don't meet
-        public static readonly int BasePort = 20000 + Process.GetCurrentProcess().Id % 5000 * 8;
+        // ports from the process id, so that test runs side by side don't meet; below Linux's ephemeral
+        // range (32768-), so they never take vpcd's 35963/35964 (stubs/pcsc.sh)
+        public static readonly int BasePort = 20000 + Process.GetCurrentProcess().Id % 1500 * 8;
         public static int HostPort { get { Start(); return BasePort; } }
         public static int HostTlsPort { get { Start(); return BasePort + 1; } }
         public static int WebPort { get { Start(); return BasePort + 7; } }

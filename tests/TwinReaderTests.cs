@@ -38,11 +38,16 @@ namespace Tests
         }
 
         [Fact]
-        public void GetStatusWithACardInTheReader()
+        public void GetStatusFollowsTheCard()
         {
-            Card("idcard1.txt");
-            // 64-bit pcsc-lite writes 8-byte DWORDs, so PRESENT lands in cbAtr and dwEventState reads 0
-            using (var r = new TwinReader()) { r.Init(""); Assert.Equal(States.NoReader, r.GetStatus()); }
+            using (var r = new TwinReader())
+            {
+                r.Init("");
+                Card("idcard1.txt");
+                Assert.Equal(States.Inserted, r.GetStatus());
+                Card(null);
+                Assert.Equal(States.Ejected, r.GetStatus());
+            }
         }
 
         [Fact]

@@ -119,16 +119,16 @@ namespace TORRIDOR.Cid
             public nint pvUserData;
 
             //reader info: see SCARD_STATE_xxxx
-            public int dwCurrentState;
+            public nint dwCurrentState;
 
             //reader info: see SCARD_STATE_xxxx
-            public int dwEventState;
+            public nint dwEventState;
 
             //ATRのバイト数
-            public int cbAtr;
+            public nint cbAtr;
 
             //ATR
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 33)]
             public byte[] rgbAtr;
         }
         #endregion

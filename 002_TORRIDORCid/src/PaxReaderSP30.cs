@@ -141,17 +141,16 @@ namespace TORRIDOR.Cid
         int _receivetimeout = 30;
 
         /// <summary>
-        /// Takes the text before the last backslash of the assembly path, e.g. "D:\app\x.dll" gives
+        /// Takes the directory of the assembly path on any platform, e.g. "D:\app\x.dll" gives
         /// "D:\app"; any exception keeps the default.
         /// </summary>
         public PaxReaderSP30()
         {
             try
             {
-                string assemblyLocation = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                int m = assemblyLocation.LastIndexOf("\\");
-                if (m > 0)
-                    _workingfolder = assemblyLocation.Substring(0, m);
+                string assemblyLocation = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                if (!string.IsNullOrEmpty(assemblyLocation))
+                    _workingfolder = assemblyLocation;
             }
             catch { }
         }

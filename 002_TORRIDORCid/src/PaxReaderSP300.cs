@@ -216,16 +216,14 @@ namespace TORRIDOR.Cid
         /// </summary>
         public PaxReaderSP300()
         {
-            // Points the log folder at the directory holding this assembly by cutting the path at
-            // its last backslash. If the location cannot be read or has no backslash past position
-            // 0, the folder stays "C:" and FileLog writes there.
+            // Points the log folder at the directory holding this assembly, on any platform. If the
+            // location cannot be read or has no directory, the folder stays "C:" and FileLog writes there.
             try
             {
-                string path = Assembly.GetExecutingAssembly().Location;
-                int i = path.LastIndexOf("\\");
-                if (i > 0)
+                string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                if (!string.IsNullOrEmpty(path))
                 {
-                    _workingfolder = path.Substring(0, i);
+                    _workingfolder = path;
                 }
             }
             catch { }

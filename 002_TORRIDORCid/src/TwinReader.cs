@@ -513,7 +513,7 @@ namespace TORRIDOR.Cid
                 sta[0].dwCurrentState = 0; // SCARD_STATE_UNAWARE
                 sta[0].dwEventState = 0; // SCARD_STATE_UNAWARE
                 sta[0].cbAtr = 0;
-                sta[0].rgbAtr = new byte[32];
+                sta[0].rgbAtr = new byte[33];
             }
 
             // 设置超时为1000毫秒
