@@ -8,7 +8,9 @@ Card jobs make the register relay a message to the card host (cardhost.py, its t
 FN_ISO8583 frame (ISO8583HostIP 127.0.0.1, ISO8583Port, DDTD, ISO8583MsgLen, ISO8583Msg) and reads the host's reply
 from the register's FN_ISO8583 frame. The terminal keeps its identity, trace counter and batches in
 RUN/t1000-state.json (deleting it gives a fresh terminal), reads the card whose PAN is in RUN/t1000-card (data/cards.json,
-the first card by default) and relays over TCP, or over TLS (port +2, name "pos") when RUN/t1000-link says SSL.
+the first card by default) and the ID card named in RUN/t1000-idcard (idcard1 by default, idcard2, or none), and relays
+over TCP, or over TLS (port +2, name "pos") when RUN/t1000-link says SSL. Settlement sends the host the totals of the
+sales and completions, as cardhost.py reckons them; the register gets the totals of the whole batch.
 Usage: t1000.py SERIAL-DEVICE RUN-DIR CARDHOST-PORT
 """
 import hashlib, json, os, re, select, sys, time
@@ -234,7 +236,9 @@ def totals(rows):
 
 def settlement(st, f, link, seq):
     t = totals(st["batch"])
-    count, amount = int(t["BatchTotal"][:4]), t["TransAmount"]
+    # the card host settles the purchases it approved (processing code 00: sales, completions), so those are sent
+    h = totals([e for e in st["batch"] if e["kind"] in ("sale", "completion")])
+    count, amount = int(h["BatchTotal"][:4]), h["TransAmount"]
     reply = relay(link, seq, {"mti": "0500", "41": st["tid"], "42": st["mid"], "74": count, "88": "%012d" % amount})
     code = host_code(reply)
     if code == "00":
@@ -287,8 +291,11 @@ def last_transaction(st, f, link, seq):
 
 
 def id_card(st, f, link, seq):
+    name = text_file("t1000-idcard", "idcard1")
+    if name == "none":
+        return {"RespCode": "56", **ident(st)}
     rec = {}
-    with open(os.path.join(HERE, "data", "idcard1.txt")) as fh:
+    with open(os.path.join(HERE, "data", os.path.basename(name) + ".txt"), encoding="utf-8") as fh:
         for line in fh:
             k, sep, v = line.strip().partition("=")
             if sep and not k.startswith("#"):

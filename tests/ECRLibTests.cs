@@ -66,10 +66,11 @@ namespace Tests
         public void SettlementOverTcpAndSslRelaysAddsUpTheBatch()
         {
             Ok(ecr.Sale(10, "1"));
+            Ok(ecr.Refund(2, "4"));
             Link("SSL");
             Assert.Equal(12, ((string)Ok(ecr.Sale(2.5, "2"))[F.RRN]).Length);
-            var s = Ok(ecr.Settlement("1", "3"));   // the host's totals match the terminal's
-            Assert.Equal("0002000000001250", s[F.BatchTotal]);
+            var s = Ok(ecr.Settlement("1", "3"));   // the host's totals of the sales match the terminal's
+            Assert.Equal("0003000000001450", s[F.BatchTotal]);
             Assert.Equal("0000000000000000", Ok(ecr.BatchTotal("1"))[F.BatchTotal]);
         }
 
@@ -141,6 +142,10 @@ namespace Tests
             var r = Ok(ecr.IDCard("1"));
             Assert.Equal("Anna Berg", r[F.CardHolderName]);
             Assert.Equal("100200300", r[F.Account]);
+            File.WriteAllText(Path.Combine(Stubs.Run, "t1000-idcard"), "idcard2");   // the card presented
+            Assert.Equal("900800700", Ok(ecr.IDCard("2"))[F.Account]);
+            File.WriteAllText(Path.Combine(Stubs.Run, "t1000-idcard"), "none");
+            Assert.Equal("56", ecr.IDCard("3")[F.RespCode]);
         }
 
         [Fact]
