@@ -173,6 +173,7 @@ def entry_fields(st, e, code):
 CARD_JOBS = {1: ("sale", "0200", "000000"), 3: ("cashadv", "0200", "010000"), 4: ("refund", "0200", "200000"),
              5: ("cashback", "0200", "090000"), 7: ("balance", "0100", "310000"), 10: ("preauth", "0100", "000000"),
              11: ("completion", "0200", "000000"), 12: ("payment", "0200", "500000"), 13: ("deposit", "0200", "210000")}
+PROC = {kind: proc for kind, _, proc in CARD_JOBS.values()}
 
 
 def card_job(st, f, link, seq, function):
@@ -216,7 +217,7 @@ def void(st, f, link, seq):
     e = next((e for e in st["batch"] if e["trace"] == trace and not e["voided"]), None)
     if e is None:
         return {"RespCode": "25", **ident(st)}
-    proc = "02" + dict((k, p) for k, _, p in CARD_JOBS.values())[e["kind"]][2:]
+    proc = "02" + PROC[e["kind"]][2:]
     reply = relay(link, seq, {"mti": "0200", "2": e["pan"], "3": proc, "4": "%012d" % e["amount"],
                               "11": "%06d" % next_trace(st), "37": e["RRN"], "41": st["tid"], "42": st["mid"]})
     code = host_code(reply)
@@ -237,7 +238,7 @@ def totals(rows):
 def settlement(st, f, link, seq):
     t = totals(st["batch"])
     # the card host settles the purchases it approved (processing code 00: sales, completions), so those are sent
-    h = totals([e for e in st["batch"] if e["kind"] in ("sale", "completion")])
+    h = totals([e for e in st["batch"] if PROC[e["kind"]].startswith("00")])
     count, amount = int(h["BatchTotal"][:4]), h["TransAmount"]
     reply = relay(link, seq, {"mti": "0500", "41": st["tid"], "42": st["mid"], "74": count, "88": "%012d" % amount})
     code = host_code(reply)
