@@ -31,6 +31,34 @@ namespace Tests
 
         public OTSApiClientTests(WebStandIn web) { web.Use(); }
 
+        /// <summary>The JSON body that a call posts, taken by a listener of the test's own in place of the service.</summary>
+        private static Newtonsoft.Json.Linq.JObject Sent(Action call)
+        {
+            string url = CApi.gUrlOts, body = null;
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + (Stubs.BasePort + 6) + "/");
+            listener.Start();
+            listener.BeginGetContext(ar =>
+            {
+                var c = listener.EndGetContext(ar);
+                body = new StreamReader(c.Request.InputStream).ReadToEnd();
+                c.Response.Close(Encoding.UTF8.GetBytes("{}"), false);
+            }, null);
+            CApi.gUrlOts = "http://127.0.0.1:" + (Stubs.BasePort + 6) + "/";
+            try { call(); } finally { CApi.gUrlOts = url; listener.Close(); }
+            return Newtonsoft.Json.Linq.JObject.Parse(body);
+        }
+
+        /// <summary>The secure block (SD) of a request, opened with its seed key as the service opens it.</summary>
+        private static string Secure(Newtonsoft.Json.Linq.JObject request, string seedKey)
+        {
+            var aes = Aes.Create();
+            aes.Key = Encoding.UTF8.GetBytes((seedKey + new string(' ', 16)).Substring(0, 16));
+            aes.IV = new byte[] { 0xA1, 0xE2, 0xD5, 0xFE, 0xDA, 0x52, 0x0A, 0x8F, 0x8A, 0x19, 0xAA, 0xBB, 0x0A, 0xD0, 0x55, 0xAC };
+            byte[] sd = Convert.FromBase64String(request["SD"].ToString());
+            return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(sd, 0, sd.Length));
+        }
+
         private static MAPI.Request M(string payee = null, string amount = null, string tan = null, string refNo = null, string qr = null)
         {
             return new MAPI.Request { traceNo = Trace(), payeeId = payee, posNo = "T0001", tranAmount = amount, srcMsisdn = "99110002", tan = tan, refNo = refNo, qrCode = qr, channel = "4" };
@@ -62,6 +90,11 @@ namespace Tests
         {
             string json = "";
             Assert.True(MMM.CMain.CheckConn(false));
+            // the check's trace number and date carry the 24-hour clock, so that morning and afternoon ones differ
+            string hour = DateTime.Now.ToString("yyyyMMddHH");
+            var check = Sent(() => MMM.CMain.CheckConn(false));
+            Assert.Contains(check["TD"].ToString().Substring(0, 10), new[] { hour, DateTime.Now.ToString("yyyyMMddHH") });
+            Assert.StartsWith(check["TD"].ToString().Substring(0, 10), check["TR"].ToString());
             Assert.True(MMM.CMain.LoginPOS(new MMM.RequestLogin { TC = "1000", TR = Trace(), MI = "P0002", TN = "T0002", PIN = "1111" }));
             Func<string, MMM.RequestSell> sell = tc => new MMM.RequestSell { TC = tc, TR = Trace(), MI = "P0002", TN = "T0002", PIN = "1111", CI = "1001", TA = "250", TAN = "5678" };
             Assert.Equal(0, MMM.CMain.Sell(sell("1608"), ref json, false).retType);
@@ -103,6 +136,18 @@ namespace Tests
             BUMM.CMain.SendRequestFin(ref h, t, ref fin);
             Assert.Equal("0", fin.responseCode);
             Assert.False(string.IsNullOrEmpty(fin.refNo));
+            // the TAN and the card's track 2 travel only in the encrypted block, not in the plain fields
+            t.traceNo = Trace(); t.tan = "5678"; t.track2 = "4111111111111111=2512";
+            var sent = Sent(() => BUMM.CMain.SendRequestFin(ref h, t, ref fin));
+            Assert.Null(sent["tan"]);
+            Assert.Null(sent["track2"]);
+            Assert.Contains("\"track2\":\"4111111111111111=2512\"", Secure(sent, t.traceNo));
+            Assert.Contains("\"tan\":\"5678\"", Secure(sent, t.traceNo));
+            var q = new BUMM.Request { traceNo = Trace(), sessionToken = token, tan = "5678" };
+            h = new Header { PV = "03", TT = "1100", RS = "00" };
+            sent = Sent(() => BUMM.CMain.SendRequest(ref h, q, ref res));
+            Assert.Null(sent["tan"]);
+            Assert.Contains("\"tan\":\"5678\"", Secure(sent, q.traceNo));
         }
 
         [Fact]

@@ -78,6 +78,8 @@ namespace TORRIDOR.OTSApi
             }
             catch (WebException we)
             {
+                if (we.Response is HttpWebResponse wRes && (wRes.StatusCode == HttpStatusCode.RequestTimeout || wRes.StatusCode == HttpStatusCode.GatewayTimeout))
+                    return new Result(102, GetConnectionFailedMessage(102));
                 if (we.Response != null)
                 {
                     var reader = new System.IO.StreamReader(we.Response.GetResponseStream());
@@ -168,6 +170,8 @@ namespace TORRIDOR.OTSApi
             }
             catch (WebException we)
             {
+                if (we.Response is HttpWebResponse wRes && (wRes.StatusCode == HttpStatusCode.RequestTimeout || wRes.StatusCode == HttpStatusCode.GatewayTimeout))
+                    return new Result(102, GetConnectionFailedMessage(102));
                 if (we.Response != null)
                 {
                     var reader = new System.IO.StreamReader(we.Response.GetResponseStream());
@@ -233,7 +237,7 @@ namespace TORRIDOR.OTSApi
             if (key.Length < 16)
                 key += "                ";
             key = Func.SubStr(key, 0, 16);
-            byte[] keyBytes = Encoding.ASCII.GetBytes(key);
+            byte[] keyBytes = Encoding.UTF8.GetBytes(key);
             byte[] decrypted = null;
             using (MemoryStream ms = new MemoryStream())
             {

@@ -185,7 +185,6 @@ namespace TORRIDOR.OTSApi.BUMM
                 startDate = pReq.startDate,
                 status = pReq.status,
                 statusName = pReq.statusName,
-                tan = pReq.tan,
                 tanCounter = pReq.tanCounter,
                 taxTypeCode = pReq.taxTypeCode,
                 taxTypeList = pReq.taxTypeList,
@@ -283,13 +282,11 @@ namespace TORRIDOR.OTSApi.BUMM
                 srcAcntName = pReq.srcAcntName,
                 srcInstId = pReq.srcInstId,
                 srcInstName = pReq.srcInstName,
-                tan = pReq.tan,
                 taxTypeCode = pReq.taxTypeCode,
                 taxTypeList = pReq.taxTypeList,
                 taxTypeName = pReq.taxTypeName,
                 terminalLocation = pReq.terminalLocation,
                 terminalNo = pReq.terminalNo,
-                track2 = pReq.track2,
                 tranAmount = pReq.tranAmount,
                 tranCode = pReq.tranCode,
                 tranCur = pReq.tranCur,
@@ -302,7 +299,7 @@ namespace TORRIDOR.OTSApi.BUMM
                 jsonRequest = pReq.jsonRequest
             };
 
-            string lSerData = JsonConvert.SerializeObject(new SecureData { dstAcntNo = pReq.dstAcntNo, dstMsisdn = pReq.dstMsisdn, srcAcntNo = pReq.srcAcntNo, srcMsisdn = pReq.srcMsisdn, pin = pReq.pin, tan = pReq.tan, traceNo = pReq.traceNo }, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+            string lSerData = JsonConvert.SerializeObject(new SecureData { dstAcntNo = pReq.dstAcntNo, dstMsisdn = pReq.dstMsisdn, srcAcntNo = pReq.srcAcntNo, srcMsisdn = pReq.srcMsisdn, pin = pReq.pin, tan = pReq.tan, track2 = pReq.track2, traceNo = pReq.traceNo }, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
             string lHashData = pReq.traceNo;
 
             lReq.SD = Convert.ToBase64String(CApi.Encrypt1(Encoding.UTF8.GetBytes(lSerData), lHashData));

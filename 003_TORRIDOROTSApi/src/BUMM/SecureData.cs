@@ -27,5 +27,7 @@ namespace TORRIDOR.OTSApi.BUMM
 
         public string pinEnc { get; set; }   
 
+        public string track2 { get; set; }
+
     }
 }

@@ -17,7 +17,7 @@ namespace TORRIDOR.OTSApi.MAPI
             {
                 pReq = new Request
                 {
-                    traceNo = DateTime.Now.ToString("yyyyMMddhhmmssff"),
+                    traceNo = DateTime.Now.ToString("yyyyMMddHHmmssff"),
                     tranDate = DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss"),
                 };
             }

@@ -18,8 +18,8 @@ namespace TORRIDOR.OTSApi.MMM
 
                 RequestConn request = new RequestConn();
                 request.TC = "1500";
-                request.TR = DateTime.Now.ToString("yyyyMMddhhmmssff");
-                request.TD = DateTime.Now.ToString("yyyyMMddhhmmss");
+                request.TR = DateTime.Now.ToString("yyyyMMddHHmmssff");
+                request.TD = DateTime.Now.ToString("yyyyMMddHHmmss");
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(request, Formatting.Indented,
                     new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
