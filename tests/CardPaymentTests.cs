@@ -70,11 +70,12 @@ namespace Tests
         public void AuthorizeWithMerchantIdsAndOverTls()
         {
             Stubs.Terminal(null);
-            using (var m = new Mivolor())
+            using (var m = new Mivolor("de_DE.UTF-8"))   // a machine whose culture writes decimals with a comma
             {
                 Call(m, Init(Stubs.HostPort, 0, "<MerchantID>000000000000002</MerchantID><TerminalID>TEST0002</TerminalID>"));
                 XElement r = Call(m, Authorize("3.10"));
                 Assert.Equal("confirmed", (string)r.Descendants("AUTHOPERATION").Single().Attribute("transactionStatus"));
+                Assert.Contains(r.Descendants("TextLine"), l => ((string)l.Attribute("Text")).Trim() == "Amount: 310");
 
                 Call(m, Init(Stubs.HostTlsPort, 1));
                 Stubs.Terminal("9496000011112222");

@@ -14,11 +14,14 @@ namespace Tests
         private readonly Process process;
         public readonly int Port;
 
-        public Mivolor()
+        /// <param name="lang">the machine's locale (LANG), e.g. one that writes decimals with a comma</param>
+        public Mivolor(string lang = null)
         {
             Port = Interlocked.Increment(ref nextPort);
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mivolor.exe");
-            process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + Port) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + Port) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
+            if (lang != null) psi.EnvironmentVariables["LANG"] = lang;
+            process = Process.Start(psi);
             for (int i = 0; i < 100; i++)
             {
                 try { Post("/ping", "x"); return; } catch (WebException) { Thread.Sleep(100); }

@@ -29,6 +29,14 @@ namespace Tests
                 r = Call(m, "<AUTHINIT><xmlConfig><Parameters><DevicePort>/dev/ttyS0</DevicePort><Host>127.0.0.1</Host><Port>99999</Port></Parameters></xmlConfig></AUTHINIT>");
                 Assert.Contains("invalid value 99999", (string)r.Attribute("errorText"));
 
+                // no terminal yet: the register is told so, and the server goes on
+                r = Call(m, "<AUTHCLOSESHIFT/>");
+                Assert.Equal("1", (string)r.Attribute("hardErrorCode"));
+                Assert.Equal("No successful AUTHINIT", (string)r.Attribute("errorText"));
+                r = Call(m, "<AUTHTRANSACTION task=\"authorize\"><AUTHOPERATIONS><AUTHOPERATION value=\"1.00\"/></AUTHOPERATIONS></AUTHTRANSACTION>");
+                Assert.Equal("1", (string)r.Attribute("softErrorCode"));
+                Assert.Equal("No successful AUTHINIT", (string)r.Attribute("errorText"));
+
                 r = Call(m, "<NOSUCHREQUEST/>");
                 Assert.Equal("-1", (string)r.Attribute("softErrorCode"));
                 r = Call(m, "<AUTHTRANSACTION/>");

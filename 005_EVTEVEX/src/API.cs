@@ -1209,7 +1209,7 @@ namespace EVTEVEX
 
             PAXRequest1 pAXRequest1 = new PAXRequest1()
             {
-                Amount = CUtil.GetBytes(amount.ToString("0.00").Replace(".", "").PadLeft(12, '0')),
+                Amount = CUtil.GetBytes(amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace(".", "").PadLeft(12, '0')),
                 RRN = CUtil.GetBytes(param["curr"].ToString().PadRight(12, '\0')),
                 TraceNo = CUtil.GetBytes(param["TraceNo"].ToString().PadRight(12, '\0')),
                 ExtraSize = (ushort)(extra.Length),
@@ -1371,7 +1371,7 @@ namespace EVTEVEX
 
             PAXRequest1 pAXRequest1 = new PAXRequest1()
             {
-                Amount = CUtil.GetBytes(amount.ToString("0.00").Replace(".", "").PadLeft(12, '0')),
+                Amount = CUtil.GetBytes(amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace(".", "").PadLeft(12, '0')),
                 RRN = CUtil.GetBytes(param["curr"].ToString().PadRight(12, '\0')),
                 TraceNo = CUtil.GetBytes(param["TraceNo"].ToString().PadRight(12, '\0')),
                 ExtraSize = (ushort)(extra.Length),
@@ -1546,7 +1546,7 @@ namespace EVTEVEX
             posPaymentRequest pAXRequest1 = new posPaymentRequest()
             {
                 curr = CUtil.GetBytes(curr.PadRight(12, '0')),
-                Amount = CUtil.GetBytes(amount.ToString("0.00").Replace(".", "").PadLeft(12, '0')),
+                Amount = CUtil.GetBytes(amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace(".", "").PadLeft(12, '0')),
                 vendor = CUtil.GetBytes(param["vendor"].ToString().PadRight(32, '\0')),
                 userNo = CUtil.GetBytes(param["userNo"].ToString().PadRight(900, '\0')),
                 extra = CUtil.GetBytes(param["extra"].ToString().PadRight(1000, '\0')),
@@ -2052,7 +2052,7 @@ namespace EVTEVEX
                 {
                     PAXRequest1 pAXRequest1 = new PAXRequest1()
                     {
-                        Amount = CUtil.GetBytes(amount.ToString("0.00").Replace(".", "").PadLeft(12, '0')),
+                        Amount = CUtil.GetBytes(amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace(".", "").PadLeft(12, '0')),
                         TraceNo = CUtil.GetBytes(TraceNumber.PadRight(12, '\0')),
                         ExtraSize = (ushort)extra.Length,
                         ExtraData = CUtil.GetBytes(extra.PadRight(64, '\0')),
@@ -2208,7 +2208,7 @@ namespace EVTEVEX
             {
                 PAXRequest1 pAXRequest1 = new PAXRequest1()
                 {
-                    Amount = CUtil.GetBytes(amount.ToString("0.00").Replace(".", "").PadLeft(12, '0')),
+                    Amount = CUtil.GetBytes(amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace(".", "").PadLeft(12, '0')),
                     TraceNo = CUtil.GetBytes(TraceNumber.PadRight(12, '\0')),
                     ExtraSize = (ushort)extra.Length,
                     ExtraData = CUtil.GetBytes(extra.PadRight(64, '\0')),
@@ -3723,7 +3723,7 @@ namespace EVTEVEX
                             CardHolder = CUtil.GetStr(pAXResponse2.CardHolder),
                             Trace = uint.Parse(CUtil.GetStr(pAXResponse2.Trace)),
                             DateTime = CUtil.GetStr(pAXResponse2.DateTime),
-                            Amount = string.IsNullOrEmpty(amount) ? 0 : decimal.Parse(string.Format("{0}.{1}", amount.Substring(0, amount.Length - 2), amount.Substring(amount.Length - 2, 2))),
+                            Amount = string.IsNullOrEmpty(amount) ? 0 : decimal.Parse(string.Format("{0}.{1}", amount.Substring(0, amount.Length - 2), amount.Substring(amount.Length - 2, 2)), System.Globalization.CultureInfo.InvariantCulture),
                             Currency = CUtil.GetStr(pAXResponse2.Currency),
                             ApprovalCode = CUtil.GetStr(pAXResponse2.ApprovalCode),
                             TerminalID = CUtil.GetStr(pAXResponse2.TerminalID),
@@ -3782,7 +3782,7 @@ namespace EVTEVEX
                         {
                             TranType = pAXResponse2.TranType,
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
-                            Amount = string.IsNullOrEmpty(amount) ? 0 : decimal.Parse(string.Format("{0}.{1}", amount.Substring(0, amount.Length - 2), amount.Substring(amount.Length - 2, 2))),
+                            Amount = string.IsNullOrEmpty(amount) ? 0 : decimal.Parse(string.Format("{0}.{1}", amount.Substring(0, amount.Length - 2), amount.Substring(amount.Length - 2, 2)), System.Globalization.CultureInfo.InvariantCulture),
                             RRN = CUtil.GetStr(pAXResponse2.RRN),
                         };
 
@@ -3838,7 +3838,7 @@ namespace EVTEVEX
                     PAX7000 pAX7000 = new PAX7000()
                     {
                         TimeOut = CUtil.HexToByteArray(OTSApi.Func.DecToHex(option.QrTimeOut)),
-                        Amount = CUtil.GetBytes(amount.ToString("0.00").Replace(".", "").PadLeft(12, '0')),
+                        Amount = CUtil.GetBytes(amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace(".", "").PadLeft(12, '0')),
                         Currency = CUtil.GetBytes("496"),
                         QrData = CUtil.String2Image(data.qr_image),
                     };

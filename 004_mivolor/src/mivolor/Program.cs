@@ -2,6 +2,7 @@ using mivolor;
 using Serilog;
 using Serilog.Core;
 using System;
+using System.Globalization;
 using System.Reflection;
 using System.IO;
 using System.Net;
@@ -20,6 +21,7 @@ namespace mivolor
         private static string PayBioId = "";
         private static LowLvl lowLvl;
         private const string RRNprefix = "RRN=";
+        private const string NotInitialized = "No successful AUTHINIT";
 
         static void Main(string[] args)
         {
@@ -129,6 +131,12 @@ namespace mivolor
                 // You must close the output stream.
                 output.Close();
             }
+            catch (Exception Ex)
+            {
+                // A throwing request answers 500, which the finally block closes; the server goes on.
+                response.StatusCode = 500;
+                response.StatusDescription = $"Request Exception {Ex.Message}";
+            }
             finally
             {
                 if (response.StatusCode != 200)
@@ -229,8 +237,12 @@ namespace mivolor
 
         private static bool AUTHCLOSESHIFT(XElement Request, XElement Response)
         {
-            // lowLvl is used without a check, so a close-shift request before a successful
-            // AUTHINIT throws.
+            // Before a successful AUTHINIT there is no lowLvl to settle with.
+            if (lowLvl == null)
+            {
+                SetErrorInResponse(Response, 1, 0, NotInitialized);
+                return false;
+            }
             string Error = lowLvl.Settlement();
             if (Error != "")
             {
@@ -274,10 +286,10 @@ namespace mivolor
                         // PayBioId is empty, so this matches only a payId attribute whose value is
                         // the empty string.
                         bool PayBio = (payId != null && payId.Value == PayBioId);
-                        string Error = Operation(Void, PayBio, AUTHOPERATION, AUTHOPERATION_res);
+                        string Error = lowLvl == null ? NotInitialized : Operation(Void, PayBio, AUTHOPERATION, AUTHOPERATION_res);
                         // Called even after an error, so a declined operation with returned data
                         // still adds its receipt text.
-                        XElement Unfiscal = lowLvl.TransactionUnfiscal();
+                        XElement Unfiscal = lowLvl?.TransactionUnfiscal();
                         if (Unfiscal != null)
                             PRINTUNFISCAL.Add(Unfiscal);
                         if (Error == "")
@@ -335,7 +347,7 @@ namespace mivolor
         {
             XAttribute value = AUTHOPERATION.Attribute("value");
             decimal _value = 0.0M;
-            if (value != null && !Decimal.TryParse(value.Value, out _value))
+            if (value != null && !Decimal.TryParse(value.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out _value))
                 return "Wrong value of value attribute";
 
             if (_value >= 0.0M)
