@@ -7,7 +7,10 @@ int16 command, int16 traceno, int32 errno, byte sw1, byte sw2} + payload. Inside
 Pack=1 structs of EVTEVEX (layouts below). The terminal does its own work: it reads the presented
 card from the card file (data/cards.json; the PAN in RUN/pax-card picks one, "none" means no card),
 builds the message for the card host (see cardhost.py), turns the host's reply into the result,
-and keeps its batch, trace counter and identity in RUN/pax-state.json.
+and keeps its batch, trace counter and identity in RUN/pax-state.json. While RUN/pax-logon exists the
+terminal is not logged on: a sale, cash advance or deposit first hands over a logon (0800, request type
+6006) for the host, and a logon the host approves removes the file; cancel pressed meanwhile (RUN/pax-cancel)
+ends the job with 1002.
 Commands are registered with @command(N); modules named pax_*.py beside this file add more.
 Usage: pax.py SERIAL-DEVICE RUN-DIR
 """
@@ -134,6 +137,9 @@ def no_card(state):
 
 def start_card_job(state, kind, proc, req, amount=None, card=None, **extra):
     """First step of a card job: read the card, keep the job pending, hand the host message back."""
+    if CURRENT_COMMAND[0] in (6000, 6042, 6044) and os.path.exists(os.path.join(RUN, "pax-logon")):
+        state["pending"] = {"kind": "logon"}
+        return resp1(state, 0, "", host_message(state, "0800", "", None, 0, **{"70": "001"}), 6006)
     card = card or current_card()
     if card is None:
         return no_card(state)
@@ -152,6 +158,14 @@ def finish_card_job(state, payload, record=True):
     job, state["pending"] = state["pending"], None
     if job is None:
         return resp2(state, 1010, "No operation in progress"), None, reply
+    if job["kind"] == "logon":
+        if os.path.exists(os.path.join(RUN, "pax-cancel")):
+            os.remove(os.path.join(RUN, "pax-cancel"))
+            return resp2(state, 1002, "Canceled by user"), None, reply
+        if reply.get("39") != "00":
+            return resp2(state, int(reply.get("39", "96")), "Logon refused"), None, reply
+        os.remove(os.path.join(RUN, "pax-logon"))
+        return resp2(state), None, reply
     code = reply.get("39", "96")
     values = {"PAN": job["pan"], "CardHolder": job["holder"], "Trace": job["trace"], "Amount": "%012d" % job["amount"],
               "Currency": "496", "ExpireDate": job["expiry"], "ExtraData": job["extra"], "ExtraSize": len(job["extra"])}

@@ -49,7 +49,7 @@ def now():
 
 def amt(s):
     try:
-        return round(float(str(s).replace(',', '.')), 2)
+        return round(float(str(s)), 2)
     except ValueError:
         raise Err('arg')
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Xunit;
@@ -76,6 +77,15 @@ namespace Tests
                 XElement r = Call(m, Authorize("3.10"));
                 Assert.Equal("confirmed", (string)r.Descendants("AUTHOPERATION").Single().Attribute("transactionStatus"));
                 Assert.Contains(r.Descendants("TextLine"), l => ((string)l.Attribute("Text")).Trim() == "Amount: 310");
+
+                // a terminal not logged on logs on through the host first; cancel pressed meanwhile ends the sale there
+                File.WriteAllText(Path.Combine(Stubs.Run, "pax-logon"), "");
+                File.WriteAllText(Path.Combine(Stubs.Run, "pax-cancel"), "");
+                r = Call(m, Authorize("1"));
+                Assert.StartsWith("CanceledByUser", (string)r.Attribute("errorText"));
+                r = Call(m, Authorize("1"));
+                Assert.Equal("confirmed", (string)r.Descendants("AUTHOPERATION").Single().Attribute("transactionStatus"));
+                Assert.False(File.Exists(Path.Combine(Stubs.Run, "pax-logon")));
 
                 Call(m, Init(Stubs.HostTlsPort, 1));
                 Stubs.Terminal("9496000011112222");

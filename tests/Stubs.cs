@@ -67,7 +67,7 @@ namespace Tests
         public static void Terminal(string pan)
         {
             Start();
-            if (pan == null) File.Delete(Path.Combine(Run, "pax-state.json"));
+            if (pan == null) { File.Delete(Path.Combine(Run, "pax-state.json")); File.Delete(Path.Combine(Run, "pax-logon")); }
             File.WriteAllText(Path.Combine(Run, "pax-card"), pan ?? "4111111111111111");
         }
     }

@@ -90,7 +90,10 @@ namespace Tests
                         paid = Post("pay", new { qr_code = c, mobileNo = "99110001", VatID = "VAT77" });
             });
             payer.Start();
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");   // decimals with a comma
             var r = Json(api.PurchaseQR(12.34m, "x"));
+            Thread.CurrentThread.CurrentCulture = culture;
             payer.Join();
             Assert.Equal("0", (string)paid["code"]);
             Assert.Equal(0, (int)r["code"]);

@@ -438,6 +438,7 @@ namespace EVTEVEX
             Process p = new Process();
             p.StartInfo = start;
             p.Start();
+            p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
             string std_oup = p.StandardOutput.ReadToEnd();
             if (std_oup.Contains("exit_done"))
@@ -489,6 +490,7 @@ namespace EVTEVEX
             Process p = new Process();
             p.StartInfo = start;
             p.Start();
+            p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
             string std_oup = p.StandardOutput.ReadToEnd();
             if (std_oup.Contains("exit_done"))
@@ -540,6 +542,7 @@ namespace EVTEVEX
             Process p = new Process();
             p.StartInfo = start;
             p.Start();
+            p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
             string std_oup = p.StandardOutput.ReadToEnd();
             if (std_oup.Contains("exit_done"))
@@ -591,6 +594,7 @@ namespace EVTEVEX
             Process p = new Process();
             p.StartInfo = start;
             p.Start();
+            p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
             string std_oup = p.StandardOutput.ReadToEnd();
             if (std_oup.Contains("exit_done"))
@@ -648,6 +652,7 @@ namespace EVTEVEX
             Process p = new Process();
             p.StartInfo = start;
             p.Start();
+            p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
             string std_oup = p.StandardOutput.ReadToEnd();
             if (std_oup.Contains("exit_done"))
@@ -793,6 +798,8 @@ namespace EVTEVEX
             Process p = new Process();
             p.StartInfo = start;
             p.Start();
+            p.BeginOutputReadLine();   // both pipes drained: a tool that writes much never blocks on a full one
+            p.BeginErrorReadLine();
             p.WaitForExit();
             p.Close();
         }
@@ -991,6 +998,8 @@ namespace EVTEVEX
             start.WindowStyle = ProcessWindowStyle.Minimized;
             p.StartInfo = start;
             p.Start();
+            p.BeginOutputReadLine();   // both pipes drained: a tool that writes much never blocks on a full one
+            p.BeginErrorReadLine();
 
             p.WaitForExit();
             p.Close();
@@ -1026,6 +1035,8 @@ namespace EVTEVEX
             Process p = new Process();
             p.StartInfo = start;
             p.Start();
+            p.BeginOutputReadLine();   // both pipes drained: a tool that writes much never blocks on a full one
+            p.BeginErrorReadLine();
             p.WaitForExit();
             p.Close();
         }
@@ -1083,6 +1094,7 @@ namespace EVTEVEX
             start.WindowStyle = ProcessWindowStyle.Minimized;
             p.StartInfo = start;
             p.Start();
+            p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
             string std_out = p.StandardOutput.ReadToEnd();
 
@@ -1128,6 +1140,7 @@ namespace EVTEVEX
             start.WindowStyle = ProcessWindowStyle.Minimized;
             p.StartInfo = start;
             p.Start();
+            p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
             string std_out = p.StandardOutput.ReadToEnd();
 
@@ -1257,6 +1270,7 @@ namespace EVTEVEX
                         {
                             response = Error2(pos);
                             DevScrReset();
+                            return Response2Json(response);
                         }
                     }
 
@@ -1417,6 +1431,7 @@ namespace EVTEVEX
                         {
                             response = Error2(pos);
                             DevScrReset();
+                            return Response2Json(response);
                         }
                     }
 
@@ -2083,6 +2098,7 @@ namespace EVTEVEX
                             {
                                 response = Error2(pos);
                                 DevScrReset();
+                                return Response2Json(response);
                             }
                         }
 
@@ -3014,7 +3030,7 @@ namespace EVTEVEX
                             MobileNo = CUtil.GetStr(pAXResponse2.MobileNo),
                             VatID = CUtil.GetStr(pAXResponse2.VatID),
                             ExtraData = CUtil.GetStr(pAXResponse2.ExtraData),
-                            BatchNo = gg.ToString()
+                            BatchNo = CUtil.GetStr(pAXResponse2.BatchNo)
                         };
 
                         response.data = responsePurchase;
@@ -3811,7 +3827,7 @@ namespace EVTEVEX
         public string PurchaseQR(decimal amount, string extra, bool isOk = false)
         {
             Response response = new Response();
-            string traceNo = DateTime.Now.ToString("yyyyMMddhhmmssff");
+            string traceNo = DateTime.Now.ToString("yyyyMMddHHmmssff");
             try
             {
                 OTSApi.MAPI.Response respons = CTran.CreateQr(
@@ -4010,7 +4026,7 @@ namespace EVTEVEX
                         {
                             responseCode = "0",
                             responseDesc = "Төлбөр амжилттай",
-                            traceNo = DateTime.Now.ToString("yyyyMMddhhmmssff"),
+                            traceNo = DateTime.Now.ToString("yyyyMMddHHmmssff"),
                             refNo = "1730",
                             tranDate = DateTime.Now.ToString("yyyy.MM.dd"),
                             tranAmount = "999.99",
@@ -4294,10 +4310,12 @@ namespace EVTEVEX
                 {//success
                     response.message = CUtil.GetStr(res1.Data); ;
                 }
+                else
+                    response = Error1(res1);
             }
             catch (Exception ex)
             {
-                ex.ToString();//just catch
+                response = ErrorEx(ex);
             }
             return Response2Json(response);
         }

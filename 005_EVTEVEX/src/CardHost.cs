@@ -114,7 +114,7 @@ namespace EVTEVEX
                         if (client.Available > 0)
                         {
                             byte[] result = new byte[client.Available];
-                            ns.Read(result, 0, client.Available);
+                            Array.Resize(ref result, ns.Read(result, 0, result.Length));
 
                             if (flagLog)
                             {
@@ -140,8 +140,7 @@ namespace EVTEVEX
             }
             finally
             {
-                if (client.Connected)
-                    client.Close();
+                client.Close();
             }
         }
 
@@ -196,6 +195,7 @@ namespace EVTEVEX
                     {
                         if (flagLog)
                             Func.WriteLog(logPath + "\\IPPOS_Error" + DateTime.Now.ToString("_yyyyMMdd") + ".log", DateTime.Now.ToString("HH:mm:ss:ffff") + ": " + string.Format("response size too long = {0}", currentLength + bytes)); // Log
+                        throw new Exception(string.Format("response size too long = {0}", currentLength + bytes));
                      }
                 }
                     

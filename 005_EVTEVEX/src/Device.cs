@@ -48,8 +48,10 @@ namespace EVTEVEX
             baIn = CUtil.StructToByte(request);
 
             if (flagLog)
+            {
                 Func.WriteBytesToFile(CConst.GetWorkingFolder() + "\\Send1Req_.log", baIn);
-            Func.WriteLog(CConst.GetWorkingFolder() + "\\Send1ReqTime.log", DateTime.Now.ToString("HH:mm:ss:ffff") + ": " + type.ToString());   // Log
+                Func.WriteLog(CConst.GetWorkingFolder() + "\\Send1ReqTime.log", DateTime.Now.ToString("HH:mm:ss:ffff") + ": " + type.ToString());   // Log
+            }
 
             if (reader.ReaderName.Equals("PAX Reader SP300"))
             {
@@ -206,7 +208,8 @@ namespace EVTEVEX
                 
                 uint res = reader2.doTxn(type, baIn, out baOut, ref sw1, ref sw2);
 
-                DeviceLog(type, baIn, baOut, res, sw1, sw2);
+                if (flagLog)
+                    DeviceLog(type, baIn, baOut, res, sw1, sw2);
 
                 if (res == 0)
                 {
@@ -418,9 +421,12 @@ namespace EVTEVEX
 
                 if (res == 0)
                 {
-                    posPaymentResponse1 response = (posPaymentResponse1)CUtil.ByteToStruct(baOut, typeof(posPaymentResponse1));
+                    if (flagLog)
+                    {
+                        posPaymentResponse1 response = (posPaymentResponse1)CUtil.ByteToStruct(baOut, typeof(posPaymentResponse1));
 
-                    Func.WriteBytesToFile(CConst.GetWorkingFolder() + "\\ISO8583Res.log", response.Data); // Log
+                        Func.WriteBytesToFile(CConst.GetWorkingFolder() + "\\ISO8583Res.log", response.Data); // Log
+                    }
 
                     return baOut;
                 }

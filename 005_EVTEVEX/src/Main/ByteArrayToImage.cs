@@ -33,7 +33,8 @@ namespace EVTEVEX.Main
             {
                 // new Bitmap throws when convertPic returns null, so unreadable data raises an
                 // exception here rather than producing a string.
-                using (Bitmap bit = new Bitmap(convertPic(pBt)))
+                using (Image pic = convertPic(pBt))
+                using (Bitmap bit = new Bitmap(pic))
                 {
                     bit.Save(requestStream, System.Drawing.Imaging.ImageFormat.Png); //将图像以指定的格式存入缓存内存流
                 }
@@ -53,6 +54,8 @@ namespace EVTEVEX.Main
                 API.SetupDecoder64(dinfo, ref dparams);
             else
                 API.SetupDecoder32(dinfo, ref dparams);
+            // The stream reads from data until it is closed, so data stays pinned until then.
+            GCHandle pinned = GCHandle.Alloc(data, GCHandleType.Pinned);
             IntPtr cio = Is64BitProcess() ? API.CioOpen64(dinfo, data, data.Length) : API.CioOpen32(dinfo, data, data.Length);
             IntPtr image = Is64BitProcess() ? API.Decode64(dinfo, cio) : API.Decode32(dinfo, cio);
             // The stream and decompressor are released before the image is checked, so a failed
@@ -61,6 +64,7 @@ namespace EVTEVEX.Main
                 API.CioClose64(cio);
             else
                 API.CioClose32(cio);
+            pinned.Free();
             if (Is64BitProcess())
                 API.DestroyDecompress64(dinfo);
             else
@@ -80,7 +84,9 @@ namespace EVTEVEX.Main
                 {
                     // Image.FromStream throws when ImageToBmp returns null or an empty stream.
                     // convertPic turns that into a null result.
-                    ret = (Bitmap)Image.FromStream(ms);
+                    // A copy, as an image read from a stream needs the stream for as long as it lives.
+                    using (Image decoded = Image.FromStream(ms))
+                        ret = new Bitmap(decoded);
                 }
             }
             finally
@@ -140,21 +146,22 @@ namespace EVTEVEX.Main
 
                 int width = compList[0].W;
                 int height = compList[0].H;
+                int padding = (3 * width) % 4 == 0 ? 0 : 4 - (3 * width) % 4;   // zero bytes after each row
 
                 // Size checks run in long so the int arithmetic in the header and loop below
                 // cannot overflow.
                 long pixelCount = (long)width * height;
                 if (pixelCount * Marshal.SizeOf(typeof(Int32)) > int.MaxValue
-                    || pixelCount * 3 + 3L * height * (width % 2) + 54 > int.MaxValue)
+                    || pixelCount * 3 + (long)height * padding + 54 > int.MaxValue)
                     return null;
 
                 ms.Write(Encoding.ASCII.GetBytes("BM"), 0, 2);
                 // File size, little-endian: pixel bytes plus 54 header bytes plus the row padding
                 // term.
-                ms.WriteByte((byte)(((height * width * 3) + (3 * height * (width % 2)) + 54) & 0xff));
-                ms.WriteByte((byte)((((height * width * 3) + (3 * height * (width % 2)) + 54) >> 8) & 0xff));
-                ms.WriteByte((byte)((((height * width * 3) + (3 * height * (width % 2)) + 54) >> 16) & 0xff));
-                ms.WriteByte((byte)((((height * width * 3) + (3 * height * (width % 2)) + 54) >> 24) & 0xff));
+                ms.WriteByte((byte)(((height * width * 3) + (height * padding) + 54) & 0xff));
+                ms.WriteByte((byte)((((height * width * 3) + (height * padding) + 54) >> 8) & 0xff));
+                ms.WriteByte((byte)((((height * width * 3) + (height * padding) + 54) >> 16) & 0xff));
+                ms.WriteByte((byte)((((height * width * 3) + (height * padding) + 54) >> 24) & 0xff));
                 ms.WriteByte(0);
                 ms.WriteByte(0);
                 ms.WriteByte(0);
@@ -186,10 +193,10 @@ namespace EVTEVEX.Main
                 ms.WriteByte(0);
                 ms.WriteByte(0);
                 // Size of the image data, which is the file size minus the 54-byte header.
-                ms.WriteByte((byte)((3 * height * width + 3 * height * (width % 2)) & 0xff));
-                ms.WriteByte((byte)(((height * width * 3) + (3 * height * (width % 2))) >> 8 & 0xff));
-                ms.WriteByte((byte)(((height * width * 3) + (3 * height * (width % 2))) >> 16 & 0xff));
-                ms.WriteByte((byte)(((height * width * 3) + (3 * height * (width % 2))) >> 24 & 0xff));
+                ms.WriteByte((byte)((3 * height * width + height * padding) & 0xff));
+                ms.WriteByte((byte)(((height * width * 3) + (height * padding)) >> 8 & 0xff));
+                ms.WriteByte((byte)(((height * width * 3) + (height * padding)) >> 16 & 0xff));
+                ms.WriteByte((byte)(((height * width * 3) + (height * padding)) >> 24 & 0xff));
                 // Horizontal and vertical resolution in pixels per metre.
                 ms.WriteByte(0x9A);
                 ms.WriteByte(0x1E);

@@ -34,7 +34,7 @@ namespace EVTEVEX.QRPayment
                     billId = billId,
                     srcMsisdn = srcMsisdn,
                     tan = tan,
-                    tranAmount = tranAmount.ToString(),
+                    tranAmount = tranAmount.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     tranDesc = tranDesc,
                     tranCur = tranCur,
                     channel = "4",
@@ -70,7 +70,7 @@ namespace EVTEVEX.QRPayment
                     payeeId = payeeId,
                     posNo = posNo,
                     qrColor = qrColor,
-                    tranAmount = tranAmount.ToString(),
+                    tranAmount = tranAmount.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     tranDesc = tranDesc,
                     tranCur = tranCur,
                     channel = "4",
@@ -103,7 +103,7 @@ namespace EVTEVEX.QRPayment
                 //QR check 3065
                 resp = CMain.TT3065(new Request
                 {
-                    traceNo = DateTime.Now.ToString("yyyyMMddhhmmssff"),
+                    traceNo = DateTime.Now.ToString("yyyyMMddHHmmssff"),
                     payeeId = payeeId,
                     posNo = posNo,
                     qrCode = qrCode,
@@ -137,7 +137,7 @@ namespace EVTEVEX.QRPayment
                 //VAT Register 1970
                 resp = CMain.TT1970(new Request
                 {
-                    traceNo = DateTime.Now.ToString("yyyyMMddhhmmssff"),
+                    traceNo = DateTime.Now.ToString("yyyyMMddHHmmssff"),
                     refNo = refNo,
                     mobileNo = mobileNo,
                     VatID = VatID,
