@@ -10,7 +10,10 @@ from the register's FN_ISO8583 frame. The terminal keeps its identity, trace cou
 RUN/t1000-state.json (deleting it gives a fresh terminal), reads the card whose PAN is in RUN/t1000-card (data/cards.json,
 the first card by default) and the ID card named in RUN/t1000-idcard (idcard1 by default, idcard2, or none), and relays
 over TCP, or over TLS (port +2, name "pos") when RUN/t1000-link says SSL. Settlement sends the host the totals of the
-sales and completions, as cardhost.py reckons them; the register gets the totals of the whole batch.
+sales and completions, as cardhost.py reckons them; the register gets the totals of the whole batch. Its one host is
+host index 1 (a command for another host is answered 12); merchant index n is the merchant whose ID is the terminal's
+merchant ID plus n. While a file RUN/t1000-silent exists it takes each command (ACK) and answers none, as a terminal
+that does not answer in time.
 Usage: t1000.py SERIAL-DEVICE RUN-DIR CARDHOST-PORT
 """
 import hashlib, json, os, re, select, sys, time
@@ -353,15 +356,18 @@ def main():
     print("t1000 ready", flush=True)
     while True:
         seq, data = link.frame()
-        if len(data) < 2:
+        if len(data) < 2 or os.path.exists(os.path.join(RUN, "t1000-silent")):
             continue
         st, f = load(), decode(data[2:])
-        handler = HANDLERS.get(data[1])
+        handler = HANDLERS.get(data[1]) if f.get("HostIndex", 1) == 1 else None
+        mid = st["mid"]
         try:
+            st["mid"] = "%015d" % (int(mid) + int(f.get("MerchantIndex") or 0))
             out = handler(st, f, link, seq) if handler else {"RespCode": "12"}
         except (TimeoutError, KeyError, ValueError) as e:
             print("t1000: %r" % e, file=sys.stderr, flush=True)
             out = {"RespCode": "96"}
+        st["mid"] = mid
         with open(os.path.join(RUN, "t1000-state.json"), "w") as fh:
             json.dump(st, fh)
         print("t1000: %s function %d -> %s" % (time.strftime("%H:%M:%S"), data[1], out.get("RespCode")), flush=True)

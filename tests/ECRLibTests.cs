@@ -32,6 +32,17 @@ namespace Tests
             return r;
         }
 
+        /// <summary>Runs a job, waiting 2 s for the answer, while the terminal takes commands and answers none (RUN/t1000-silent).</summary>
+        private Dictionary<F, object> Unanswered(Func<Dictionary<F, object>> job)
+        {
+            ecr.Disconnect();
+            Assert.True(ecr.Connect(Port, 115200, 8, Parity.None, 2, 5));
+            string silent = Path.Combine(Stubs.Run, "t1000-silent");
+            File.WriteAllText(silent, "");
+            try { return job(); }
+            finally { File.Delete(silent); }
+        }
+
         [Fact]
         public void ConnectDisconnectAndMissingPort()
         {
@@ -46,6 +57,7 @@ namespace Tests
         [Fact]
         public void TwoSalesThenVoidOfOneLeaveTheOtherInBatchTotal()
         {
+            Assert.Equal("0000000000000000", Ok(ecr.BatchTotal("1"))[F.BatchTotal]);   // the terminal's one host is host 1
             var a = Ok(ecr.Sale(12.34, "1"));
             var b = Ok(ecr.Sale(20, true, "2"));
             Assert.Equal("411111******1111", a[F.PAN]);
@@ -60,6 +72,7 @@ namespace Tests
             var t = Ok(ecr.BatchTotal("1"));
             Assert.Equal("0001000000002000", t[F.BatchTotal]);
             Assert.Equal(20.0, t[F.TransAmount]);
+            Assert.Equal("12", ecr.BatchTotal("2")[F.RespCode]);
         }
 
         [Fact]
@@ -85,7 +98,13 @@ namespace Tests
         public void CashAdvance() { Assert.Equal(40.0, Ok(ecr.CashAdv(40, "1"))[F.TransAmount]); }
 
         [Fact]
-        public void CashBack() { Assert.Equal(10.0, Ok(ecr.CashBack(30, 10, "1"))[F.AdditionalAmount]); }
+        public void CashBack()
+        {
+            var r = Ok(ecr.CashBack(30, 10, "1"));
+            Assert.Equal(10.0, r[F.AdditionalAmount]);
+            Assert.Equal("000000001000001", r[F.MerchantID]);
+            Assert.Equal("000000001000002", Ok(ecr.CashBack(30, 10, "2", "1"))[F.MerchantID]);   // the terminal's merchant 1
+        }
 
         [Fact]
         public void Deposit() { Assert.Equal(0.29, Ok(ecr.Deposit(0.29, "1"))[F.TransAmount]); }
@@ -96,6 +115,7 @@ namespace Tests
             var r = Ok(ecr.Payment(15, "INV7", "ACC42", "1"));
             Assert.Equal("00000000000INV7", r[F.Invoice]);
             Assert.Equal("ACC42", r[F.Account]);
+            Assert.Null(Unanswered(() => ecr.Payment(15, "INV8", "ACC42", "2")));
         }
 
         [Fact]
@@ -161,12 +181,14 @@ namespace Tests
             var r = Ok(ecr.QRCode("{\"amount\":5.5,\"pay\":\"" + new string('q', 300) + "\"}", "99112233", null, null, "1"));
             Assert.Equal(5.5, r[F.TransAmount]);
             Assert.Equal("99112233", r[F.Mobile]);
+            Assert.Null(Unanswered(() => ecr.QRCode("{\"amount\":5.5}", "99112233", null, null, "2")));
         }
 
         [Fact]
         public void VATMobile()
         {
             Assert.Matches("^[0-9]{8}$", (string)Ok(ecr.VATMobile("{\"amount\":12,\"vat\":1.2}", "99112233", null, "1", "1"))[F.LottaryID]);
+            Assert.Null(Unanswered(() => ecr.VATMobile("{\"amount\":12,\"vat\":1.2}", "99112233", null, "1", "2")));
         }
     }
 }

@@ -442,6 +442,9 @@ namespace ECRT1000
 				if (ecrRefNo != null)
 					cmd.addField(ECRField.ECRRefNo, ecrRefNo);
 
+				if (merchantIndex != null)
+					cmd.addField(ECRField.MerchantIndex, merchantIndex);
+
 				byte[] hexMsg = cmd.encode();
 
 				if (sendMsg(hexMsg) == false) {
@@ -968,9 +971,10 @@ namespace ECRT1000
 				ECRCommand cmd = new ECRCommand(33);
 				if (hostIndex != null)
 					cmd.addField(ECRField.HostIndex, hostIndex);
-
-				cmd.addField(ECRField.HostIndex, "0");
-				cmd.addField(ECRField.HostName, "DEMOHOST");
+				else {
+					cmd.addField(ECRField.HostIndex, "0");
+					cmd.addField(ECRField.HostName, "DEMOHOST");
+				}
 
 				if (merchantIndex != null)
 					cmd.addField(ECRField.MerchantIndex, merchantIndex);
@@ -1223,6 +1227,7 @@ namespace ECRT1000
 			ECRMessage rsp = null;
 			while (true) {
 				rsp = receiveMsg(seqNo, MSG_TIMEOUT);
+				if (rsp == null) return null;
 				if (rsp.comFunctionID != ECRCommand.FN_ISO8583) break;
 				if (isoSendReceive(ref rsp) == false)
 					return null;
@@ -1247,6 +1252,7 @@ namespace ECRT1000
 			}
 
 			ECRMessage rsp = receiveMsg(seqNo, MSG_TIMEOUT);
+			if (rsp == null) return false;
 
 			foreach (ECRField key in rsp.fields.Keys)
 				ECRLogger.logDebug(func, key.ToString() + " = " + rsp.fields[key].ToString());
@@ -1393,6 +1399,7 @@ namespace ECRT1000
 			}
 
 			ECRMessage rsp = receiveMsg(seqNo, MSG_TIMEOUT);
+			if (rsp == null) return null;
 
 			return rsp.fields;
 		}
@@ -1430,6 +1437,7 @@ namespace ECRT1000
 			}
 
 			ECRMessage rsp = receiveMsg(seqNo, MSG_TIMEOUT);
+			if (rsp == null) return null;
 
 			return rsp.fields;
 		}
