@@ -82,11 +82,13 @@ namespace Tests
         }
 
         [Theory, MemberData(nameof(Models))]
-        public void EmptyRecordAddsNoValueSoLaterOnesMoveUp(Type t)
+        public void EmptyRecordKeepsTheLaterFieldsInPlace(Type t)
         {
             ICidReader r = Open(t, idcard: "idcard3");   // its Surname record is empty
             Assert.Equal(0u, r.ReadText());
-            Assert.Equal(new[] { "Temuulen", "Ganbold", "S7776665", "" }, new[] { r.GivenName, r.Surname, r.CardNo1, r.Address });
+            Assert.Equal(new[] { "Temuulen", "", "Ganbold", "M5556667", "S7776665", "Peace Avenue 12, Ulaanbaatar" },
+                         new[] { r.GivenName, r.Surname, r.FamilyName, r.CardNo1, r.CardNo2, r.Address });
+            Assert.Equal(new DateTime(2034, 5, 5), r.ExpiryDate);
         }
 
         [Theory, MemberData(nameof(Models))]

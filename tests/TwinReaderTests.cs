@@ -67,6 +67,18 @@ namespace Tests
         }
 
         [Fact]
+        public void EmptyRecordKeepsTheLaterFieldsInPlace()
+        {
+            Card("idcard3.txt"); // its Surname record is empty
+            using (var r = new TwinReader())
+            {
+                r.Init("");
+                Assert.Equal(0u, r.ReadText());
+                Assert.Equal(("", "Ganbold", new DateTime(2034, 5, 5), "M5556667", "Peace Avenue 12, Ulaanbaatar"), (r.Surname, r.FamilyName, r.ExpiryDate, r.CardNo1, r.Address));
+            }
+        }
+
+        [Fact]
         public void ReadPictureGivesThePhotoBytes()
         {
             Card("idcard2.txt");

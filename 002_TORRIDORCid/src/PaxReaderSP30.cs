@@ -665,9 +665,9 @@ namespace TORRIDOR.Cid
                                     sm.ReadByte();
 
                                     int lth = sm.ReadByte();
-                                    // A field with length 0 adds no entry, so every later field
-                                    // moves down one position in values.
-                                    if (lth > 0)
+                                    // A field with length 0 adds "", so every later field keeps
+                                    // its position in values.
+                                    if (lth >= 0)
                                     {
                                         buff = new byte[lth];
                                         sm.Read(buff, 0, lth);

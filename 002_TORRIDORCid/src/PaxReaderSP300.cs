@@ -863,13 +863,13 @@ namespace TORRIDOR.Cid
                             // terminator nor passes the length test, so the loop simply runs out
                             // its 20 turns.
                             int valuelen = ms.ReadByte();
-                            if (valuelen > 0)
+                            if (valuelen >= 0)
                             {
                                 buffer = new byte[valuelen];
                                 ms.Read(buffer, 0, valuelen);
-                                // Zero-length records add nothing, so every later value moves down
-                                // one index. The properties read fixed indexes, such as 2 for Sex
-                                // and 12 for Address, and therefore see the shifted list.
+                                // Zero-length records add "", so every value keeps its index. The
+                                // properties read fixed indexes, such as 2 for Sex and 12 for
+                                // Address.
                                 values.Add(Encoding.UTF8.GetString(buffer));
                             }
                         }

@@ -690,7 +690,7 @@ namespace TORRIDOR.Cid
                             break;
                         ms.ReadByte();
                         int nLength = ms.ReadByte();
-                        if (nLength > 0)
+                        if (nLength >= 0)
                         {
                             inbuff = new byte[nLength];
                             ms.Read(inbuff, 0, nLength);
