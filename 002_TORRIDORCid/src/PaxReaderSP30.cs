@@ -84,7 +84,7 @@ namespace TORRIDOR.Cid
         public string Parameter { get { return _parameter; } }
         /// <summary>
         /// Only 1 to 179 seconds are kept; 0, negative values and 180 or more become 5. SettingsSet
-        /// writes the field directly, so a value set there is not held to this range.
+        /// sets it through this setter too.
         /// </summary>
         public int ReceiveTimeoutSeconds { get { return _receivetimeout; } set { _receivetimeout = ((value > 0) && (value < 180)) ? value : 5; } }
         public bool EnableFileLog { get { return _enablefilelog; } set { _enablefilelog = value; } }
@@ -603,8 +603,10 @@ namespace TORRIDOR.Cid
                     catch { }
                 }
 
-                // Released on every path after the busy check, including when Connect fails.
-                _isready = 0;
+                // Released on every path after the busy check, including when Connect fails; with
+                // the port not found this call claimed nothing and leaves the flag alone.
+                if (isnamefound)
+                    _isready = 0;
             }
 
             return res;
@@ -912,7 +914,7 @@ namespace TORRIDOR.Cid
                 baudrate = Native.ToInt(sl[1]);
 
             if ((sl != null) && (sl.Length > 2))
-                _receivetimeout = Native.ToInt(sl[2]);
+                ReceiveTimeoutSeconds = Native.ToInt(sl[2]);
 
             if ((sl != null) && (sl.Length > 3))
                 _enablefilelog = (sl[3] == "1");

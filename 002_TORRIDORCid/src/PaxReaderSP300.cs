@@ -800,11 +800,12 @@ namespace TORRIDOR.Cid
                     catch { }
                 }
 
-            // Reached from the goto and from normal completion but not from the busy return, so
-            // the flag is released only when this call claimed it.
+            // Reached from the goto and from normal completion but not from the busy return, and
+            // with no port found nothing was claimed, so the flag is released only when this call
+            // claimed it.
             __catch:
                 // 카드 전산기 사용 상태 해제
-                _isready = 0;
+                if (bfound) _isready = 0;
             }
 
             return state;
@@ -1179,9 +1180,9 @@ namespace TORRIDOR.Cid
             // 최대 전송 대기 시간
             if (tok != null && tok.Length > 2)
             {
-                // Assigned to the field directly, so the 1 to 179 range applied by the
-                // ReceiveTimeoutSeconds setter does not apply here.
-                _receivetimeout = Native.ToInt(tok[2]);
+                // Goes through the ReceiveTimeoutSeconds setter, so a value outside 1 to 179, such
+                // as 0 or a token that is not a number, becomes 5.
+                ReceiveTimeoutSeconds = Native.ToInt(tok[2]);
             }
 
             // 로그 화일 사용 여부

@@ -614,6 +614,7 @@ namespace TORRIDOR.Cid
             }
             finally
             {
+                Disconnect(); // also after a failed transmit or an exception: releases the card and its transaction
                 _isready = 0;
             }
             return (uint)ret;
@@ -707,6 +708,7 @@ namespace TORRIDOR.Cid
             }
             finally
             {
+                Disconnect(); // also after a failed transmit or an exception: releases the card and its transaction
                 _isready = 0;
             }
 
