@@ -800,11 +800,12 @@ namespace TORRIDOR.Cid
                     catch { }
                 }
 
-            // Reached from the goto and from normal completion but not from the busy return, so
-            // the flag is released only when this call claimed it.
+            // Reached from the goto and from normal completion but not from the busy return, and
+            // with no port found nothing was claimed, so the flag is released only when this call
+            // claimed it.
             __catch:
                 // 카드 전산기 사용 상태 해제
-                _isready = 0;
+                if (bfound) _isready = 0;
             }
 
             return state;
@@ -863,13 +864,13 @@ namespace TORRIDOR.Cid
                             // terminator nor passes the length test, so the loop simply runs out
                             // its 20 turns.
                             int valuelen = ms.ReadByte();
-                            if (valuelen > 0)
+                            if (valuelen >= 0)
                             {
                                 buffer = new byte[valuelen];
                                 ms.Read(buffer, 0, valuelen);
-                                // Zero-length records add nothing, so every later value moves down
-                                // one index. The properties read fixed indexes, such as 2 for Sex
-                                // and 12 for Address, and therefore see the shifted list.
+                                // Zero-length records add "", so every value keeps its index. The
+                                // properties read fixed indexes, such as 2 for Sex and 12 for
+                                // Address.
                                 values.Add(Encoding.UTF8.GetString(buffer));
                             }
                         }
@@ -1179,9 +1180,9 @@ namespace TORRIDOR.Cid
             // 최대 전송 대기 시간
             if (tok != null && tok.Length > 2)
             {
-                // Assigned to the field directly, so the 1 to 179 range applied by the
-                // ReceiveTimeoutSeconds setter does not apply here.
-                _receivetimeout = Native.ToInt(tok[2]);
+                // Goes through the ReceiveTimeoutSeconds setter, so a value outside 1 to 179, such
+                // as 0 or a token that is not a number, becomes 5.
+                ReceiveTimeoutSeconds = Native.ToInt(tok[2]);
             }
 
             // 로그 화일 사용 여부

@@ -614,6 +614,7 @@ namespace TORRIDOR.Cid
             }
             finally
             {
+                Disconnect(); // also after a failed transmit or an exception: releases the card and its transaction
                 _isready = 0;
             }
             return (uint)ret;
@@ -690,7 +691,7 @@ namespace TORRIDOR.Cid
                             break;
                         ms.ReadByte();
                         int nLength = ms.ReadByte();
-                        if (nLength > 0)
+                        if (nLength >= 0)
                         {
                             inbuff = new byte[nLength];
                             ms.Read(inbuff, 0, nLength);
@@ -707,6 +708,7 @@ namespace TORRIDOR.Cid
             }
             finally
             {
+                Disconnect(); // also after a failed transmit or an exception: releases the card and its transaction
                 _isready = 0;
             }
 
