@@ -131,6 +131,15 @@ def resp2(state, code=0, message="", **values):
     return pack(RESP2, dict(values, ResponseCode=code, ErrorMessage=message))
 
 
+def cancel_pressed():
+    """Cancel pressed on the terminal (a file RUN/pax-cancel), taken by the check that sees it."""
+    try:
+        os.remove(os.path.join(RUN, "pax-cancel"))
+        return True
+    except FileNotFoundError:
+        return False
+
+
 def no_card(state):
     return resp1(state, 1004, "No card in the reader")
 
@@ -159,8 +168,7 @@ def finish_card_job(state, payload, record=True):
     if job is None:
         return resp2(state, 1010, "No operation in progress"), None, reply
     if job["kind"] == "logon":
-        if os.path.exists(os.path.join(RUN, "pax-cancel")):
-            os.remove(os.path.join(RUN, "pax-cancel"))
+        if cancel_pressed():
             return resp2(state, 1002, "Canceled by user"), None, reply
         if reply.get("39") != "00":
             return resp2(state, int(reply.get("39", "96")), "Logon refused"), None, reply

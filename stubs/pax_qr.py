@@ -5,8 +5,8 @@ then the QR picture (PNG); the screen is kept in state["qr"] until it is paid, c
 1 error with Data a message, 2 link check, 3 not paid yet) + Data (at most 10 bytes). The reply's first
 byte is "1" when the person pressed cancel (a file RUN/pax-cancel, taken by the next check) or the
 screen timed out, else "0". state["screen"] is the last text the terminal showed."""
-import os, struct, time
-from pax import command, RUN
+import struct, time
+from pax import command, cancel_pressed
 
 
 @command(7000)
@@ -25,10 +25,7 @@ def show_qr(state, payload):
 @command(7001)
 def check_qr(state, payload):
     code, data, qr = payload[:1].decode("latin-1"), payload[1:].decode("latin-1"), state.get("qr")
-    cancel = os.path.join(RUN, "pax-cancel")
-    if qr and (os.path.exists(cancel) or time.time() > qr["until"]):
-        if os.path.exists(cancel):
-            os.remove(cancel)
+    if qr and (cancel_pressed() or time.time() > qr["until"]):
         state["qr"], state["screen"] = None, "CANCELLED"
         return b"1"
     if code == "0":

@@ -34,9 +34,9 @@ namespace Tests
         /// <summary>The JSON body that a call posts, taken by a listener of the test's own in place of the service.</summary>
         private static Newtonsoft.Json.Linq.JObject Sent(Action call)
         {
-            string url = CApi.gUrlOts, body = null;
+            string url = CApi.gUrlOts, own = "http://127.0.0.1:" + (Stubs.BasePort + 6) + "/", body = null;
             var listener = new System.Net.HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + (Stubs.BasePort + 6) + "/");
+            listener.Prefixes.Add(own);
             listener.Start();
             listener.BeginGetContext(ar =>
             {
@@ -44,7 +44,7 @@ namespace Tests
                 body = new StreamReader(c.Request.InputStream).ReadToEnd();
                 c.Response.Close(Encoding.UTF8.GetBytes("{}"), false);
             }, null);
-            CApi.gUrlOts = "http://127.0.0.1:" + (Stubs.BasePort + 6) + "/";
+            CApi.gUrlOts = own;
             try { call(); } finally { CApi.gUrlOts = url; listener.Close(); }
             return Newtonsoft.Json.Linq.JObject.Parse(body);
         }
@@ -141,8 +141,9 @@ namespace Tests
             var sent = Sent(() => BUMM.CMain.SendRequestFin(ref h, t, ref fin));
             Assert.Null(sent["tan"]);
             Assert.Null(sent["track2"]);
-            Assert.Contains("\"track2\":\"4111111111111111=2512\"", Secure(sent, t.traceNo));
-            Assert.Contains("\"tan\":\"5678\"", Secure(sent, t.traceNo));
+            string secure = Secure(sent, t.traceNo);
+            Assert.Contains("\"track2\":\"4111111111111111=2512\"", secure);
+            Assert.Contains("\"tan\":\"5678\"", secure);
             var q = new BUMM.Request { traceNo = Trace(), sessionToken = token, tan = "5678" };
             h = new Header { PV = "03", TT = "1100", RS = "00" };
             sent = Sent(() => BUMM.CMain.SendRequest(ref h, q, ref res));
