@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Runs a command with the pty shim preloaded (stand-in support, see ptyshim.c), building it first,
 # and with MONO_IOMAP=all, as the code joins paths with backslashes:
-#   bash stubs/shim.sh mono 004_mivolor/bin/Debug/net48/mivolor.exe 1220
+#   bash stubs/shim.sh mono mivolor/bin/Debug/net48/mivolor.exe 1220
 set -e
 STUBS=$(cd "$(dirname "$0")" && pwd)
 mkdir -p "$STUBS/run"
