@@ -354,38 +354,38 @@ namespace ECRT1000
 
                 //parse lenth & value
                 int currLenTag = dataBytes[currPos + 2];
-                int currLengthTag = 0;
+                int currHeaderLen = 0;
                 int currLength = 0;
                 if (currLenTag < 128)
                 {
-                    currLengthTag = 3;
+                    currHeaderLen = 3;
                     currLength = currLenTag;
                 }
                 else if (currLenTag == 0x81)
                 {
-                    currLengthTag = 4;
-                    if (!hasBytes(dataBytes, currPos, currLengthTag, currTag, TAG))
+                    currHeaderLen = 4;
+                    if (!hasBytes(dataBytes, currPos, currHeaderLen, currTag, TAG))
                         return;
                     currLength = dataBytes[currPos + 3];
                 }
                 else if (currLenTag == 0x82)
                 {
-                    currLengthTag = 5;
-                    if (!hasBytes(dataBytes, currPos, currLengthTag, currTag, TAG))
+                    currHeaderLen = 5;
+                    if (!hasBytes(dataBytes, currPos, currHeaderLen, currTag, TAG))
                         return;
                     currLength = (dataBytes[currPos + 3] << 8) | dataBytes[currPos + 4];
                 }
                 else if (currLenTag == 0x83)
                 {
-                    currLengthTag = 6;
-                    if (!hasBytes(dataBytes, currPos, currLengthTag, currTag, TAG))
+                    currHeaderLen = 6;
+                    if (!hasBytes(dataBytes, currPos, currHeaderLen, currTag, TAG))
                         return;
                     currLength = (dataBytes[currPos + 3] << 16) | (dataBytes[currPos + 4] << 8) | dataBytes[currPos + 5];
                 }
                 else if (currLenTag == 0x84)
                 {
-                    currLengthTag = 7;
-                    if (!hasBytes(dataBytes, currPos, currLengthTag, currTag, TAG))
+                    currHeaderLen = 7;
+                    if (!hasBytes(dataBytes, currPos, currHeaderLen, currTag, TAG))
                         return;
                     currLength = (dataBytes[currPos + 3] << 24) | (dataBytes[currPos + 4] << 16) | (dataBytes[currPos + 5] << 8) | dataBytes[currPos + 6];
                 }
@@ -395,18 +395,18 @@ namespace ECRT1000
                     return;
                 }
 
-                if (currLength < 0 || currLength > (dataBytes.Length - currPos - currLengthTag))
+                if (currLength < 0 || currLength > (dataBytes.Length - currPos - currHeaderLen))
                 {
-                    ECRLogger.logDebug(TAG, string.Format("parse error, invalid TLV length {1} {2}, currTag {0:x}", currTag, currLengthTag + currLength, dataBytes.Length));
+                    ECRLogger.logDebug(TAG, string.Format("parse error, invalid TLV length {1} {2}, currTag {0:x}", currTag, currHeaderLen + currLength, dataBytes.Length));
                     return;
                 }
 
                 if (Enum.IsDefined(typeof(ECRField),(ECRField)currTag))
                 {
-                    this.fields[(ECRField)currTag] = this.decodeField((ECRField)currTag, dataBytes, currPos + currLengthTag, currLength);
+                    this.fields[(ECRField)currTag] = this.decodeField((ECRField)currTag, dataBytes, currPos + currHeaderLen, currLength);
                 }
 
-                currPos = (int)(currPos + currLengthTag + currLength);
+                currPos = (int)(currPos + currHeaderLen + currLength);
             }
         }
 
