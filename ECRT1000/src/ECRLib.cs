@@ -908,7 +908,7 @@ namespace ECRT1000
 
 			string szHostIP = "192.168.1.4";    //IP của host
 			string szHostPort = "4202";         //Port của host
-			string szHostIConType = "TCP";      //Kết nối host TCP or SSL
+			string szHostConType = "TCP";      //Kết nối host TCP or SSL
 			string szMessageLength = "0";       //Chiều dài bản tin gửi đi
 
 			byte[] hexSendMsg = new byte[4096]; //Chứa nội dung bản tin gửi đi
@@ -926,8 +926,8 @@ namespace ECRT1000
 			}
 
 			if (msg.fields.ContainsKey(ECRField.DDTD)) {
-				szHostIConType = (string)msg.fields[ECRField.DDTD];
-				ECRLogger.logDebug(func, string.Format("Host ConType {0}", szHostIConType));
+				szHostConType = (string)msg.fields[ECRField.DDTD];
+				ECRLogger.logDebug(func, string.Format("Host ConType {0}", szHostConType));
 			}
 
 			if (msg.fields.ContainsKey(ECRField.ISO8583MsgLen)) {
@@ -940,7 +940,7 @@ namespace ECRT1000
 				ECRLogger.logDebug(func, string.Format("hexSendMsg {0}", ECRHelper.bytesToHex(hexSendMsg)));
 			}
 
-			int ret = StartClient(szHostIP, int.Parse(szHostPort), szHostIConType, int.Parse(szMessageLength), hexSendMsg, hexReceiveMsg);
+			int ret = StartClient(szHostIP, int.Parse(szHostPort), szHostConType, int.Parse(szMessageLength), hexSendMsg, hexReceiveMsg);
 
 			if (ret > 0) {
 				//Trả kết quả cho EDC
