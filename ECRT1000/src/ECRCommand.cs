@@ -308,7 +308,7 @@ namespace ECRT1000
             result[1] = (byte)((int)type & 0xFF);
 
             if (data != null)
-                Array.Copy(data, 0L, result, (long)(2 + TL_Len), dataLen);
+                Array.Copy(data, 0L, result, 2 + TL_Len, dataLen);
 
             return result;
         }
@@ -406,7 +406,7 @@ namespace ECRT1000
                     this.fields[(ECRField)currTag] = this.decodeField((ECRField)currTag, dataBytes, currPos + currHeaderLen, currLength);
                 }
 
-                currPos = (int)(currPos + currHeaderLen + currLength);
+                currPos = currPos + currHeaderLen + currLength;
             }
         }
 

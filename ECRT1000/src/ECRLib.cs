@@ -1004,7 +1004,7 @@ namespace ECRT1000
 
 		private bool sendMsg(byte[] msg)
 		{
-			string func = string.Format("WRITE");
+			string func = "WRITE";
 
 			byte[] fullMsg = new byte[msg.Length + 5];
 
@@ -1017,7 +1017,7 @@ namespace ECRT1000
 
 			Array.Copy(msg, 0, fullMsg, 4, msg.Length);
 
-			fullMsg[fullMsg.Length - 1] = (byte)0xFF;
+			fullMsg[fullMsg.Length - 1] = 0xFF;
 
 			ECRLogger.logDebug(func, string.Format("HexData [{0}]", ECRHelper.bytesToHex(fullMsg)));
 
@@ -1032,7 +1032,7 @@ namespace ECRT1000
 
 		private bool receiveACK()
 		{
-			string func = string.Format("READ");
+			string func = "READ";
 
 			long elapsed = 0;
 			long sTime = DateTime.Now.Ticks;
@@ -1283,7 +1283,7 @@ namespace ECRT1000
 			byte[] data = { ACK };
 			port.Write(data, 0, 1);
 
-			ECRLogger.logDebug(string.Format("WRITE"), "ACK sent");
+			ECRLogger.logDebug("WRITE", "ACK sent");
 		}
 
 		private void backThreadSendNACK()
@@ -1291,7 +1291,7 @@ namespace ECRT1000
 			byte[] data = { NACK };
 			port.Write(data, 0, 1);
 
-			ECRLogger.logError(string.Format("WRITE"), "NACK sent");
+			ECRLogger.logError("WRITE", "NACK sent");
 		}
 
 		private void backThreadPortRead()
@@ -1349,7 +1349,7 @@ namespace ECRT1000
 					if (crc == -1)
 						crc = port.ReadByte();
 
-					ECRLogger.logWarning(string.Format("{0}", func), string.Format("HexData [{0}]", ECRHelper.bytesToHex(content)));
+					ECRLogger.logWarning(func, string.Format("HexData [{0}]", ECRHelper.bytesToHex(content)));
 
 					lock (rxMsgs) {
 						rxMsgs.Enqueue(new ECRMessage((byte)header, (byte)seqNo, content));
