@@ -193,9 +193,7 @@ namespace ECRT1000
 					return null;
 				}
 
-				ECRMessage rsp = null;
-
-				rsp = receiveMsg(seqNo, MSG_TIMEOUT);
+				ECRMessage rsp = receiveMsg(seqNo, MSG_TIMEOUT);
 
 				return rsp.fields;
 			}
@@ -228,8 +226,7 @@ namespace ECRT1000
 					return null;
 				}
 
-				ECRMessage rsp = null;
-				rsp = receiveMsg(seqNo, MSG_TIMEOUT);
+				ECRMessage rsp = receiveMsg(seqNo, MSG_TIMEOUT);
 
 				return rsp.fields;
 			}
@@ -1156,8 +1153,7 @@ namespace ECRT1000
 					client.Close();
 				}
 			} catch (Exception e) {
-				string text = e.ToString();
-				ECRLogger.logDebug("StartClient", text);
+				ECRLogger.logDebug("StartClient", e.ToString());
 			}
 			return inLen;
 		}
