@@ -4,7 +4,7 @@
  * closes the port again. Outgoing frames are an 8-byte header followed by a payload. Replies
  * arrive through the DataReceived event into a shared byte queue that SerialSendRead polls until a
  * 14-byte response header and its payload have arrived. The shared field err carries the most
- * recent result code. The _isready flag makes the public operations mutually exclusive, so a
+ * recent result code. The _busy flag makes the public operations mutually exclusive, so a
  * second concurrent call gets ErrBusy instead of sharing the port.
  */
 using System;
@@ -76,7 +76,7 @@ namespace TORRIDOR.Cid
         /// Busy flag: 0 means free. Each public operation claims it with CompareExchange(1, 0) and
         /// resets it to 0 when done.
         /// </summary>
-        private int _isready;
+        private int _busy;
 
         public uint LastError { get { return err; } }
         public States State { get { return _state; } }
@@ -91,7 +91,7 @@ namespace TORRIDOR.Cid
         /// <summary>
         /// True only while no operation holds the busy flag.
         /// </summary>
-        public bool IsReady { get { return _isready == 0; } }
+        public bool IsReady { get { return _busy == 0; } }
 
         #region eid reader stuff
         /// <summary>
@@ -576,7 +576,7 @@ namespace TORRIDOR.Cid
                 {
                     // If another operation holds the port, the answer is Ejected at once rather
                     // than waiting.
-                    if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+                    if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
                         return States.Ejected;
 
                     try
@@ -606,7 +606,7 @@ namespace TORRIDOR.Cid
                 // Released on every path after the busy check, including when Connect fails; with
                 // the port not found this call claimed nothing and leaves the flag alone.
                 if (isnamefound)
-                    _isready = 0;
+                    _busy = 0;
             }
 
             return res;
@@ -629,7 +629,7 @@ namespace TORRIDOR.Cid
 
             // A reader already in use gives ErrBusy without touching the port or the previous
             // values.
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 res = ErrBusy;
             }
@@ -691,7 +691,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return res;
@@ -705,7 +705,7 @@ namespace TORRIDOR.Cid
         {
             byte[] recv = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -734,7 +734,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return err;
@@ -749,7 +749,7 @@ namespace TORRIDOR.Cid
             byte[] recv = null;
             byte[] ret = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -776,7 +776,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             tracks = ret;
@@ -843,7 +843,7 @@ namespace TORRIDOR.Cid
             byte[] recv = null;
             string tmp = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -870,7 +870,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             pin = tmp;
@@ -929,7 +929,7 @@ namespace TORRIDOR.Cid
         {
             byte[] recv = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -954,7 +954,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return err;
@@ -969,7 +969,7 @@ namespace TORRIDOR.Cid
             int sw1 = 0;
             int sw2 = 0;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1015,7 +1015,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return err;
@@ -1031,7 +1031,7 @@ namespace TORRIDOR.Cid
             int sw1 = 0;
             int sw2 = 0;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1068,7 +1068,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return err;
@@ -1084,7 +1084,7 @@ namespace TORRIDOR.Cid
             int sw1 = 0;
             int sw2 = 0;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1118,7 +1118,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             key = recv;
@@ -1137,7 +1137,7 @@ namespace TORRIDOR.Cid
             int sw1 = 0;
             int sw2 = 0;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1172,7 +1172,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             key = recv;
@@ -1188,7 +1188,7 @@ namespace TORRIDOR.Cid
         {
             byte[] recv = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1222,7 +1222,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             pCardInfo = recv;
@@ -1238,7 +1238,7 @@ namespace TORRIDOR.Cid
         {
             byte[] recv = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1266,7 +1266,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return err;
@@ -1281,7 +1281,7 @@ namespace TORRIDOR.Cid
         {
             byte[] recv = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1311,7 +1311,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             pRequest = recv;

@@ -1,7 +1,7 @@
 /*
  * Drives a card terminal over a serial port. Each command code is sent as an 8-byte header plus
  * payload, and the reply is collected through a receive event that appends bytes to a shared
- * queue. Every public operation follows the same order: claim the _isready flag with
+ * queue. Every public operation follows the same order: claim the _busy flag with
  * Interlocked.CompareExchange, open the port with Connect, run one SerialSendRead exchange, close
  * the port with Disconnect in a finally block, then release the flag. SerialSendRead polls the
  * queue through WaitForQueue until a 14-byte response header and its declared payload arrive or
@@ -25,7 +25,7 @@ namespace TORRIDOR.Cid
 {
     /// <summary>
     /// Holds one serial session at a time. The port, the receive queue, the last error and the
-    /// parsed values are instance state shared by all operations, so _isready turns away a second
+    /// parsed values are instance state shared by all operations, so _busy turns away a second
     /// concurrent command with 0x8010000B instead of letting it share the port.
     /// </summary>
     public class PaxReaderSP300 : ICidReader, IDisposable
@@ -76,7 +76,7 @@ namespace TORRIDOR.Cid
         /// <summary>
         /// 카드 전산기 사용 중 여부 : 0 사용 가능, 1 사용 중
         /// </summary>
-        private int _isready = 0;
+        private int _busy = 0;
 
         /// <summary>
         /// 마지막 사진 데이터
@@ -123,7 +123,7 @@ namespace TORRIDOR.Cid
         /// <summary>
         /// 카드 전산기의 현재 사용 가능 여부
         /// </summary>
-        public bool IsReady { get { return _isready == 0 ? true : false; } }
+        public bool IsReady { get { return _busy == 0 ? true : false; } }
 
         /// <summary>
         /// 주민 등록 번호
@@ -759,12 +759,12 @@ namespace TORRIDOR.Cid
                 }
 
                 // With the port present the default becomes Ejected. If another operation holds
-                // _isready, Ejected is returned at once without touching the port, and the flag is
+                // _busy, Ejected is returned at once without touching the port, and the flag is
                 // left as that operation set it.
                 if (bfound)
                 {
                     // 카드 전산기 사용 체크
-                    if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+                    if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
                     {
                         state = States.Ejected;
                         return state;
@@ -805,7 +805,7 @@ namespace TORRIDOR.Cid
             // claimed it.
             __catch:
                 // 카드 전산기 사용 상태 해제
-                if (bfound) _isready = 0;
+                if (bfound) _busy = 0;
             }
 
             return state;
@@ -826,7 +826,7 @@ namespace TORRIDOR.Cid
             byte[] buffer = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 // A held flag returns at once without opening the port or changing values.
                 result = 0x8010000B;	// ACTIVE SESSION EXISTS
@@ -892,7 +892,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             /// 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
             
             return result;
         }
@@ -904,7 +904,7 @@ namespace TORRIDOR.Cid
         public uint ReadPicture()
         {
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -943,7 +943,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             return err;
         }
@@ -959,7 +959,7 @@ namespace TORRIDOR.Cid
             byte[] outmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -996,7 +996,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             // tracks is null on any failure, including the busy case, because outmsg is set only
             // after a zero result.
@@ -1076,7 +1076,7 @@ namespace TORRIDOR.Cid
             string sOutmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -1114,7 +1114,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             pin = sOutmsg;
 
@@ -1201,7 +1201,7 @@ namespace TORRIDOR.Cid
         {
             byte[] outmsg = null;
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -1234,7 +1234,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             return err;
         }
@@ -1257,7 +1257,7 @@ namespace TORRIDOR.Cid
             int sw2 = 0;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -1316,7 +1316,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             return err;
         }
@@ -1337,7 +1337,7 @@ namespace TORRIDOR.Cid
             int sw2 = 0;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -1381,7 +1381,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             return err;
         }
@@ -1402,7 +1402,7 @@ namespace TORRIDOR.Cid
             int sw2 = 0;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -1443,7 +1443,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             key = outmsg;
 
@@ -1467,7 +1467,7 @@ namespace TORRIDOR.Cid
             int sw2 = 0;
             
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -1517,7 +1517,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             key = outmsg;
 
@@ -1534,7 +1534,7 @@ namespace TORRIDOR.Cid
             byte[] outmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -1572,7 +1572,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             pCardInfo = outmsg;
 
@@ -1587,7 +1587,7 @@ namespace TORRIDOR.Cid
             byte[] outmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -1621,7 +1621,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             return err;
         }
@@ -1642,7 +1642,7 @@ namespace TORRIDOR.Cid
             byte[] outmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -1683,7 +1683,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             pRequest = outmsg;
 
@@ -1701,7 +1701,7 @@ namespace TORRIDOR.Cid
             byte[] outmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = 0x8010000B;	// ACTIVE SESSION EXISTS
 
@@ -1737,7 +1737,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             pResult = outmsg;
 

@@ -350,7 +350,7 @@ namespace TORRIDOR.Cid
             set { _receivetimeout = (value > 0 && value < 180) ? value : 5; }
         }
 
-        private int _isready;
+        private int _busy;
         /// <summary>
         /// 指示是否处于空闲状态
         /// </summary>
@@ -358,7 +358,7 @@ namespace TORRIDOR.Cid
         {
             get
             {
-                return _isready == 0;
+                return _busy == 0;
             }
         }
 
@@ -554,7 +554,7 @@ namespace TORRIDOR.Cid
             byte BHi = 0;
             byte BLo = 0;
             //这是个同步锁，用于确认来自多个线程的数据解释操作只能一个进行
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 return 0x8010000B; // SCARD_E_SHARING_VIOLATION
             }
@@ -615,7 +615,7 @@ namespace TORRIDOR.Cid
             finally
             {
                 Disconnect(); // also after a failed transmit or an exception: releases the card and its transaction
-                _isready = 0;
+                _busy = 0;
             }
             return (uint)ret;
         }
@@ -635,7 +635,7 @@ namespace TORRIDOR.Cid
             MemoryStream ms = new MemoryStream();
 
             //这是个同步锁，用于确认来自多个线程的数据解释操作只能一个进行
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 ms.Dispose();
                 return 0x8010000B; // SCARD_E_SHARING_VIOLATION
@@ -709,7 +709,7 @@ namespace TORRIDOR.Cid
             finally
             {
                 Disconnect(); // also after a failed transmit or an exception: releases the card and its transaction
-                _isready = 0;
+                _busy = 0;
             }
 
             ms.Dispose();
