@@ -425,7 +425,7 @@ namespace TORRIDOR.Cid
         /// <param name="size"></param>
         private void WaitForQueue(int size)
         {
-            DateTime tv = DateTime.Now;
+            DateTime started = DateTime.Now;
             // Polls every 10 ms until the queue holds at least size bytes or more than
             // ReceiveTimeoutSeconds have passed since this call began, and it returns silently
             // either way, so callers recheck the count. Each call restarts the clock, so the
@@ -434,7 +434,7 @@ namespace TORRIDOR.Cid
             while (this._queue.Count < size)
             {
                 DataReceived(port, null); // takes in waiting bytes where DataReceived is never raised (Mono)
-                if (DateTime.Now.Subtract(tv).TotalSeconds > this.ReceiveTimeoutSeconds)
+                if (DateTime.Now.Subtract(started).TotalSeconds > this.ReceiveTimeoutSeconds)
                 {
                     break;
                 }
@@ -527,10 +527,10 @@ namespace TORRIDOR.Cid
                     }
 
                     // Recv header
-                    byte[] bheader1 = this._queue.Get(headersize);
+                    byte[] bresp = this._queue.Get(headersize);
 
                     // Check header
-                    if (bheader1 == null || bheader1.Length != headersize)
+                    if (bresp == null || bresp.Length != headersize)
                     {
                         err = 0x8010000A;   // Invalid Header
                         _queue.Clear();
@@ -538,14 +538,14 @@ namespace TORRIDOR.Cid
                     }
                     // Only size, errno, sw1 and sw2 are used from the reply; the echoed command
                     // and traceno are not compared with the request.
-                    StructResp header1 = (StructResp)Native.ByteToStruct(bheader1, typeof(StructResp));
-                    int size = header1.size;
+                    StructResp resp = (StructResp)Native.ByteToStruct(bresp, typeof(StructResp));
+                    int size = resp.size;
                     // The device's errno becomes the return value even when a payload follows, so
                     // a nonzero code can arrive with data. ReadText and ReadPicture treat 1 as a
                     // removed card.
-                    err = (uint)header1.errno;
-                    buffersw1 = header1.sw1;
-                    buffersw2 = header1.sw2;
+                    err = (uint)resp.errno;
+                    buffersw1 = resp.sw1;
+                    buffersw2 = resp.sw2;
 
                     // size 길이 만큼 응답이 없을 경우 시간 초과
                     this.WaitForQueue(headersize + size);

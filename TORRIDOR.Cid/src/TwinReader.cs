@@ -427,7 +427,7 @@ namespace TORRIDOR.Cid
         /// <returns></returns>
         private UInt32 Disconnect()
         {
-            IntPtr err = IntPtr.Zero;
+            IntPtr result = IntPtr.Zero;
             if (hCard != IntPtr.Zero)
             {
                 IntPtr nDisposition = (IntPtr)2; // SCARD_UNLOAD_CARD
@@ -436,11 +436,11 @@ namespace TORRIDOR.Cid
                 Native.SCardEndTransaction(hCard, nDisposition);
 
                 // 断开卡
-                err = Native.SCardDisconnect(hCard, nDisposition);
-                if (err == IntPtr.Zero)
+                result = Native.SCardDisconnect(hCard, nDisposition);
+                if (result == IntPtr.Zero)
                     hCard = IntPtr.Zero;
             }
-            return (uint)err.ToInt32();
+            return (uint)result.ToInt32();
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace TORRIDOR.Cid
             Byte[] swbuff = null;
             uint ret = 0;
             int le = 0;
-            int mnLimited = 5;
+            int offset = 5;
             byte BHi = 0;
             byte BLo = 0;
             //这是个同步锁，用于确认来自多个线程的数据解释操作只能一个进行
@@ -579,8 +579,8 @@ namespace TORRIDOR.Cid
                         for (byte i = 0; i < 60; i++)
                         {
                             inbuff = null; le = 0xFF;
-                            BHi = (byte)(mnLimited / 256);
-                            BLo = (byte)(mnLimited % 256);
+                            BHi = (byte)(offset / 256);
+                            BLo = (byte)(offset % 256);
                             ret = Transmit(new byte[] { 0x00, 0xB0, BHi, BLo }, null, ref le, out inbuff, out swbuff); //读图象 
                             while (ret == 0 && swbuff[0] == 0x6C)				//重发命令
                             {
@@ -600,7 +600,7 @@ namespace TORRIDOR.Cid
                             {
                                 break;
                             }
-                            mnLimited += le;
+                            offset += le;
                         }
                         _picturedata = ms.ToArray();
                     }
@@ -629,7 +629,7 @@ namespace TORRIDOR.Cid
             Byte[] swbuff = null;
             uint ret = 0;
             int le = 0;
-            int mnLimited = 5;
+            int offset = 5;
             byte BHi = 0;
             byte BLo = 0;
             MemoryStream ms = new MemoryStream();
@@ -655,8 +655,8 @@ namespace TORRIDOR.Cid
                     for (byte i = 0; i < 3; i++)
                     {
                         inbuff = null; le = 0xFF;
-                        BHi = (byte)(mnLimited / 256);
-                        BLo = (byte)(mnLimited % 256);
+                        BHi = (byte)(offset / 256);
+                        BLo = (byte)(offset % 256);
                         ret = Transmit(new byte[] { 0x00, 0xB0, BHi, BLo }, null, ref le, out inbuff, out swbuff); //读文本 
                         while (ret == 0 && swbuff[0] == 0x6C)				//重发命令
                         {
@@ -676,7 +676,7 @@ namespace TORRIDOR.Cid
                         {
                             break;
                         }
-                        mnLimited += le;
+                        offset += le;
                     }
                 }
 
