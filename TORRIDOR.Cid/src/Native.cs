@@ -195,13 +195,11 @@ namespace TORRIDOR.Cid
         /// </summary>
         internal static nint EstablishContext(int scope = 0)
         {
-            nint createScope = (nint)scope;
             nint hContext = IntPtr.Zero;
-            nint pvReserved1 = IntPtr.Zero;
-            nint ret = SCardEstablishContext(createScope, IntPtr.Zero, IntPtr.Zero, out hContext);
-            // The long-then-uint cast keeps the low 32 bits, so PC/SC error codes such as
+            nint ret = SCardEstablishContext(scope, IntPtr.Zero, IntPtr.Zero, out hContext);
+            // The uint cast keeps the low 32 bits, so PC/SC error codes such as
             // 0x8010xxxx compare as unsigned values.
-            if ((uint)(long)ret != 0)
+            if ((uint)ret != 0)
             {
                 hContext = IntPtr.Zero;
             }
@@ -216,7 +214,7 @@ namespace TORRIDOR.Cid
         {
             if (context != IntPtr.Zero)
             {
-                nint retval = SCardReleaseContext(context);
+                SCardReleaseContext(context);
             }
         }
 
@@ -230,13 +228,13 @@ namespace TORRIDOR.Cid
             nint pcchReaders = IntPtr.Zero;
             // The first call passes no buffer, so the native side only reports the required length
             // in pcchReaders.
-            uint result = (uint)(long)SCardListReaders(context, null, null, ref pcchReaders);
+            uint result = (uint)SCardListReaders(context, null, null, ref pcchReaders);
             if (result == 0)
             {
                 // The buffer is sized from the length reported by the first call, which the second
                 // call fills.
                 byte[] mszReaders = new byte[(int)pcchReaders];
-                result = (uint)(long)SCardListReaders(context, null, mszReaders, ref pcchReaders);
+                result = (uint)SCardListReaders(context, null, mszReaders, ref pcchReaders);
                 if (result == 0)
                 {
                     string[] strSplit = {
@@ -258,12 +256,12 @@ namespace TORRIDOR.Cid
         internal static uint Connect(nint hContext, string readername, ref nint hCard, ref int activeprotocol)
         {
             uint result = 0;
-            nint mode = (nint)2;
+            nint mode = 2;
             // Requests protocol value 1, which is CardProtocols.T0.
             nint protocol = (nint)1;
             // The protocol the card negotiates comes back in active and is handed to the caller.
-            nint active = (nint)activeprotocol;
-            result = (uint)(long)SCardConnect(hContext, readername, mode, protocol, ref hCard, ref active);
+            nint active = activeprotocol;
+            result = (uint)SCardConnect(hContext, readername, mode, protocol, ref hCard, ref active);
             activeprotocol = (int)active;
             return (result);
         }
@@ -318,16 +316,16 @@ namespace TORRIDOR.Cid
                 uint recvBufLen = (uint)le + 2; //Receive Buffer length == length of Le(from request) + 2(SW1,SW2)
                 uint iRes = recvBufLen;
                 byte[] recvBuf = new byte[recvBufLen]; // Recv buf length == length of Le(from request) + 2(SW1,SW2)
-                nint bufLen = (nint)sendBuf.Length;
+                nint bufLen = sendBuf.Length;
                 nint recl = (nint)iRes;
                 // A null receive protocol-control pointer is passed, so no protocol information is
                 // returned for the reply.
-                result = (uint)(long)SCardTransmit(hcard, ref ioReq, sendBuf, bufLen, IntPtr.Zero, recvBuf, ref recl);
+                result = (uint)SCardTransmit(hcard, ref ioReq, sendBuf, bufLen, IntPtr.Zero, recvBuf, ref recl);
                 if (result == 0)
                 {
                     // The count of bytes actually received replaces the capacity. For example, a
                     // 12-byte reply yields 10 data bytes and 2 status bytes.
-                    iRes = (uint)(long)recl;
+                    iRes = (uint)recl;
                     outdata = new byte[iRes - 2]; // response data = length of Le(response) + 2(SW1,SW2)
                     Array.Copy(recvBuf, outdata, iRes - 2); // Response Data only Copy as much as the length of Le. last 2 bytes are SW1 and SW2.
                     recvdata = new byte[] { recvBuf[iRes - 2], recvBuf[iRes - 1] }; // status bytes SW1 and SW2
@@ -432,7 +430,7 @@ namespace TORRIDOR.Cid
             // with or without a time of day.
             DateTime.TryParseExact(Convert.ToString(pobj),
                                   new string[] { "G", "yyyyMMdd HH:mm:ss", "yyyy/M/d HH:mm:ss", "yyyy-M-d HH:mm:ss", "yyyy.M.d HH:mm:ss", "yyyyMMdd", "yyyy/M/d", "yyyy-M-d", "yyyy.M.d" },
-                                  (IFormatProvider)null,
+                                  null,
                                   DateTimeStyles.None, //DateTimeStyles
                                   out dt
                                   );

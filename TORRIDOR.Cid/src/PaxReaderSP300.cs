@@ -123,7 +123,7 @@ namespace TORRIDOR.Cid
         /// <summary>
         /// 카드 전산기의 현재 사용 가능 여부
         /// </summary>
-        public bool IsReady { get { return _busy == 0 ? true : false; } }
+        public bool IsReady { get { return _busy == 0; } }
 
         /// <summary>
         /// 주민 등록 번호
@@ -481,7 +481,7 @@ namespace TORRIDOR.Cid
                     // payload is appended right after the header.
                     StructHeader header = new StructHeader();
                     header.command = (short)command;
-                    header.type = (short)0;
+                    header.type = 0;
                     header.traceno = traceno;
                     // The payload length is cast to short, so lengths above 32767 wrap. For a
                     // 3-byte payload the frame is 8 + 3 = 11 bytes.
@@ -1189,7 +1189,7 @@ namespace TORRIDOR.Cid
             if (tok != null && tok.Length > 3)
             {
                 // Logging is enabled only by exactly "1"; any other fourth token turns it off.
-                _enablefilelog = tok[3] == "1" ? true : false;
+                _enablefilelog = tok[3] == "1";
             }
         }
 

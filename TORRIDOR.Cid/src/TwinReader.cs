@@ -617,7 +617,7 @@ namespace TORRIDOR.Cid
                 Disconnect(); // also after a failed transmit or an exception: releases the card and its transaction
                 _busy = 0;
             }
-            return (uint)ret;
+            return ret;
         }
 
         /// <summary>
@@ -713,7 +713,7 @@ namespace TORRIDOR.Cid
             }
 
             ms.Dispose();
-            return (uint)ret;
+            return ret;
         }
 
         public DialogResult SettingsShow()
