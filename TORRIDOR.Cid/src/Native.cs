@@ -258,7 +258,7 @@ namespace TORRIDOR.Cid
             uint result = 0;
             nint mode = 2;
             // Requests protocol value 1, which is CardProtocols.T0.
-            nint protocol = (nint)1;
+            nint protocol = (nint)CardProtocols.T0;
             // The protocol the card negotiates comes back in active and is handed to the caller.
             nint active = activeprotocol;
             result = (uint)SCardConnect(hContext, readername, mode, protocol, ref hCard, ref active);
@@ -335,7 +335,7 @@ namespace TORRIDOR.Cid
             {
                 // Any exception is turned into a status code, so this method reports failure only
                 // through its return value and null outputs.
-                result = (uint)0x80100001; //SCARD_E_INTERNAL_ERROR
+                result = (uint)Errors.ErrFatal; //SCARD_E_INTERNAL_ERROR
             }
             ledata = outdata;
             sw1sw2 = recvdata;

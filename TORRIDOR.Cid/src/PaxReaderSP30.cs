@@ -622,7 +622,7 @@ namespace TORRIDOR.Cid
             byte[] recv = null;
             int sw1, sw2;
 
-            uint res = 0;
+            uint res = NoError;
 
             MemoryStream sm = new MemoryStream();
             byte[] buff = null;
@@ -762,7 +762,7 @@ namespace TORRIDOR.Cid
                     {
                         int sw1, sw2;
                         err = SerialSendRead(2000, null, out sw1, out sw2, out recv);
-                        if (err == 0)
+                        if (err == NoError)
                             ret = recv;
                     }
                 }
@@ -795,7 +795,7 @@ namespace TORRIDOR.Cid
             byte[] recv;
 
             err = ReadTrack(out recv);
-            if (err == 0)
+            if (err == NoError)
             {
                 // Offsets 0, 100 and 200 hold tracks 1, 2 and 3.
                 tmp1 = Encoding.Default.GetString(recv, 0, 100);
@@ -818,7 +818,7 @@ namespace TORRIDOR.Cid
             string track1 = null, track2 = null, track3 = null, ret = null;
 
             uint res = ReadTrackString(out track1, out track2, out track3);
-            if (res == 0)
+            if (res == NoError)
             {
                 // Only 1 and 3 pick those tracks; any other number, such as 0 or 5, returns track
                 // 2.
@@ -856,7 +856,7 @@ namespace TORRIDOR.Cid
                     {
                         int sw1, sw2;
                         err = SerialSendRead(3000, null, out sw1, out sw2, out recv);
-                        if (err == 0)
+                        if (err == NoError)
                             tmp = Encoding.Default.GetString(recv);
                     }
                 }
@@ -938,7 +938,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         int sw1, sw2;
                         err = SerialSendRead(4000, null, out sw1, out sw2, out recv);
@@ -978,7 +978,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         byte[] dataToSend = null;
                         using (MemoryStream ms = new MemoryStream())
@@ -1040,7 +1040,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         byte[] dataToSend = null;
                         using (MemoryStream ms = new MemoryStream())
@@ -1093,7 +1093,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         byte[] dataToSend = null;
                         using (MemoryStream ms = new MemoryStream())
@@ -1146,7 +1146,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         byte[] dataToSend = null;
                         using (MemoryStream ms = new MemoryStream())
@@ -1201,7 +1201,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
 
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         int sw1 = 0;
                         int sw2 = 0;
@@ -1247,7 +1247,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         int sw1 = 0;
                         int sw2 = 0;
@@ -1290,7 +1290,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         // sw1 and sw2 are overwritten only when Connect succeeds; otherwise the
                         // caller's values stay as they were.

@@ -252,7 +252,7 @@ namespace TORRIDOR.Cid
             {
                 // Fails before any port object is created when SettingsSet has not supplied a port
                 // name or the baud rate parsed to zero or less.
-                return 0x80100003;	// 포트 설정 오류
+                return (uint)Errors.ErrConfig;	// 포트 설정 오류
             }
 
             // 열려 있으면 닫기
@@ -317,14 +317,14 @@ namespace TORRIDOR.Cid
                         if (_enablefilelog)
                             FileLog("CONN", string.Format("attempt={0} port={1} baudrate={2} \r\n{3}", count, portname, baudrate, e.ToString()));
 
-                        err = 0x80100010;	// unable to open serial port
+                        err = (uint)Errors.ErrPortInUse;	// unable to open serial port
                     }
                     catch (Exception e)
                     {
                         if (_enablefilelog)
                             FileLog("CONN", string.Format("port={0} baudrate={1} \r\n{2}", portname, baudrate, e.ToString()));
 
-                        err = 0x80100017;	// serial port error
+                        err = (uint)Errors.ErrPortFailed;	// serial port error
                     }
                     // Reached after success or after any failure that is not retried, so the loop
                     // never runs a fourth time.
@@ -470,7 +470,7 @@ namespace TORRIDOR.Cid
             
             // Returned unchanged when the port is not open, so a caller that reaches here without
             // a successful Connect gets 6.
-            err = 6;
+            err = (uint)Errors.ErrNotOpen;
 
             if (port != null && port.IsOpen)
             {
@@ -521,7 +521,7 @@ namespace TORRIDOR.Cid
                     {
                         // A short queue after the wait means timeout. Clearing and jumping to
                         // __catch returns a null recv with both status bytes still 0.
-                        err = 0x8010000A;   // timeout on header
+                        err = (uint)Errors.ErrTimeOut;   // timeout on header
                         _queue.Clear();
                         goto __catch;
                     }
@@ -532,7 +532,7 @@ namespace TORRIDOR.Cid
                     // Check header
                     if (bresp == null || bresp.Length != headersize)
                     {
-                        err = 0x8010000A;   // Invalid Header
+                        err = (uint)Errors.ErrTimeOut;   // Invalid Header
                         _queue.Clear();
                         goto __catch;
                     }
@@ -554,7 +554,7 @@ namespace TORRIDOR.Cid
                     // 0x8010000A with no payload.
                     if (this._queue.Count < headersize + size)
                     {
-                        err = 0x8010000A;   // timeout on data
+                        err = (uint)Errors.ErrTimeOut;   // timeout on data
                         _queue.Clear();
                         goto __catch;
                     }
@@ -578,7 +578,7 @@ namespace TORRIDOR.Cid
                     // Any exception during framing, writing or queue handling becomes 0x80100001
                     // and is shown in a modal MessageBox, which blocks this call until the box is
                     // dismissed.
-                    err = 0x80100001;	// communication error
+                    err = (uint)Errors.ErrFatal;	// communication error
 
                     MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
@@ -829,7 +829,7 @@ namespace TORRIDOR.Cid
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 // A held flag returns at once without opening the port or changing values.
-                result = 0x8010000B;	// ACTIVE SESSION EXISTS
+                result = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
                 
                 return result;
             }
@@ -844,7 +844,7 @@ namespace TORRIDOR.Cid
 
                 result = this.SerialSendRead(1001, null, out sw1, out sw2, out recvmsg);
                 // A device errno of 1 is reported as 0x80100069 only in the returned result.
-                if (result == 1) result = 0x80100069;	// ERR_CARD_REMOVED
+                if (result == 1) result = (uint)Errors.ErrNoCard;	// ERR_CARD_REMOVED
                 if (result == 0)
                 {
                     // values is cleared only when the exchange succeeded, so after a failure the
@@ -881,7 +881,7 @@ namespace TORRIDOR.Cid
             {
                 // Exceptions from parsing are reported the same way as transport errors, with
                 // 0x80100001 and a modal MessageBox.
-                result = 0x80100001;
+                result = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -906,7 +906,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 return err;
             }
@@ -925,14 +925,14 @@ namespace TORRIDOR.Cid
                 // The payload is stored in _picturedata whatever the code. A timeout therefore
                 // replaces the last picture with null, and a nonzero device code can still leave
                 // image bytes.
-                if (err == 1) err = 0x80100069;	// ERR_CARD_REMOVED
+                if (err == 1) err = (uint)Errors.ErrNoCard;	// ERR_CARD_REMOVED
 
                 // 사진 이미지 보관
                 _picturedata = recvmsg;
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -961,7 +961,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 tracks = null;
                 return err;
@@ -985,7 +985,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1078,7 +1078,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 pin = null;
                 return err;
@@ -1103,7 +1103,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1203,7 +1203,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 return err;
             }
@@ -1223,7 +1223,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1259,7 +1259,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 return err;
             }
@@ -1305,7 +1305,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1339,7 +1339,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 return err;
             }
@@ -1370,7 +1370,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1404,7 +1404,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 key = null;
                 return err;
@@ -1432,7 +1432,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1469,7 +1469,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 key = null;
                 return err;
@@ -1506,7 +1506,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1536,7 +1536,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 pCardInfo = null;
                 return err;
@@ -1561,7 +1561,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1589,7 +1589,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 return err;
             }
@@ -1610,7 +1610,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1644,7 +1644,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 pRequest = null;
                 return err;
@@ -1672,7 +1672,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1703,7 +1703,7 @@ namespace TORRIDOR.Cid
             // 카드 전산기 사용 체크
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 pResult = null;
                 return err;
@@ -1726,7 +1726,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally

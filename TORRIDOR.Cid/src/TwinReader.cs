@@ -220,7 +220,7 @@ namespace TORRIDOR.Cid
 
         private IntPtr hContext = IntPtr.Zero; // PC/SC resource manager handle
         private IntPtr hCard = IntPtr.Zero; // PC/SC card handle
-        private Int32 nProtocol = 1; // protocol (SCARD_PROTOCOL_T0)
+        private Int32 nProtocol = (int)Native.CardProtocols.T0; // protocol (SCARD_PROTOCOL_T0)
         private List<string> values = new List<string>(); // 卡内容参数
 
         private string _readername = ""; // 当前操作的读卡器
@@ -411,7 +411,7 @@ namespace TORRIDOR.Cid
             // 连接阅读器
             Int32 ActiveProtocol = 0;
             err = Native.Connect(hContext, _readername, ref this.hCard, ref ActiveProtocol);
-            if (err == 0 || err == 0x80100069) // SCARD_S_SUCCESS, SCARD_W_REMOVED_CARD
+            if (err == 0 || err == (uint)Errors.ErrNoCard) // SCARD_S_SUCCESS, SCARD_W_REMOVED_CARD
             {
                 // 保存连接协议
                 nProtocol = ActiveProtocol;
@@ -526,9 +526,9 @@ namespace TORRIDOR.Cid
             // 如果成功则判断卡片状态
             if (nReaderStatus == IntPtr.Zero)
             {
-                if ((sta[0].dwEventState & 0x10) == 0x10) // SCARD_STATE_EMPTY
+                if ((sta[0].dwEventState & (nint)Native.CardState.Empty) == (nint)Native.CardState.Empty) // SCARD_STATE_EMPTY
                     ret = States.Ejected;
-                else if ((sta[0].dwEventState & 0x20) == 0x20) // SCARD_STATE_PRESENT
+                else if ((sta[0].dwEventState & (nint)Native.CardState.Present) == (nint)Native.CardState.Present) // SCARD_STATE_PRESENT
                     ret = States.Inserted;
                 else
                     ret = States.NoReader;
@@ -556,7 +556,7 @@ namespace TORRIDOR.Cid
             //这是个同步锁，用于确认来自多个线程的数据解释操作只能一个进行
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                return 0x8010000B; // SCARD_E_SHARING_VIOLATION
+                return (uint)Errors.ErrBusy; // SCARD_E_SHARING_VIOLATION
             }
 
             try
@@ -609,7 +609,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception ex)
             {
-                ret = 0x80100001; // SCARD_F_INTERNAL_ERROR
+                ret = (uint)Errors.ErrFatal; // SCARD_F_INTERNAL_ERROR
                 MessageBox.Show(ex.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -638,7 +638,7 @@ namespace TORRIDOR.Cid
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 ms.Dispose();
-                return 0x8010000B; // SCARD_E_SHARING_VIOLATION
+                return (uint)Errors.ErrBusy; // SCARD_E_SHARING_VIOLATION
             }
             try
             {
@@ -703,7 +703,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception ex)
             {
-                ret = 0x80100001; // SCARD_F_INTERNAL_ERROR
+                ret = (uint)Errors.ErrFatal; // SCARD_F_INTERNAL_ERROR
                 MessageBox.Show(ex.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
