@@ -335,7 +335,7 @@ namespace TORRIDOR.Cid
         /// </summary>
         private uint SerialSendRead(int command, byte[] data, out int sw1, out int sw2, out byte[] recv, short traceno = 0)
         {
-            byte[] tmp = null;
+            byte[] payload = null;
             byte[] sent = null;
             
             int tmpsw1 = 0;
@@ -423,7 +423,7 @@ namespace TORRIDOR.Cid
                                 // The 14 header bytes are removed, then the next barelen bytes are
                                 // taken as the payload.
                                 _queue.Cut(minresplen);
-                                tmp = _queue.Cut(barelen);
+                                payload = _queue.Cut(barelen);
                             }
                             else
                             {
@@ -453,7 +453,7 @@ namespace TORRIDOR.Cid
                 }
             }
 
-            recv = tmp;
+            recv = payload;
             sw1 = tmpsw1;
             sw2 = tmpsw2;
 
@@ -470,12 +470,10 @@ namespace TORRIDOR.Cid
         /// </summary>
         private uint SerialSendRead(int command, byte[] data, out byte[] recv, short traceno = 0)
         {
-            byte[] tmp = null;
             int sw1 = 0;
             int sw2 = 0;
 
-            err = SerialSendRead(command, data, out sw1, out sw2, out tmp, traceno);
-            recv = tmp;
+            err = SerialSendRead(command, data, out sw1, out sw2, out recv, traceno);
 
             return err;
         }

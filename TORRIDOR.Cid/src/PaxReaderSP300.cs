@@ -607,13 +607,11 @@ namespace TORRIDOR.Cid
         /// <returns>오류번호. 0:성공</returns>
         private uint SerialSendRead(int command, byte[] data, out byte[] recv, short traceno = 0)
         {
-            byte[] r = null;
             int sw1, sw2;	// dummy reference for protection from null exception
 
             // Drops sw1 and sw2 but still forwards traceno; the locals exist only because the full
             // overload requires out arguments.
-            err = this.SerialSendRead(command, data, out sw1, out sw2, out r, traceno);
-            recv = r;
+            err = this.SerialSendRead(command, data, out sw1, out sw2, out recv, traceno);
             return err;
         }
 
