@@ -4,7 +4,7 @@
  * closes the port again. Outgoing frames are an 8-byte header followed by a payload. Replies
  * arrive through the DataReceived event into a shared byte queue that SerialSendRead polls until a
  * 14-byte response header and its payload have arrived. The shared field err carries the most
- * recent result code. The _isready flag makes the public operations mutually exclusive, so a
+ * recent result code. The _busy flag makes the public operations mutually exclusive, so a
  * second concurrent call gets ErrBusy instead of sharing the port.
  */
 using System;
@@ -76,7 +76,7 @@ namespace TORRIDOR.Cid
         /// Busy flag: 0 means free. Each public operation claims it with CompareExchange(1, 0) and
         /// resets it to 0 when done.
         /// </summary>
-        private int _isready;
+        private int _busy;
 
         public uint LastError { get { return err; } }
         public States State { get { return _state; } }
@@ -91,7 +91,7 @@ namespace TORRIDOR.Cid
         /// <summary>
         /// True only while no operation holds the busy flag.
         /// </summary>
-        public bool IsReady { get { return _isready == 0; } }
+        public bool IsReady { get { return _busy == 0; } }
 
         #region eid reader stuff
         /// <summary>
@@ -335,7 +335,7 @@ namespace TORRIDOR.Cid
         /// </summary>
         private uint SerialSendRead(int command, byte[] data, out int sw1, out int sw2, out byte[] recv, short traceno = 0)
         {
-            byte[] tmp = null;
+            byte[] payload = null;
             byte[] sent = null;
             
             int tmpsw1 = 0;
@@ -423,7 +423,7 @@ namespace TORRIDOR.Cid
                                 // The 14 header bytes are removed, then the next barelen bytes are
                                 // taken as the payload.
                                 _queue.Cut(minresplen);
-                                tmp = _queue.Cut(barelen);
+                                payload = _queue.Cut(barelen);
                             }
                             else
                             {
@@ -453,7 +453,7 @@ namespace TORRIDOR.Cid
                 }
             }
 
-            recv = tmp;
+            recv = payload;
             sw1 = tmpsw1;
             sw2 = tmpsw2;
 
@@ -470,12 +470,10 @@ namespace TORRIDOR.Cid
         /// </summary>
         private uint SerialSendRead(int command, byte[] data, out byte[] recv, short traceno = 0)
         {
-            byte[] tmp = null;
             int sw1 = 0;
             int sw2 = 0;
 
-            err = SerialSendRead(command, data, out sw1, out sw2, out tmp, traceno);
-            recv = tmp;
+            err = SerialSendRead(command, data, out sw1, out sw2, out recv, traceno);
 
             return err;
         }
@@ -576,7 +574,7 @@ namespace TORRIDOR.Cid
                 {
                     // If another operation holds the port, the answer is Ejected at once rather
                     // than waiting.
-                    if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+                    if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
                         return States.Ejected;
 
                     try
@@ -606,7 +604,7 @@ namespace TORRIDOR.Cid
                 // Released on every path after the busy check, including when Connect fails; with
                 // the port not found this call claimed nothing and leaves the flag alone.
                 if (isnamefound)
-                    _isready = 0;
+                    _busy = 0;
             }
 
             return res;
@@ -622,14 +620,14 @@ namespace TORRIDOR.Cid
             byte[] recv = null;
             int sw1, sw2;
 
-            uint res = 0;
+            uint res = NoError;
 
             MemoryStream sm = new MemoryStream();
             byte[] buff = null;
 
             // A reader already in use gives ErrBusy without touching the port or the previous
             // values.
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 res = ErrBusy;
             }
@@ -691,7 +689,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return res;
@@ -705,7 +703,7 @@ namespace TORRIDOR.Cid
         {
             byte[] recv = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -734,7 +732,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return err;
@@ -749,7 +747,7 @@ namespace TORRIDOR.Cid
             byte[] recv = null;
             byte[] ret = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -762,7 +760,7 @@ namespace TORRIDOR.Cid
                     {
                         int sw1, sw2;
                         err = SerialSendRead(2000, null, out sw1, out sw2, out recv);
-                        if (err == 0)
+                        if (err == NoError)
                             ret = recv;
                     }
                 }
@@ -776,7 +774,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             tracks = ret;
@@ -795,7 +793,7 @@ namespace TORRIDOR.Cid
             byte[] recv;
 
             err = ReadTrack(out recv);
-            if (err == 0)
+            if (err == NoError)
             {
                 // Offsets 0, 100 and 200 hold tracks 1, 2 and 3.
                 tmp1 = Encoding.Default.GetString(recv, 0, 100);
@@ -818,7 +816,7 @@ namespace TORRIDOR.Cid
             string track1 = null, track2 = null, track3 = null, ret = null;
 
             uint res = ReadTrackString(out track1, out track2, out track3);
-            if (res == 0)
+            if (res == NoError)
             {
                 // Only 1 and 3 pick those tracks; any other number, such as 0 or 5, returns track
                 // 2.
@@ -843,7 +841,7 @@ namespace TORRIDOR.Cid
             byte[] recv = null;
             string tmp = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -856,7 +854,7 @@ namespace TORRIDOR.Cid
                     {
                         int sw1, sw2;
                         err = SerialSendRead(3000, null, out sw1, out sw2, out recv);
-                        if (err == 0)
+                        if (err == NoError)
                             tmp = Encoding.Default.GetString(recv);
                     }
                 }
@@ -870,7 +868,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             pin = tmp;
@@ -929,7 +927,7 @@ namespace TORRIDOR.Cid
         {
             byte[] recv = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -938,7 +936,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         int sw1, sw2;
                         err = SerialSendRead(4000, null, out sw1, out sw2, out recv);
@@ -954,7 +952,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return err;
@@ -969,7 +967,7 @@ namespace TORRIDOR.Cid
             int sw1 = 0;
             int sw2 = 0;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -978,7 +976,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         byte[] dataToSend = null;
                         using (MemoryStream ms = new MemoryStream())
@@ -1015,7 +1013,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return err;
@@ -1031,7 +1029,7 @@ namespace TORRIDOR.Cid
             int sw1 = 0;
             int sw2 = 0;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1040,7 +1038,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         byte[] dataToSend = null;
                         using (MemoryStream ms = new MemoryStream())
@@ -1068,7 +1066,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return err;
@@ -1084,7 +1082,7 @@ namespace TORRIDOR.Cid
             int sw1 = 0;
             int sw2 = 0;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1093,7 +1091,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         byte[] dataToSend = null;
                         using (MemoryStream ms = new MemoryStream())
@@ -1118,7 +1116,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             key = recv;
@@ -1137,7 +1135,7 @@ namespace TORRIDOR.Cid
             int sw1 = 0;
             int sw2 = 0;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1146,7 +1144,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         byte[] dataToSend = null;
                         using (MemoryStream ms = new MemoryStream())
@@ -1172,7 +1170,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             key = recv;
@@ -1188,7 +1186,7 @@ namespace TORRIDOR.Cid
         {
             byte[] recv = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1201,7 +1199,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
 
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         int sw1 = 0;
                         int sw2 = 0;
@@ -1222,7 +1220,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             pCardInfo = recv;
@@ -1238,7 +1236,7 @@ namespace TORRIDOR.Cid
         {
             byte[] recv = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1247,7 +1245,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         int sw1 = 0;
                         int sw2 = 0;
@@ -1266,7 +1264,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             return err;
@@ -1281,7 +1279,7 @@ namespace TORRIDOR.Cid
         {
             byte[] recv = null;
 
-            if (System.Threading.Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (System.Threading.Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 err = ErrBusy;
             }
@@ -1290,7 +1288,7 @@ namespace TORRIDOR.Cid
                 try
                 {
                     err = Connect();
-                    if (err == 0)
+                    if (err == NoError)
                     {
                         // sw1 and sw2 are overwritten only when Connect succeeds; otherwise the
                         // caller's values stay as they were.
@@ -1311,7 +1309,7 @@ namespace TORRIDOR.Cid
                     Disconnect();
                 }
 
-                _isready = 0;
+                _busy = 0;
             }
 
             pRequest = recv;

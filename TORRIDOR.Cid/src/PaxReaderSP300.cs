@@ -1,7 +1,7 @@
 /*
  * Drives a card terminal over a serial port. Each command code is sent as an 8-byte header plus
  * payload, and the reply is collected through a receive event that appends bytes to a shared
- * queue. Every public operation follows the same order: claim the _isready flag with
+ * queue. Every public operation follows the same order: claim the _busy flag with
  * Interlocked.CompareExchange, open the port with Connect, run one SerialSendRead exchange, close
  * the port with Disconnect in a finally block, then release the flag. SerialSendRead polls the
  * queue through WaitForQueue until a 14-byte response header and its declared payload arrive or
@@ -25,7 +25,7 @@ namespace TORRIDOR.Cid
 {
     /// <summary>
     /// Holds one serial session at a time. The port, the receive queue, the last error and the
-    /// parsed values are instance state shared by all operations, so _isready turns away a second
+    /// parsed values are instance state shared by all operations, so _busy turns away a second
     /// concurrent command with 0x8010000B instead of letting it share the port.
     /// </summary>
     public class PaxReaderSP300 : ICidReader, IDisposable
@@ -76,7 +76,7 @@ namespace TORRIDOR.Cid
         /// <summary>
         /// 카드 전산기 사용 중 여부 : 0 사용 가능, 1 사용 중
         /// </summary>
-        private int _isready = 0;
+        private int _busy = 0;
 
         /// <summary>
         /// 마지막 사진 데이터
@@ -123,7 +123,7 @@ namespace TORRIDOR.Cid
         /// <summary>
         /// 카드 전산기의 현재 사용 가능 여부
         /// </summary>
-        public bool IsReady { get { return _isready == 0 ? true : false; } }
+        public bool IsReady { get { return _busy == 0; } }
 
         /// <summary>
         /// 주민 등록 번호
@@ -252,7 +252,7 @@ namespace TORRIDOR.Cid
             {
                 // Fails before any port object is created when SettingsSet has not supplied a port
                 // name or the baud rate parsed to zero or less.
-                return 0x80100003;	// 포트 설정 오류
+                return (uint)Errors.ErrConfig;	// 포트 설정 오류
             }
 
             // 열려 있으면 닫기
@@ -317,14 +317,14 @@ namespace TORRIDOR.Cid
                         if (_enablefilelog)
                             FileLog("CONN", string.Format("attempt={0} port={1} baudrate={2} \r\n{3}", count, portname, baudrate, e.ToString()));
 
-                        err = 0x80100010;	// unable to open serial port
+                        err = (uint)Errors.ErrPortInUse;	// unable to open serial port
                     }
                     catch (Exception e)
                     {
                         if (_enablefilelog)
                             FileLog("CONN", string.Format("port={0} baudrate={1} \r\n{2}", portname, baudrate, e.ToString()));
 
-                        err = 0x80100017;	// serial port error
+                        err = (uint)Errors.ErrPortFailed;	// serial port error
                     }
                     // Reached after success or after any failure that is not retried, so the loop
                     // never runs a fourth time.
@@ -425,7 +425,7 @@ namespace TORRIDOR.Cid
         /// <param name="size"></param>
         private void WaitForQueue(int size)
         {
-            DateTime tv = DateTime.Now;
+            DateTime started = DateTime.Now;
             // Polls every 10 ms until the queue holds at least size bytes or more than
             // ReceiveTimeoutSeconds have passed since this call began, and it returns silently
             // either way, so callers recheck the count. Each call restarts the clock, so the
@@ -434,7 +434,7 @@ namespace TORRIDOR.Cid
             while (this._queue.Count < size)
             {
                 DataReceived(port, null); // takes in waiting bytes where DataReceived is never raised (Mono)
-                if (DateTime.Now.Subtract(tv).TotalSeconds > this.ReceiveTimeoutSeconds)
+                if (DateTime.Now.Subtract(started).TotalSeconds > this.ReceiveTimeoutSeconds)
                 {
                     break;
                 }
@@ -470,7 +470,7 @@ namespace TORRIDOR.Cid
             
             // Returned unchanged when the port is not open, so a caller that reaches here without
             // a successful Connect gets 6.
-            err = 6;
+            err = (uint)Errors.ErrNotOpen;
 
             if (port != null && port.IsOpen)
             {
@@ -481,7 +481,7 @@ namespace TORRIDOR.Cid
                     // payload is appended right after the header.
                     StructHeader header = new StructHeader();
                     header.command = (short)command;
-                    header.type = (short)0;
+                    header.type = 0;
                     header.traceno = traceno;
                     // The payload length is cast to short, so lengths above 32767 wrap. For a
                     // 3-byte payload the frame is 8 + 3 = 11 bytes.
@@ -521,31 +521,31 @@ namespace TORRIDOR.Cid
                     {
                         // A short queue after the wait means timeout. Clearing and jumping to
                         // __catch returns a null recv with both status bytes still 0.
-                        err = 0x8010000A;   // timeout on header
+                        err = (uint)Errors.ErrTimeOut;   // timeout on header
                         _queue.Clear();
                         goto __catch;
                     }
 
                     // Recv header
-                    byte[] bheader1 = this._queue.Get(headersize);
+                    byte[] bresp = this._queue.Get(headersize);
 
                     // Check header
-                    if (bheader1 == null || bheader1.Length != headersize)
+                    if (bresp == null || bresp.Length != headersize)
                     {
-                        err = 0x8010000A;   // Invalid Header
+                        err = (uint)Errors.ErrTimeOut;   // Invalid Header
                         _queue.Clear();
                         goto __catch;
                     }
                     // Only size, errno, sw1 and sw2 are used from the reply; the echoed command
                     // and traceno are not compared with the request.
-                    StructResp header1 = (StructResp)Native.ByteToStruct(bheader1, typeof(StructResp));
-                    int size = header1.size;
+                    StructResp resp = (StructResp)Native.ByteToStruct(bresp, typeof(StructResp));
+                    int size = resp.size;
                     // The device's errno becomes the return value even when a payload follows, so
                     // a nonzero code can arrive with data. ReadText and ReadPicture treat 1 as a
                     // removed card.
-                    err = (uint)header1.errno;
-                    buffersw1 = header1.sw1;
-                    buffersw2 = header1.sw2;
+                    err = (uint)resp.errno;
+                    buffersw1 = resp.sw1;
+                    buffersw2 = resp.sw2;
 
                     // size 길이 만큼 응답이 없을 경우 시간 초과
                     this.WaitForQueue(headersize + size);
@@ -554,7 +554,7 @@ namespace TORRIDOR.Cid
                     // 0x8010000A with no payload.
                     if (this._queue.Count < headersize + size)
                     {
-                        err = 0x8010000A;   // timeout on data
+                        err = (uint)Errors.ErrTimeOut;   // timeout on data
                         _queue.Clear();
                         goto __catch;
                     }
@@ -578,7 +578,7 @@ namespace TORRIDOR.Cid
                     // Any exception during framing, writing or queue handling becomes 0x80100001
                     // and is shown in a modal MessageBox, which blocks this call until the box is
                     // dismissed.
-                    err = 0x80100001;	// communication error
+                    err = (uint)Errors.ErrFatal;	// communication error
 
                     MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
@@ -607,13 +607,11 @@ namespace TORRIDOR.Cid
         /// <returns>오류번호. 0:성공</returns>
         private uint SerialSendRead(int command, byte[] data, out byte[] recv, short traceno = 0)
         {
-            byte[] r = null;
             int sw1, sw2;	// dummy reference for protection from null exception
 
             // Drops sw1 and sw2 but still forwards traceno; the locals exist only because the full
             // overload requires out arguments.
-            err = this.SerialSendRead(command, data, out sw1, out sw2, out r, traceno);
-            recv = r;
+            err = this.SerialSendRead(command, data, out sw1, out sw2, out recv, traceno);
             return err;
         }
 
@@ -759,12 +757,12 @@ namespace TORRIDOR.Cid
                 }
 
                 // With the port present the default becomes Ejected. If another operation holds
-                // _isready, Ejected is returned at once without touching the port, and the flag is
+                // _busy, Ejected is returned at once without touching the port, and the flag is
                 // left as that operation set it.
                 if (bfound)
                 {
                     // 카드 전산기 사용 체크
-                    if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+                    if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
                     {
                         state = States.Ejected;
                         return state;
@@ -805,7 +803,7 @@ namespace TORRIDOR.Cid
             // claimed it.
             __catch:
                 // 카드 전산기 사용 상태 해제
-                if (bfound) _isready = 0;
+                if (bfound) _busy = 0;
             }
 
             return state;
@@ -826,10 +824,10 @@ namespace TORRIDOR.Cid
             byte[] buffer = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 // A held flag returns at once without opening the port or changing values.
-                result = 0x8010000B;	// ACTIVE SESSION EXISTS
+                result = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
                 
                 return result;
             }
@@ -844,7 +842,7 @@ namespace TORRIDOR.Cid
 
                 result = this.SerialSendRead(1001, null, out sw1, out sw2, out recvmsg);
                 // A device errno of 1 is reported as 0x80100069 only in the returned result.
-                if (result == 1) result = 0x80100069;	// ERR_CARD_REMOVED
+                if (result == 1) result = (uint)Errors.ErrNoCard;	// ERR_CARD_REMOVED
                 if (result == 0)
                 {
                     // values is cleared only when the exchange succeeded, so after a failure the
@@ -881,7 +879,7 @@ namespace TORRIDOR.Cid
             {
                 // Exceptions from parsing are reported the same way as transport errors, with
                 // 0x80100001 and a modal MessageBox.
-                result = 0x80100001;
+                result = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -892,7 +890,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             /// 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
             
             return result;
         }
@@ -904,9 +902,9 @@ namespace TORRIDOR.Cid
         public uint ReadPicture()
         {
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 return err;
             }
@@ -925,14 +923,14 @@ namespace TORRIDOR.Cid
                 // The payload is stored in _picturedata whatever the code. A timeout therefore
                 // replaces the last picture with null, and a nonzero device code can still leave
                 // image bytes.
-                if (err == 1) err = 0x80100069;	// ERR_CARD_REMOVED
+                if (err == 1) err = (uint)Errors.ErrNoCard;	// ERR_CARD_REMOVED
 
                 // 사진 이미지 보관
                 _picturedata = recvmsg;
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -943,7 +941,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             return err;
         }
@@ -959,9 +957,9 @@ namespace TORRIDOR.Cid
             byte[] outmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 tracks = null;
                 return err;
@@ -985,7 +983,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -996,7 +994,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             // tracks is null on any failure, including the busy case, because outmsg is set only
             // after a zero result.
@@ -1076,9 +1074,9 @@ namespace TORRIDOR.Cid
             string sOutmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 pin = null;
                 return err;
@@ -1103,7 +1101,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1114,7 +1112,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             pin = sOutmsg;
 
@@ -1189,7 +1187,7 @@ namespace TORRIDOR.Cid
             if (tok != null && tok.Length > 3)
             {
                 // Logging is enabled only by exactly "1"; any other fourth token turns it off.
-                _enablefilelog = tok[3] == "1" ? true : false;
+                _enablefilelog = tok[3] == "1";
             }
         }
 
@@ -1201,9 +1199,9 @@ namespace TORRIDOR.Cid
         {
             byte[] outmsg = null;
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 return err;
             }
@@ -1223,7 +1221,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1234,7 +1232,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             return err;
         }
@@ -1257,9 +1255,9 @@ namespace TORRIDOR.Cid
             int sw2 = 0;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 return err;
             }
@@ -1305,7 +1303,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1316,7 +1314,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             return err;
         }
@@ -1337,9 +1335,9 @@ namespace TORRIDOR.Cid
             int sw2 = 0;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 return err;
             }
@@ -1370,7 +1368,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1381,7 +1379,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             return err;
         }
@@ -1402,9 +1400,9 @@ namespace TORRIDOR.Cid
             int sw2 = 0;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 key = null;
                 return err;
@@ -1432,7 +1430,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1443,7 +1441,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             key = outmsg;
 
@@ -1467,9 +1465,9 @@ namespace TORRIDOR.Cid
             int sw2 = 0;
             
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 key = null;
                 return err;
@@ -1506,7 +1504,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1517,7 +1515,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             key = outmsg;
 
@@ -1534,9 +1532,9 @@ namespace TORRIDOR.Cid
             byte[] outmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 pCardInfo = null;
                 return err;
@@ -1561,7 +1559,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1572,7 +1570,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             pCardInfo = outmsg;
 
@@ -1587,9 +1585,9 @@ namespace TORRIDOR.Cid
             byte[] outmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 return err;
             }
@@ -1610,7 +1608,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1621,7 +1619,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             return err;
         }
@@ -1642,9 +1640,9 @@ namespace TORRIDOR.Cid
             byte[] outmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 pRequest = null;
                 return err;
@@ -1672,7 +1670,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1683,7 +1681,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             pRequest = outmsg;
 
@@ -1701,9 +1699,9 @@ namespace TORRIDOR.Cid
             byte[] outmsg = null;
 
             // 카드 전산기 사용 체크
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                err = 0x8010000B;	// ACTIVE SESSION EXISTS
+                err = (uint)Errors.ErrBusy;	// ACTIVE SESSION EXISTS
 
                 pResult = null;
                 return err;
@@ -1726,7 +1724,7 @@ namespace TORRIDOR.Cid
             }
             catch (Exception e)
             {
-                err = 0x80100001;
+                err = (uint)Errors.ErrFatal;
                 MessageBox.Show(e.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -1737,7 +1735,7 @@ namespace TORRIDOR.Cid
 
         __catch:
             // 카드 전산기 사용 상태 해제
-            _isready = 0;
+            _busy = 0;
 
             pResult = outmsg;
 

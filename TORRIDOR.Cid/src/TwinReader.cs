@@ -220,7 +220,7 @@ namespace TORRIDOR.Cid
 
         private IntPtr hContext = IntPtr.Zero; // PC/SC resource manager handle
         private IntPtr hCard = IntPtr.Zero; // PC/SC card handle
-        private Int32 nProtocol = 1; // protocol (SCARD_PROTOCOL_T0)
+        private Int32 nProtocol = (int)Native.CardProtocols.T0; // protocol (SCARD_PROTOCOL_T0)
         private List<string> values = new List<string>(); // 卡内容参数
 
         private string _readername = ""; // 当前操作的读卡器
@@ -350,7 +350,7 @@ namespace TORRIDOR.Cid
             set { _receivetimeout = (value > 0 && value < 180) ? value : 5; }
         }
 
-        private int _isready;
+        private int _busy;
         /// <summary>
         /// 指示是否处于空闲状态
         /// </summary>
@@ -358,7 +358,7 @@ namespace TORRIDOR.Cid
         {
             get
             {
-                return _isready == 0;
+                return _busy == 0;
             }
         }
 
@@ -411,7 +411,7 @@ namespace TORRIDOR.Cid
             // 连接阅读器
             Int32 ActiveProtocol = 0;
             err = Native.Connect(hContext, _readername, ref this.hCard, ref ActiveProtocol);
-            if (err == 0 || err == 0x80100069) // SCARD_S_SUCCESS, SCARD_W_REMOVED_CARD
+            if (err == 0 || err == (uint)Errors.ErrNoCard) // SCARD_S_SUCCESS, SCARD_W_REMOVED_CARD
             {
                 // 保存连接协议
                 nProtocol = ActiveProtocol;
@@ -427,7 +427,7 @@ namespace TORRIDOR.Cid
         /// <returns></returns>
         private UInt32 Disconnect()
         {
-            IntPtr err = IntPtr.Zero;
+            IntPtr result = IntPtr.Zero;
             if (hCard != IntPtr.Zero)
             {
                 IntPtr nDisposition = (IntPtr)2; // SCARD_UNLOAD_CARD
@@ -436,11 +436,11 @@ namespace TORRIDOR.Cid
                 Native.SCardEndTransaction(hCard, nDisposition);
 
                 // 断开卡
-                err = Native.SCardDisconnect(hCard, nDisposition);
-                if (err == IntPtr.Zero)
+                result = Native.SCardDisconnect(hCard, nDisposition);
+                if (result == IntPtr.Zero)
                     hCard = IntPtr.Zero;
             }
-            return (uint)err.ToInt32();
+            return (uint)result.ToInt32();
         }
 
         /// <summary>
@@ -526,9 +526,9 @@ namespace TORRIDOR.Cid
             // 如果成功则判断卡片状态
             if (nReaderStatus == IntPtr.Zero)
             {
-                if ((sta[0].dwEventState & 0x10) == 0x10) // SCARD_STATE_EMPTY
+                if ((sta[0].dwEventState & (nint)Native.CardState.Empty) == (nint)Native.CardState.Empty) // SCARD_STATE_EMPTY
                     ret = States.Ejected;
-                else if ((sta[0].dwEventState & 0x20) == 0x20) // SCARD_STATE_PRESENT
+                else if ((sta[0].dwEventState & (nint)Native.CardState.Present) == (nint)Native.CardState.Present) // SCARD_STATE_PRESENT
                     ret = States.Inserted;
                 else
                     ret = States.NoReader;
@@ -550,13 +550,13 @@ namespace TORRIDOR.Cid
             Byte[] swbuff = null;
             uint ret = 0;
             int le = 0;
-            int mnLimited = 5;
+            int offset = 5;
             byte BHi = 0;
             byte BLo = 0;
             //这是个同步锁，用于确认来自多个线程的数据解释操作只能一个进行
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
-                return 0x8010000B; // SCARD_E_SHARING_VIOLATION
+                return (uint)Errors.ErrBusy; // SCARD_E_SHARING_VIOLATION
             }
 
             try
@@ -579,8 +579,8 @@ namespace TORRIDOR.Cid
                         for (byte i = 0; i < 60; i++)
                         {
                             inbuff = null; le = 0xFF;
-                            BHi = (byte)(mnLimited / 256);
-                            BLo = (byte)(mnLimited % 256);
+                            BHi = (byte)(offset / 256);
+                            BLo = (byte)(offset % 256);
                             ret = Transmit(new byte[] { 0x00, 0xB0, BHi, BLo }, null, ref le, out inbuff, out swbuff); //读图象 
                             while (ret == 0 && swbuff[0] == 0x6C)				//重发命令
                             {
@@ -600,7 +600,7 @@ namespace TORRIDOR.Cid
                             {
                                 break;
                             }
-                            mnLimited += le;
+                            offset += le;
                         }
                         _picturedata = ms.ToArray();
                     }
@@ -609,15 +609,15 @@ namespace TORRIDOR.Cid
             }
             catch (Exception ex)
             {
-                ret = 0x80100001; // SCARD_F_INTERNAL_ERROR
+                ret = (uint)Errors.ErrFatal; // SCARD_F_INTERNAL_ERROR
                 MessageBox.Show(ex.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
                 Disconnect(); // also after a failed transmit or an exception: releases the card and its transaction
-                _isready = 0;
+                _busy = 0;
             }
-            return (uint)ret;
+            return ret;
         }
 
         /// <summary>
@@ -629,16 +629,16 @@ namespace TORRIDOR.Cid
             Byte[] swbuff = null;
             uint ret = 0;
             int le = 0;
-            int mnLimited = 5;
+            int offset = 5;
             byte BHi = 0;
             byte BLo = 0;
             MemoryStream ms = new MemoryStream();
 
             //这是个同步锁，用于确认来自多个线程的数据解释操作只能一个进行
-            if (Interlocked.CompareExchange(ref _isready, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             {
                 ms.Dispose();
-                return 0x8010000B; // SCARD_E_SHARING_VIOLATION
+                return (uint)Errors.ErrBusy; // SCARD_E_SHARING_VIOLATION
             }
             try
             {
@@ -655,8 +655,8 @@ namespace TORRIDOR.Cid
                     for (byte i = 0; i < 3; i++)
                     {
                         inbuff = null; le = 0xFF;
-                        BHi = (byte)(mnLimited / 256);
-                        BLo = (byte)(mnLimited % 256);
+                        BHi = (byte)(offset / 256);
+                        BLo = (byte)(offset % 256);
                         ret = Transmit(new byte[] { 0x00, 0xB0, BHi, BLo }, null, ref le, out inbuff, out swbuff); //读文本 
                         while (ret == 0 && swbuff[0] == 0x6C)				//重发命令
                         {
@@ -676,7 +676,7 @@ namespace TORRIDOR.Cid
                         {
                             break;
                         }
-                        mnLimited += le;
+                        offset += le;
                     }
                 }
 
@@ -703,17 +703,17 @@ namespace TORRIDOR.Cid
             }
             catch (Exception ex)
             {
-                ret = 0x80100001; // SCARD_F_INTERNAL_ERROR
+                ret = (uint)Errors.ErrFatal; // SCARD_F_INTERNAL_ERROR
                 MessageBox.Show(ex.ToString(), "TORRIDOR.Cid.dll", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
                 Disconnect(); // also after a failed transmit or an exception: releases the card and its transaction
-                _isready = 0;
+                _busy = 0;
             }
 
             ms.Dispose();
-            return (uint)ret;
+            return ret;
         }
 
         public DialogResult SettingsShow()
