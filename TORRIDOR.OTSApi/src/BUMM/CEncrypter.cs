@@ -211,10 +211,10 @@ namespace TORRIDOR.OTSApi.BUMM
             };
 
             string lSerData = JsonConvert.SerializeObject(new SecureData { dstAcntNo = pReq.dstAcntNo, dstMsisdn = pReq.dstMsisdn, srcAcntNo = pReq.srcAcntNo, srcMsisdn = pReq.srcMsisdn, newPinPass1 = pReq.newPinPass1, newPinPass2 = pReq.newPinPass2, loginName = pReq.loginName, pass = pReq.pass, pin = pReq.pin, pinEnc = pReq.pinEnc, tan = pReq.tan, traceNo = pReq.traceNo }, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-            string lHashData = pReq.traceNo;
+            string lSeedKey = pReq.traceNo;
 
-            lReq.SD = Convert.ToBase64String(CApi.Encrypt1(Encoding.UTF8.GetBytes(lSerData), lHashData));
-            lReq.EK = Convert.ToBase64String(CApi.Encrypt2(Encoding.ASCII.GetBytes(lHashData), CApi.gPbKA));
+            lReq.SD = Convert.ToBase64String(CApi.Encrypt1(Encoding.UTF8.GetBytes(lSerData), lSeedKey));
+            lReq.EK = Convert.ToBase64String(CApi.Encrypt2(Encoding.ASCII.GetBytes(lSeedKey), CApi.gPbKA));
             lReq.SG = Convert.ToBase64String(CApi.Hash(Encoding.UTF8.GetBytes(lSerData)));
 
             return lReq;
@@ -300,10 +300,10 @@ namespace TORRIDOR.OTSApi.BUMM
             };
 
             string lSerData = JsonConvert.SerializeObject(new SecureData { dstAcntNo = pReq.dstAcntNo, dstMsisdn = pReq.dstMsisdn, srcAcntNo = pReq.srcAcntNo, srcMsisdn = pReq.srcMsisdn, pin = pReq.pin, tan = pReq.tan, track2 = pReq.track2, traceNo = pReq.traceNo }, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-            string lHashData = pReq.traceNo;
+            string lSeedKey = pReq.traceNo;
 
-            lReq.SD = Convert.ToBase64String(CApi.Encrypt1(Encoding.UTF8.GetBytes(lSerData), lHashData));
-            lReq.EK = Convert.ToBase64String(CApi.Encrypt2(Encoding.ASCII.GetBytes(lHashData), CApi.gPbKA));
+            lReq.SD = Convert.ToBase64String(CApi.Encrypt1(Encoding.UTF8.GetBytes(lSerData), lSeedKey));
+            lReq.EK = Convert.ToBase64String(CApi.Encrypt2(Encoding.ASCII.GetBytes(lSeedKey), CApi.gPbKA));
             lReq.SG = Convert.ToBase64String(CApi.Hash(Encoding.UTF8.GetBytes(lSerData)));
 
             return lReq;
