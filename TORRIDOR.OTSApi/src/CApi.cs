@@ -220,8 +220,8 @@ namespace TORRIDOR.OTSApi
             using (MemoryStream ms = new MemoryStream())
             {
                 byte[] IV = new byte[] { 0xA1, 0xE2, 0xD5, 0xFE, 0xDA, 0x52, 0x0A, 0x8F, 0x8A, 0x19, 0xAA, 0xBB, 0x0A, 0xD0, 0x55, 0xAC };
-                AesCryptoServiceProvider RMCrypto = new AesCryptoServiceProvider() { Mode = System.Security.Cryptography.CipherMode.CBC, Padding = System.Security.Cryptography.PaddingMode.PKCS7 };
-                ICryptoTransform encTransform = RMCrypto.CreateEncryptor(keyBytes, IV);
+                AesCryptoServiceProvider aesCrypto = new AesCryptoServiceProvider() { Mode = System.Security.Cryptography.CipherMode.CBC, Padding = System.Security.Cryptography.PaddingMode.PKCS7 };
+                ICryptoTransform encTransform = aesCrypto.CreateEncryptor(keyBytes, IV);
                 CryptoStream encryptStream = new CryptoStream(ms, encTransform, CryptoStreamMode.Write);
                 encryptStream.Write(data, 0, data.Length);
                 encryptStream.FlushFinalBlock();
@@ -244,10 +244,10 @@ namespace TORRIDOR.OTSApi
                 byte[] IV = new byte[] { 0xA1, 0xE2, 0xD5, 0xFE, 0xDA, 0x52, 0x0A, 0x8F, 0x8A, 0x19, 0xAA, 0xBB, 0x0A, 0xD0, 0x55, 0xAC };
                 RijndaelManaged RMCrypto = new RijndaelManaged() { Mode = CipherMode.CBC, Padding = PaddingMode.PKCS7 };
                 ICryptoTransform decTransform = RMCrypto.CreateDecryptor(keyBytes, IV);
-                CryptoStream encryptStream = new CryptoStream(ms, decTransform, CryptoStreamMode.Write);
-                encryptStream.Write(data, 0, data.Length);
-                encryptStream.FlushFinalBlock();
-                encryptStream.Close();
+                CryptoStream decryptStream = new CryptoStream(ms, decTransform, CryptoStreamMode.Write);
+                decryptStream.Write(data, 0, data.Length);
+                decryptStream.FlushFinalBlock();
+                decryptStream.Close();
                 decrypted = ms.ToArray();
             }
 
