@@ -106,12 +106,12 @@ namespace TORRIDOR.OTSApi
 
             try
             {
-                string pJsonReq = JsonConvert.SerializeObject(pReq, Formatting.Indented, new JsonSerializerSettings
+                string jsonReq = JsonConvert.SerializeObject(pReq, Formatting.Indented, new JsonSerializerSettings
                 {
                     NullValueHandling = NullValueHandling.Ignore
                 });
 
-                byte[] arrData = Encoding.UTF8.GetBytes(pJsonReq);
+                byte[] arrData = Encoding.UTF8.GetBytes(jsonReq);
                 if (!gUrlOts.EndsWith("/")) gUrlOts += "/";
 
                 System.Net.HttpWebRequest wRequest;

@@ -137,7 +137,7 @@ namespace TORRIDOR.OTSApi.MAPI
 
         private static Response SendRequest(Header header, Request pReq, ref string resJson, bool pShowMessege = true, int pTimeOut = 0)
         {
-            Result pResult = new Result();
+            Result result = new Result();
             Response response = new Response();
 
             try
@@ -145,17 +145,17 @@ namespace TORRIDOR.OTSApi.MAPI
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(CEncrypter.Encrypt(pReq), Formatting.Indented,
                     new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-                pResult = CApi.SendRequest(ref header, json, pTimeOut);
-                if (pResult.retType == 0)
+                result = CApi.SendRequest(ref header, json, pTimeOut);
+                if (result.retType == 0)
                 {
-                    resJson = pResult.retDesc;
+                    resJson = result.retDesc;
                     response = JsonConvert.DeserializeObject<Response>(resJson,
                         new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
                 }
                 else
                 {
-                    response.responseCode = Func.ToStr(pResult.retType);
-                    response.responseDesc = pResult.retDesc;
+                    response.responseCode = Func.ToStr(result.retType);
+                    response.responseDesc = result.retDesc;
                 }
 
             }

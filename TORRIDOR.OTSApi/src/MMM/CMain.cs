@@ -14,7 +14,7 @@ namespace TORRIDOR.OTSApi.MMM
             Header header = new Header { PV = "01", TT = "200", RS = "00" };
             try
             {
-                Response pResponse = new Response();
+                Response response = new Response();
 
                 RequestConn request = new RequestConn();
                 request.TC = "1500";
@@ -23,16 +23,16 @@ namespace TORRIDOR.OTSApi.MMM
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(request, Formatting.Indented,
                     new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-                Result pResult = CApi.SendRequest(ref header, json, pTimeOut);
-                if (pResult.retType == 0)
+                Result result = CApi.SendRequest(ref header, json, pTimeOut);
+                if (result.retType == 0)
                 {
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    pResponse = serializer.Deserialize<Response>(pResult.retDesc);
-                    if (pResponse.RC == "0") retVal = true;
+                    response = serializer.Deserialize<Response>(result.retDesc);
+                    if (response.RC == "0") retVal = true;
                     else if (pShowMessege == true)
-                        MessageBox.Show(pResponse.RC + ": " + pResponse.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(response.RC + ": " + response.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
-                else if (pShowMessege == true) MessageBox.Show(pResult.retDesc, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                else if (pShowMessege == true) MessageBox.Show(result.retDesc, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
             }
             catch (Exception ex)
@@ -56,17 +56,17 @@ namespace TORRIDOR.OTSApi.MMM
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(CEncrypter.EncryptLogin(pReq), Formatting.Indented,
                     new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-                Response pResponse = new Response();
-                Result pResult = CApi.SendRequest(ref header, json, 0);
-                if (pResult.retType == 0)
+                Response response = new Response();
+                Result result = CApi.SendRequest(ref header, json, 0);
+                if (result.retType == 0)
                 {
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    pResponse = serializer.Deserialize<Response>(pResult.retDesc);
-                    if (pResponse.RC == "0") retVal = true;
+                    response = serializer.Deserialize<Response>(result.retDesc);
+                    if (response.RC == "0") retVal = true;
                     else
-                        MessageBox.Show(pResponse.RC + ": " + pResponse.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(response.RC + ": " + response.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
-                else MessageBox.Show(pResult.retDesc, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                else MessageBox.Show(result.retDesc, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
             }
             catch (Exception ex)
@@ -88,23 +88,23 @@ namespace TORRIDOR.OTSApi.MMM
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(CEncrypter.EncryptSell(pReq), Formatting.Indented,
                     new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-                ResponseSell pResponse = new ResponseSell();
+                ResponseSell response = new ResponseSell();
                 retVal = CApi.SendRequest(ref header, json, 0);
                 if (retVal.retType == 0)
                 {
                     resJson = retVal.retDesc;
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    pResponse = serializer.Deserialize<ResponseSell>(resJson);
-                    if (pResponse.RC == "0")
+                    response = serializer.Deserialize<ResponseSell>(resJson);
+                    if (response.RC == "0")
                     {
                         if (pShowMessege == true)
-                            MessageBox.Show("Гүйлгээ амжилттай." + Environment.NewLine + "Гүйлгээний дугаар: " + pResponse.RN, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            MessageBox.Show("Гүйлгээ амжилттай." + Environment.NewLine + "Гүйлгээний дугаар: " + response.RN, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     else
                     {
-                        retVal = new Result(Func.ToInt(pResponse.RC), pResponse.RD);
+                        retVal = new Result(Func.ToInt(response.RC), response.RD);
                         if (pShowMessege == true)
-                            MessageBox.Show("Гүйлгээ амжилтгүй." + Environment.NewLine + "Гүйлгээний хариу: " + pResponse.RC + ": " + pResponse.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show("Гүйлгээ амжилтгүй." + Environment.NewLine + "Гүйлгээний хариу: " + response.RC + ": " + response.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
                 else if (pShowMessege == true) MessageBox.Show(retVal.retDesc, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -130,23 +130,23 @@ namespace TORRIDOR.OTSApi.MMM
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(CEncrypter.EncryptRefund(pReq), Formatting.Indented,
                     new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-                ResponseRefund pResponse = new ResponseRefund();
+                ResponseRefund response = new ResponseRefund();
                 retVal = CApi.SendRequest(ref header, json, 0);
                 if (retVal.retType == 0)
                 {
                     resJson = retVal.retDesc;
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    pResponse = serializer.Deserialize<ResponseRefund>(resJson);
-                    if (pResponse.RC == "0")
+                    response = serializer.Deserialize<ResponseRefund>(resJson);
+                    if (response.RC == "0")
                     {
                         if (pShowMessege == true)
-                            MessageBox.Show("Гүйлгээ амжилттай." + Environment.NewLine + "Гүйлгээний дугаар: " + pResponse.RN, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            MessageBox.Show("Гүйлгээ амжилттай." + Environment.NewLine + "Гүйлгээний дугаар: " + response.RN, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     else
                     {
-                        retVal = new Result(Func.ToInt(pResponse.RC), pResponse.RD);
+                        retVal = new Result(Func.ToInt(response.RC), response.RD);
                         if (pShowMessege == true)
-                            MessageBox.Show("Гүйлгээ амжилтгүй." + Environment.NewLine + "Гүйлгээний хариу: " + pResponse.RC + ": " + pResponse.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show("Гүйлгээ амжилтгүй." + Environment.NewLine + "Гүйлгээний хариу: " + response.RC + ": " + response.RD, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
                 else if (pShowMessege == true) MessageBox.Show(retVal.retDesc, CApi.gAppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
