@@ -317,16 +317,16 @@ namespace TORRIDOR.OTSApi
 
         private void Deserialize(string pJson)
         {
-            var dr = JsonConvert.DeserializeObject<BUMM.TT1219Res>(pJson, new JsonSerializerSettings
+            var response = JsonConvert.DeserializeObject<BUMM.TT1219Res>(pJson, new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Ignore
             });
             DataSet ds = new DataSet();
-            for (int i = 0; i < dr.responseData.Count; i++)
+            for (int i = 0; i < response.responseData.Count; i++)
             {
-                var dat = ToDataTable<BUMM.ParamData>(dr.responseData[i].paramData);
-                dat.TableName = dr.responseData[i].paramName;
-                ds.Tables.Add(dat);
+                var table = ToDataTable<BUMM.ParamData>(response.responseData[i].paramData);
+                table.TableName = response.responseData[i].paramName;
+                ds.Tables.Add(table);
             }
         }
 

@@ -16,7 +16,7 @@ namespace TORRIDOR.OTSApi.MM
         public static Result LoginCust(Request pReq, ref Response pRes)
         {
             Result retVal = new Result();
-            var jHeader = new Header { PV = "03", TT = "1000", RS = "00" };
+            var header = new Header { PV = "03", TT = "1000", RS = "00" };
             try
             {
                 string jsonData = JsonConvert.SerializeObject(CEncrypter.EncryptLogin(pReq), Formatting.Indented, new JsonSerializerSettings
@@ -24,7 +24,7 @@ namespace TORRIDOR.OTSApi.MM
                     NullValueHandling = NullValueHandling.Ignore
                 });
 
-                retVal = CApi.SendRequest(ref jHeader, jsonData);
+                retVal = CApi.SendRequest(ref header, jsonData);
                 if (retVal.retType == 0)
                 {
                     pRes = new JavaScriptSerializer().Deserialize<Response>(retVal.retDesc);
