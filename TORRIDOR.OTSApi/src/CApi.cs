@@ -106,12 +106,12 @@ namespace TORRIDOR.OTSApi
 
             try
             {
-                string pJsonReq = JsonConvert.SerializeObject(pReq, Formatting.Indented, new JsonSerializerSettings
+                string jsonReq = JsonConvert.SerializeObject(pReq, Formatting.Indented, new JsonSerializerSettings
                 {
                     NullValueHandling = NullValueHandling.Ignore
                 });
 
-                byte[] arrData = Encoding.UTF8.GetBytes(pJsonReq);
+                byte[] arrData = Encoding.UTF8.GetBytes(jsonReq);
                 if (!gUrlOts.EndsWith("/")) gUrlOts += "/";
 
                 System.Net.HttpWebRequest wRequest;
@@ -220,8 +220,8 @@ namespace TORRIDOR.OTSApi
             using (MemoryStream ms = new MemoryStream())
             {
                 byte[] IV = new byte[] { 0xA1, 0xE2, 0xD5, 0xFE, 0xDA, 0x52, 0x0A, 0x8F, 0x8A, 0x19, 0xAA, 0xBB, 0x0A, 0xD0, 0x55, 0xAC };
-                AesCryptoServiceProvider RMCrypto = new AesCryptoServiceProvider() { Mode = System.Security.Cryptography.CipherMode.CBC, Padding = System.Security.Cryptography.PaddingMode.PKCS7 };
-                ICryptoTransform encTransform = RMCrypto.CreateEncryptor(keyBytes, IV);
+                AesCryptoServiceProvider aesCrypto = new AesCryptoServiceProvider() { Mode = System.Security.Cryptography.CipherMode.CBC, Padding = System.Security.Cryptography.PaddingMode.PKCS7 };
+                ICryptoTransform encTransform = aesCrypto.CreateEncryptor(keyBytes, IV);
                 CryptoStream encryptStream = new CryptoStream(ms, encTransform, CryptoStreamMode.Write);
                 encryptStream.Write(data, 0, data.Length);
                 encryptStream.FlushFinalBlock();
@@ -244,10 +244,10 @@ namespace TORRIDOR.OTSApi
                 byte[] IV = new byte[] { 0xA1, 0xE2, 0xD5, 0xFE, 0xDA, 0x52, 0x0A, 0x8F, 0x8A, 0x19, 0xAA, 0xBB, 0x0A, 0xD0, 0x55, 0xAC };
                 RijndaelManaged RMCrypto = new RijndaelManaged() { Mode = CipherMode.CBC, Padding = PaddingMode.PKCS7 };
                 ICryptoTransform decTransform = RMCrypto.CreateDecryptor(keyBytes, IV);
-                CryptoStream encryptStream = new CryptoStream(ms, decTransform, CryptoStreamMode.Write);
-                encryptStream.Write(data, 0, data.Length);
-                encryptStream.FlushFinalBlock();
-                encryptStream.Close();
+                CryptoStream decryptStream = new CryptoStream(ms, decTransform, CryptoStreamMode.Write);
+                decryptStream.Write(data, 0, data.Length);
+                decryptStream.FlushFinalBlock();
+                decryptStream.Close();
                 decrypted = ms.ToArray();
             }
 
@@ -317,16 +317,16 @@ namespace TORRIDOR.OTSApi
 
         private void Deserialize(string pJson)
         {
-            var dr = JsonConvert.DeserializeObject<BUMM.TT1219Res>(pJson, new JsonSerializerSettings
+            var response = JsonConvert.DeserializeObject<BUMM.TT1219Res>(pJson, new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Ignore
             });
             DataSet ds = new DataSet();
-            for (int i = 0; i < dr.responseData.Count; i++)
+            for (int i = 0; i < response.responseData.Count; i++)
             {
-                var dat = ToDataTable<BUMM.ParamData>(dr.responseData[i].paramData);
-                dat.TableName = dr.responseData[i].paramName;
-                ds.Tables.Add(dat);
+                var table = ToDataTable<BUMM.ParamData>(response.responseData[i].paramData);
+                table.TableName = response.responseData[i].paramName;
+                ds.Tables.Add(table);
             }
         }
 
