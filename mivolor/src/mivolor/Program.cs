@@ -395,21 +395,21 @@ namespace mivolor
         /// </summary>
         private static void SetErrorInResponse(XElement Response, int hardCode, int softCode, string text)
         {
-            XAttribute hc = Response.Attribute("hardErrorCode");
-            if (hc == null)
+            XAttribute attribute = Response.Attribute("hardErrorCode");
+            if (attribute == null)
                 Response.Add(new XAttribute("hardErrorCode", hardCode));
             else
-                hc.SetValue(hardCode);
-            hc = Response.Attribute("softErrorCode");
-            if (hc == null)
+                attribute.SetValue(hardCode);
+            attribute = Response.Attribute("softErrorCode");
+            if (attribute == null)
                 Response.Add(new XAttribute("softErrorCode", softCode));
             else
-                hc.SetValue(softCode);
-            hc = Response.Attribute("errorText");
-            if (hc == null)
+                attribute.SetValue(softCode);
+            attribute = Response.Attribute("errorText");
+            if (attribute == null)
                 Response.Add(new XAttribute("errorText", text));
             else
-                hc.SetValue(text);
+                attribute.SetValue(text);
         }
     }
 }
