@@ -346,13 +346,13 @@ namespace mivolor
         private static string Operation(bool Void, bool PayBio, XElement AUTHOPERATION, XElement AUTHOPERATION_res)
         {
             XAttribute value = AUTHOPERATION.Attribute("value");
-            decimal _value = 0.0M;
-            if (value != null && !Decimal.TryParse(value.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out _value))
+            decimal amount = 0.0M;
+            if (value != null && !Decimal.TryParse(value.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
                 return "Wrong value of value attribute";
 
-            if (_value >= 0.0M)
+            if (amount >= 0.0M)
             {
-                string Error = lowLvl.Purchase(_value);
+                string Error = lowLvl.Purchase(amount);
                 if (Error != "")
                     return Error;
                 // The RRN is stored in the reply with the "RRN=" prefix so ExtractRRN can find it
