@@ -22,11 +22,11 @@ namespace mivolor
         public static bool IsOk(this ResponseCodes value)
         {
             var field = typeof(ResponseCodes).GetField(value.ToString());
-            var isOkPropertyAttributes = field == null ? null : (IsOkAttribute)Attribute.GetCustomAttribute(
+            var isOkAttribute = field == null ? null : (IsOkAttribute)Attribute.GetCustomAttribute(
                 field,
                 typeof(IsOkAttribute));
 
-            return isOkPropertyAttributes != null && isOkPropertyAttributes.IsOkProperty;
+            return isOkAttribute != null && isOkAttribute.IsOkProperty;
         }
     }
 }
