@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Xml.Linq;
 using JsonFormatter;
 using Serilog;
@@ -34,7 +35,7 @@ namespace mivolor
             string _Port = Parameters?.Element("Port")?.Value;
             if (String.IsNullOrEmpty(_Port)) throw new Exception("Driver settings madatory parameter Port is empty or absent");
             int Port;
-            if (!Int32.TryParse(_Port, out Port) || Port < 0 || Port > 65535)
+            if (!Int32.TryParse(_Port, out Port) || Port < IPEndPoint.MinPort || Port > IPEndPoint.MaxPort)
                 throw new Exception("Driver settings parameter Port has invalid value " + _Port);
             // UseSSL defaults to on. Only an integer turns it off, with 0; any other or unparsable
             // value leaves it on.

@@ -29,7 +29,7 @@ namespace mivolor
             // 0..65535.
             int Port = 1220;
             int ParsedPort;
-            if (args.Length > 0 && Int32.TryParse(args[0], out ParsedPort) && ParsedPort >= 0 && ParsedPort <= 65535)
+            if (args.Length > 0 && Int32.TryParse(args[0], out ParsedPort) && ParsedPort >= IPEndPoint.MinPort && ParsedPort <= IPEndPoint.MaxPort)
                 Port = ParsedPort;
 
             string fileName = Assembly.GetExecutingAssembly().Location;
