@@ -29,7 +29,7 @@ namespace mivolor
             // 0..65535.
             int Port = 1220;
             int ParsedPort;
-            if (args.Length > 0 && Int32.TryParse(args[0], out ParsedPort) && ParsedPort >= 0 && ParsedPort <= 65535)
+            if (args.Length > 0 && Int32.TryParse(args[0], out ParsedPort) && ParsedPort >= IPEndPoint.MinPort && ParsedPort <= IPEndPoint.MaxPort)
                 Port = ParsedPort;
 
             string fileName = Assembly.GetExecutingAssembly().Location;
@@ -346,13 +346,13 @@ namespace mivolor
         private static string Operation(bool Void, bool PayBio, XElement AUTHOPERATION, XElement AUTHOPERATION_res)
         {
             XAttribute value = AUTHOPERATION.Attribute("value");
-            decimal _value = 0.0M;
-            if (value != null && !Decimal.TryParse(value.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out _value))
+            decimal amount = 0.0M;
+            if (value != null && !Decimal.TryParse(value.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
                 return "Wrong value of value attribute";
 
-            if (_value >= 0.0M)
+            if (amount >= 0.0M)
             {
-                string Error = lowLvl.Purchase(_value);
+                string Error = lowLvl.Purchase(amount);
                 if (Error != "")
                     return Error;
                 // The RRN is stored in the reply with the "RRN=" prefix so ExtractRRN can find it
@@ -395,21 +395,21 @@ namespace mivolor
         /// </summary>
         private static void SetErrorInResponse(XElement Response, int hardCode, int softCode, string text)
         {
-            XAttribute hc = Response.Attribute("hardErrorCode");
-            if (hc == null)
+            XAttribute attribute = Response.Attribute("hardErrorCode");
+            if (attribute == null)
                 Response.Add(new XAttribute("hardErrorCode", hardCode));
             else
-                hc.SetValue(hardCode);
-            hc = Response.Attribute("softErrorCode");
-            if (hc == null)
+                attribute.SetValue(hardCode);
+            attribute = Response.Attribute("softErrorCode");
+            if (attribute == null)
                 Response.Add(new XAttribute("softErrorCode", softCode));
             else
-                hc.SetValue(softCode);
-            hc = Response.Attribute("errorText");
-            if (hc == null)
+                attribute.SetValue(softCode);
+            attribute = Response.Attribute("errorText");
+            if (attribute == null)
                 Response.Add(new XAttribute("errorText", text));
             else
-                hc.SetValue(text);
+                attribute.SetValue(text);
         }
     }
 }
