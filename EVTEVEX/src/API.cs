@@ -23,7 +23,6 @@ namespace EVTEVEX
     {
 
         private static bool flagLog = true ;
-        private static int gg = 0;
 
         private Device dev;
         private CardHost card;
@@ -1288,8 +1287,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -1450,8 +1447,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -1602,8 +1597,6 @@ namespace EVTEVEX
                     response.code = pos.ResponseCode;
                     if (pos.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pos.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pos.PAN),
@@ -1659,7 +1652,6 @@ namespace EVTEVEX
 
         bool setTermNo(string TermNo)
         {
-            Response response = new Response();
             PAXRequest1 pAXReq1 = new PAXRequest1();
 
             pAXReq1.Amount = CUtil.GetBytes(TermNo.PadRight(12, '0'));
@@ -1845,8 +1837,6 @@ namespace EVTEVEX
                     {
                         if (pAXResponse2.ResponseCode == 0)
                         {
-                            string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                             ResponsePurchase responsePurchase = new ResponsePurchase()
                             {
                                 PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -1935,8 +1925,6 @@ namespace EVTEVEX
                     {
                         if (pAXResponse2.ResponseCode == 0)
                         {
-                            string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                             ResponsePurchase responsePurchase = new ResponsePurchase()
                             {
                                 PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2118,8 +2106,6 @@ namespace EVTEVEX
                         response.code = pAXResponse2.ResponseCode;
                         if (pAXResponse2.ResponseCode == 0)
                         {
-                            string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                             ResponsePurchase responsePurchase = new ResponsePurchase()
                             {
                                 PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2248,8 +2234,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2366,8 +2350,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2446,8 +2428,6 @@ namespace EVTEVEX
                 PAXResponse2 pAXResponse2 = dev.Send3(6040, pAXRequest1);
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                     ResponsePurchase responsePurchase = new ResponsePurchase()
                     {
                         PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2557,8 +2537,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2924,8 +2902,6 @@ namespace EVTEVEX
                         response.code = pAXResponse2.ResponseCode;
                         if (pAXResponse2.ResponseCode == 0)
                         {
-                            string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                             settle.DateTime = CUtil.GetStr(pAXResponse2.DateTime);
                             settle.merchantId = CUtil.GetStr(pAXResponse2.MerchantID);
                             settle.terminalId = CUtil.GetStr(pAXResponse2.TerminalID);
@@ -2986,11 +2962,6 @@ namespace EVTEVEX
 
                 PAXResponse1 pAXResponse1 = dev.Send1(6024, pAXRequest1);
 
-                string jsonStr = JsonConvert.SerializeObject(pAXRequest1, Formatting.None,
-                new JsonSerializerSettings
-                {
-                    NullValueHandling = NullValueHandling.Ignore
-                });
                 if (pAXResponse1.ResponseCode == 0)
                 {
                     byte[] bytes = card.Send(pAXResponse1.Data, pAXResponse1.DataSize);
@@ -3007,12 +2978,8 @@ namespace EVTEVEX
 
                     response.code = pAXResponse2.ResponseCode;
 
-                    string binStr = Convert.ToBase64String(pAXResponse2.ExtraData, 0, 256);
-
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -3103,12 +3070,8 @@ namespace EVTEVEX
 
                     response.code = pAXResponse2.ResponseCode;
 
-                    string binStr = Convert.ToBase64String(pAXResponse2.ExtraData, 0, 256);
-
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -3182,7 +3145,6 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    string amountStr = CUtil.GetStr(pAXResponse2.Amount);
                     ResponsePurchase responsePurchase = new ResponsePurchase()
                     {
                         PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -3233,7 +3195,6 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    string amountStr = CUtil.GetStr(pAXResponse2.Amount);
                     ResponsePurchase responsePurchase = new ResponsePurchase()
                     {
                         PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -3316,8 +3277,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -3864,7 +3823,6 @@ namespace EVTEVEX
                     System.Buffer.BlockCopy(pAX7000.Amount, 0, _buffer, 1, 12);
                     System.Buffer.BlockCopy(pAX7000.Currency, 0, _buffer, 13, 3);
                     System.Buffer.BlockCopy(pAX7000.QrData, 0, _buffer, 16, pAX7000.QrData.Length);
-                    OTSApi.Func.ByteToString(_buffer, 0, _buffer.Length);
 
                     //send data to pos
                     dev.Send(7000, _buffer);
@@ -4050,7 +4008,6 @@ namespace EVTEVEX
                     byte[] bufferSend = new byte[message.Code.Length + (message.Data.Length > 10 ? 10 : message.Data.Length)];
                     Buffer.BlockCopy(message.Code, 0, bufferSend, 0, 1);
                     Buffer.BlockCopy(message.Data, 0, bufferSend, 1, message.Data.Length > 10 ? 10 : message.Data.Length);
-                    OTSApi.Func.ByteToString(bufferSend, 0, bufferSend.Length);
 
                     //send data to pos
                     byte[] QrSign = dev.Send(7001, bufferSend);

@@ -146,8 +146,6 @@ namespace EVTEVEX
 
                 if (res == 0)
                 {
-                    PAXResponse2 response = (PAXResponse2)CUtil.ByteToStruct(baOut, typeof(PAXResponse2));
-
                     return (PAXResponse2)CUtil.ByteToStruct(baOut, typeof(PAXResponse2));
                 }
                 else
