@@ -3339,12 +3339,12 @@ namespace EVTEVEX
                     if (responseProfile != null)
                     {
                         option.CardHostIp = responseProfile.cardHostIp;
-                        option.CardHostPort = (int)OTSApi.Func.ToInt(responseProfile.cardHostPort);
+                        option.CardHostPort = OTSApi.Func.ToInt(responseProfile.cardHostPort);
                         OTSApi.CApi.gPbKA = option.OtsKey = responseProfile.qrHostPublicKey;
                         OTSApi.CApi.gUrlOts = option.OtsUrl = responseProfile.qrHostUrl;
-                        option.QrCheckCount = (int)OTSApi.Func.ToInt(responseProfile.qrCheckCount);
-                        option.QrCheckInterval = (int)OTSApi.Func.ToInt(responseProfile.qrCheckWaitSeconds);
-                        option.QrTimeOut = (int)OTSApi.Func.ToInt(responseProfile.qrDisplayTimeOut);
+                        option.QrCheckCount = OTSApi.Func.ToInt(responseProfile.qrCheckCount);
+                        option.QrCheckInterval = OTSApi.Func.ToInt(responseProfile.qrCheckWaitSeconds);
+                        option.QrTimeOut = OTSApi.Func.ToInt(responseProfile.qrDisplayTimeOut);
                         option.TalnevanVatPass = responseProfile.cardVatPassword;
                         option.TalnevanVatUrl = responseProfile.cardVatUrl;
                         option.TalnevanVatUser = responseProfile.cardVatUserName;
@@ -3683,7 +3683,7 @@ namespace EVTEVEX
 
                     if (pAXResponse2.ResponseCode != 0)
                     {
-                        response.code = (int)pAXResponse2.ResponseCode;
+                        response.code = pAXResponse2.ResponseCode;
                         response.message = "No transaction is available";
                         return Response2Json(response);
                     }
@@ -3745,7 +3745,7 @@ namespace EVTEVEX
 
                     if (pAXResponse2.ResponseCode != 0)
                     {
-                        response.code = (int)pAXResponse2.ResponseCode;
+                        response.code = pAXResponse2.ResponseCode;
                         response.message = "No transaction is available";
                         return Response2Json(response);
                     }
@@ -3885,7 +3885,7 @@ namespace EVTEVEX
 
                             JObject jsonPos2 = JObject.Parse(RamPos);
 
-                            response = new Response((int)OTSApi.Func.ToInt(response.code), response.message, jsonPos2);
+                            response = new Response(OTSApi.Func.ToInt(response.code), response.message, jsonPos2);
                             return Response2Json(response);
 
                         case 55: return Response2Json(new Response(55, "QR цуцлав.", data));
@@ -3916,12 +3916,12 @@ namespace EVTEVEX
 
                             JObject jsonPos = JObject.Parse(RamPos2);
 
-                            response = new Response((int)OTSApi.Func.ToInt(response.code), response.message, jsonPos);
+                            response = new Response(OTSApi.Func.ToInt(response.code), response.message, jsonPos);
                             return Response2Json(response);
                         default: return Response2Json(new Response(7001, "Гүйлгээний хариу хүлээх хугацаа дууссан тул та төлбөр төлөгсдсөн эсхийг гараар шалгана уу?", data));
                     }
                 }
-                response = new Response((int)OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc);
+                response = new Response(OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc);
             }
             catch (Exception ex)
             {
@@ -4059,12 +4059,12 @@ namespace EVTEVEX
                 {
                     switch (respons.responseCode)
                     {
-                        case "0": response = new Response((int)OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc, respons); break;
+                        case "0": response = new Response(OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc, respons); break;
                         case "41601026":
                         case "41601029":
                         case "10011":
                         default:
-                            response = new Response((int)OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc);
+                            response = new Response(OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc);
                             break;
                     }
                 }
@@ -4127,13 +4127,13 @@ namespace EVTEVEX
                                     code = vatOts.code,
                                     msg = vatOts.msg,
                                     email = vatOts.email,
-                                    isSendEmail = (int)OTSApi.Func.ToInt(vatOts.isSendEmail)
+                                    isSendEmail = OTSApi.Func.ToInt(vatOts.isSendEmail)
                                 };
 
                         }
 
                     }
-                    response = new Response((int)OTSApi.Func.ToInt(resMonpay.responseCode), resMonpay.responseDesc, vatps);
+                    response = new Response(OTSApi.Func.ToInt(resMonpay.responseCode), resMonpay.responseDesc, vatps);
                 }
                 else if (flag.Equals(2))
                 {
@@ -4326,19 +4326,19 @@ namespace EVTEVEX
         }
         private static Response Error1(PAXResponse1 response)
         {
-            return new Response((int)response.ResponseCode, CUtil.GetStr(response.ErrorMessage));
+            return new Response(response.ResponseCode, CUtil.GetStr(response.ErrorMessage));
         }
         private static Response Error2(PAXResponse2 response)
         {
-            return new Response((int)response.ResponseCode, CUtil.GetStr(response.ErrorMessage), CUtil.GetStr(response.PAN));
+            return new Response(response.ResponseCode, CUtil.GetStr(response.ErrorMessage), CUtil.GetStr(response.PAN));
         }
         private static Response ErrorPosPayment2(posPaymentResponse2 response)
         {
-            return new Response((int)response.ResponseCode, CUtil.GetStr(response.ErrorMessage), CUtil.GetStr(response.PAN));
+            return new Response(response.ResponseCode, CUtil.GetStr(response.ErrorMessage), CUtil.GetStr(response.PAN));
         }
         private static Response ErrorPosPayment1(posPaymentResponse1 response)
         {
-            return new Response((int)response.ResponseCode, CUtil.GetStr(response.ErrorMessage));
+            return new Response(response.ResponseCode, CUtil.GetStr(response.ErrorMessage));
         }
         private Response ErrorEx(Exception ex, bool withDevScrReset = true)
         {
