@@ -439,8 +439,8 @@ namespace EVTEVEX
             p.Start();
             p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
-            string std_oup = p.StandardOutput.ReadToEnd();
-            if (std_oup.Contains("exit_done"))
+            string std_out = p.StandardOutput.ReadToEnd();
+            if (std_out.Contains("exit_done"))
             {
                 response.message = "success";
                 response.code = 0;
@@ -491,8 +491,8 @@ namespace EVTEVEX
             p.Start();
             p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
-            string std_oup = p.StandardOutput.ReadToEnd();
-            if (std_oup.Contains("exit_done"))
+            string std_out = p.StandardOutput.ReadToEnd();
+            if (std_out.Contains("exit_done"))
             {
                 response.message = "success";
                 response.code = 0;
@@ -543,8 +543,8 @@ namespace EVTEVEX
             p.Start();
             p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
-            string std_oup = p.StandardOutput.ReadToEnd();
-            if (std_oup.Contains("exit_done"))
+            string std_out = p.StandardOutput.ReadToEnd();
+            if (std_out.Contains("exit_done"))
             {
                 response.message = "success";
                 response.code = 0;
@@ -595,8 +595,8 @@ namespace EVTEVEX
             p.Start();
             p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
-            string std_oup = p.StandardOutput.ReadToEnd();
-            if (std_oup.Contains("exit_done"))
+            string std_out = p.StandardOutput.ReadToEnd();
+            if (std_out.Contains("exit_done"))
             {
                 response.message = "success";
                 response.code = 0;
@@ -653,8 +653,8 @@ namespace EVTEVEX
             p.Start();
             p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
-            string std_oup = p.StandardOutput.ReadToEnd();
-            if (std_oup.Contains("exit_done"))
+            string std_out = p.StandardOutput.ReadToEnd();
+            if (std_out.Contains("exit_done"))
             {
                 response.message = "success";
                 response.code = 0;
@@ -1712,11 +1712,11 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    ResponseTermNo responseError = new ResponseTermNo()
+                    ResponseTermNo responseTermNo = new ResponseTermNo()
                     {
                         TerminalNo = CUtil.GetStr(pAXResponse2.TerminalID),
                     };
-                    response.data = responseError;
+                    response.data = responseTermNo;
                 }
                 else
                 {
@@ -1747,11 +1747,11 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    ResponseSerialNo responseError = new ResponseSerialNo()
+                    ResponseSerialNo responseSerialNo = new ResponseSerialNo()
                     {
                         SerialNo = CUtil.GetStr(pAXResponse2.VatID),
                     };
-                    response.data = responseError;
+                    response.data = responseSerialNo;
                 }
                 else
                 {
@@ -3537,9 +3537,9 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    ResponseClear responseError = new ResponseClear();
+                    ResponseClear responseClear = new ResponseClear();
 
-                    response.data = responseError;
+                    response.data = responseClear;
                     response.message = String.Format("{0} файл амжиллтай шарж дууслаа.", fileName);
                 }
                 else
@@ -3588,9 +3588,9 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    ResponseClear responseError = new ResponseClear();
+                    ResponseClear responseClear = new ResponseClear();
 
-                    response.data = responseError;
+                    response.data = responseClear;
                     response.message = String.Format("{0} файл амжиллтай шарж дууслаа.", fileName);
                 }
                 else
@@ -3638,9 +3638,9 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        ResponseClear responseError = new ResponseClear();
+                        ResponseClear responseClear = new ResponseClear();
 
-                        response.data = responseError;
+                        response.data = responseClear;
                         response.message = string.Format("{0} файл амжиллтай шарж дууслаа.", fileName);
                     }
                     else
