@@ -1260,14 +1260,14 @@ namespace EVTEVEX
                         };
                         Buffer.BlockCopy(reqBytes, 0, pAXRequest2.Data, 0, reqBytes.Length);
 
-                        PAXResponse2 pos = dev.Send2(6043, pAXRequest2);
-                        if (pos.ResponseCode == 0)
+                        PAXResponse2 logonResponse = dev.Send2(6043, pAXRequest2);
+                        if (logonResponse.ResponseCode == 0)
                         {
                             pAXResponse1 = dev.Send1(6042, pAXRequest1);
                         }
                         else
                         {
-                            response = Error2(pos);
+                            response = Error2(logonResponse);
                             DevScrReset();
                             return Response2Json(response);
                         }
@@ -1419,14 +1419,14 @@ namespace EVTEVEX
                         };
                         Buffer.BlockCopy(reqBytes, 0, pAXRequest2.Data, 0, reqBytes.Length);
 
-                        PAXResponse2 pos = dev.Send2(6045, pAXRequest2);
-                        if (pos.ResponseCode == 0)
+                        PAXResponse2 logonResponse = dev.Send2(6045, pAXRequest2);
+                        if (logonResponse.ResponseCode == 0)
                         {
                             pAXResponse1 = dev.Send1(6044, pAXRequest1);
                         }
                         else
                         {
-                            response = Error2(pos);
+                            response = Error2(logonResponse);
                             DevScrReset();
                             return Response2Json(response);
                         }
@@ -1593,25 +1593,25 @@ namespace EVTEVEX
                     };
                     Buffer.BlockCopy(reqBytes, 0, pAXRequest2.Data, 0, reqBytes.Length);
 
-                    posPaymentResponse2 pos = dev.SendPosPayment2(7101, pAXRequest2);
-                    response.code = pos.ResponseCode;
-                    if (pos.ResponseCode == 0)
+                    posPaymentResponse2 paymentResponse = dev.SendPosPayment2(7101, pAXRequest2);
+                    response.code = paymentResponse.ResponseCode;
+                    if (paymentResponse.ResponseCode == 0)
                     {
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
-                            PAN = CUtil.GetStr(pos.PAN),
-                            CardHolder = CUtil.GetStr(pos.CardHolder),
-                            Trace = CUtil.GetStr(pos.Trace),
-                            DateTime = CUtil.GetStr(pos.DateTime),
-                            Amount = CUtil.GetStr(pos.Amount),
-                            Currency = CUtil.GetStr(pos.Currency),
-                            ApprovalCode = CUtil.GetStr(pos.ApprovalCode),
-                            TerminalID = CUtil.GetStr(pos.TerminalID),
-                            MerchantID = CUtil.GetStr(pos.MerchantID),
-                            RRN = CUtil.GetStr(pos.RRN),
-                            MobileNo = CUtil.GetStr(pos.MobileNo),
-                            VatID = CUtil.GetStr(pos.VatID),
-                            ExtraData = CUtil.GetStr(pos.ExtraData),
+                            PAN = CUtil.GetStr(paymentResponse.PAN),
+                            CardHolder = CUtil.GetStr(paymentResponse.CardHolder),
+                            Trace = CUtil.GetStr(paymentResponse.Trace),
+                            DateTime = CUtil.GetStr(paymentResponse.DateTime),
+                            Amount = CUtil.GetStr(paymentResponse.Amount),
+                            Currency = CUtil.GetStr(paymentResponse.Currency),
+                            ApprovalCode = CUtil.GetStr(paymentResponse.ApprovalCode),
+                            TerminalID = CUtil.GetStr(paymentResponse.TerminalID),
+                            MerchantID = CUtil.GetStr(paymentResponse.MerchantID),
+                            RRN = CUtil.GetStr(paymentResponse.RRN),
+                            MobileNo = CUtil.GetStr(paymentResponse.MobileNo),
+                            VatID = CUtil.GetStr(paymentResponse.VatID),
+                            ExtraData = CUtil.GetStr(paymentResponse.ExtraData),
                         };
 
                         response.data = responsePurchase;
@@ -1621,13 +1621,13 @@ namespace EVTEVEX
                     {
                         ResponseError responseError = new ResponseError()
                         {
-                            responseCode = pos.ResponseCode.ToString(),
-                            dateTime = CUtil.GetStr(pos.DateTime),
-                            terminalId = CUtil.GetStr(pos.TerminalID),
-                            merchantId = CUtil.GetStr(pos.MerchantID)
+                            responseCode = paymentResponse.ResponseCode.ToString(),
+                            dateTime = CUtil.GetStr(paymentResponse.DateTime),
+                            terminalId = CUtil.GetStr(paymentResponse.TerminalID),
+                            merchantId = CUtil.GetStr(paymentResponse.MerchantID)
                         };
                         response.data = responseError;
-                        response.message = CUtil.GetStr(pos.ErrorMessage);
+                        response.message = CUtil.GetStr(paymentResponse.ErrorMessage);
                     }
                 }
                 else
@@ -2077,14 +2077,14 @@ namespace EVTEVEX
                             };
                             Buffer.BlockCopy(reqBytes, 0, pAXRequest2.Data, 0, reqBytes.Length);
 
-                            PAXResponse2 pos = dev.Send2(6001, pAXRequest2);
-                            if (pos.ResponseCode == 0)
+                            PAXResponse2 logonResponse = dev.Send2(6001, pAXRequest2);
+                            if (logonResponse.ResponseCode == 0)
                             {
                                 pAXResponse1 = dev.Send1(6000, pAXRequest1);
                             }
                             else
                             {
-                                response = Error2(pos);
+                                response = Error2(logonResponse);
                                 DevScrReset();
                                 return Response2Json(response);
                             }
