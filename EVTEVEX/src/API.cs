@@ -1229,18 +1229,18 @@ namespace EVTEVEX
             };
 
             pAXRequest1.RRN[0] = (byte)((cur) / 100);
-            int rrn2 = 0;
+            int bcd = 0;
             int offset = 0;
 
-            for (int rrn = (cur % 100); rrn > 0; rrn /= 10)
+            for (int digits = (cur % 100); digits > 0; digits /= 10)
             {
-                int v = rrn % 10;
+                int v = digits % 10;
                 if (v < 0 || v > 9) throw new ArgumentException();
 
-                rrn2 += v << (4 * offset);
+                bcd += v << (4 * offset);
                 offset++;
             }
-            pAXRequest1.RRN[1] = (byte)(rrn2);
+            pAXRequest1.RRN[1] = (byte)(bcd);
 
 
             try
@@ -1389,18 +1389,18 @@ namespace EVTEVEX
                 ExtraData = CUtil.GetBytes(param["extra"].ToString().PadRight(64, '\0'))
             };
             pAXRequest1.RRN[0] = (byte)((cur) / 100);
-            int rrn2 = 0;
+            int bcd = 0;
             int offset = 0;
 
-            for (int rrn = (cur % 100); rrn > 0; rrn /= 10)
+            for (int digits = (cur % 100); digits > 0; digits /= 10)
             {
-                int v = rrn % 10;
+                int v = digits % 10;
                 if (v < 0 || v > 9) throw new ArgumentException();
 
-                rrn2 += v << (4 * offset);
+                bcd += v << (4 * offset);
                 offset++;
             }
-            pAXRequest1.RRN[1] = (byte)(rrn2);
+            pAXRequest1.RRN[1] = (byte)(bcd);
 
             try
             {
@@ -1563,18 +1563,18 @@ namespace EVTEVEX
                 TraceNo = CUtil.GetBytes(param["TraceNo"].ToString().PadRight(12, '\0'))
             };
             pAXRequest1.curr[0] = (byte)((cur) / 100);
-            int rrn2 = 0;
+            int bcd = 0;
             int offset = 0;
 
-            for (int rrn = (cur % 100); rrn > 0; rrn /= 10)
+            for (int digits = (cur % 100); digits > 0; digits /= 10)
             {
-                int v = rrn % 10;
+                int v = digits % 10;
                 if (v < 0 || v > 9) throw new ArgumentException();
 
-                rrn2 += v << (4 * offset);
+                bcd += v << (4 * offset);
                 offset++;
             }
-            pAXRequest1.curr[1] = (byte)(rrn2);
+            pAXRequest1.curr[1] = (byte)(bcd);
 
             try
             {
@@ -2507,18 +2507,18 @@ namespace EVTEVEX
                     ExtraData = CUtil.GetBytes(extra.PadRight(64, '\0')),
                 };
                 pAXRequest1.RRN[0] = (byte)((ccyTmp) / 100);
-                int rrn2 = 0;
+                int bcd = 0;
                 int offset = 0;
 
-                for (int rrn = (ccyTmp % 100); rrn > 0; rrn /= 10)
+                for (int digits = (ccyTmp % 100); digits > 0; digits /= 10)
                 {
-                    int v = rrn % 10;
+                    int v = digits % 10;
                     if (v < 0 || v > 9) throw new ArgumentException();
 
-                    rrn2 += v << (4 * offset);
+                    bcd += v << (4 * offset);
                     offset++;
                 }
-                pAXRequest1.RRN[1] = (byte)(rrn2);
+                pAXRequest1.RRN[1] = (byte)(bcd);
 
                 PAXResponse1 pAXResponse1 = dev.Send1(6022, pAXRequest1);
                 if (pAXResponse1.ResponseCode == 0)
