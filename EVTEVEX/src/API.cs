@@ -3789,7 +3789,7 @@ namespace EVTEVEX
             string traceNo = DateTime.Now.ToString("yyyyMMddHHmmssff");
             try
             {
-                OTSApi.MAPI.Response respons = CTran.CreateQr(
+                OTSApi.MAPI.Response otsResponse = CTran.CreateQr(
                    traceNo,
                     option.QrPayeeCode,
                    option.QrPosNo,
@@ -3801,11 +3801,11 @@ namespace EVTEVEX
                    "",
                    "",
                    "");
-                if (respons.responseCode.Equals("0"))
+                if (otsResponse.responseCode.Equals("0"))
                 {
 
                     ResponseQrPurchase data = JsonConvert.DeserializeObject<ResponseQrPurchase>(
-                      respons.responseData.ToString(),
+                      otsResponse.responseData.ToString(),
                       new JsonSerializerSettings
                       {
                           NullValueHandling = NullValueHandling.Ignore
@@ -3869,59 +3869,59 @@ namespace EVTEVEX
                     switch (response.code)
                     {
                         case 0:
-                            string datPos = JsonConvert.SerializeObject(data, Formatting.None,
+                            string qrJson = JsonConvert.SerializeObject(data, Formatting.None,
                             new JsonSerializerSettings
                             {
                                 NullValueHandling = NullValueHandling.Ignore
                             });
 
-                            string RamPos = JsonConvert.SerializeObject(response.data, Formatting.None,
+                            string resultJson = JsonConvert.SerializeObject(response.data, Formatting.None,
                                 new JsonSerializerSettings
                                 {
                                     NullValueHandling = NullValueHandling.Ignore
                                 });
 
-                            RamPos = RamPos.Substring(0, RamPos.Length - 1) + ", \"qrData\": " + datPos + "}";
+                            resultJson = resultJson.Substring(0, resultJson.Length - 1) + ", \"qrData\": " + qrJson + "}";
 
-                            JObject jsonPos2 = JObject.Parse(RamPos);
+                            JObject result = JObject.Parse(resultJson);
 
-                            response = new Response(OTSApi.Func.ToInt(response.code), response.message, jsonPos2);
+                            response = new Response(OTSApi.Func.ToInt(response.code), response.message, result);
                             return Response2Json(response);
 
                         case 55: return Response2Json(new Response(55, "QR цуцлав.", data));
                         case 1: return Response2Json(new Response(97, "QR цуцлагдлаа."));
                         case 60001983:
 
-                            string datPos2 = JsonConvert.SerializeObject(data, Formatting.None,
+                            string qrJson2 = JsonConvert.SerializeObject(data, Formatting.None,
                             new JsonSerializerSettings
                             {
                                 NullValueHandling = NullValueHandling.Ignore
                             });
 
-                            string RamPos2;
+                            string resultJson2;
                             if (response.data != null)
                             {
-                                RamPos2 = JsonConvert.SerializeObject(response.data, Formatting.None,
+                                resultJson2 = JsonConvert.SerializeObject(response.data, Formatting.None,
                                 new JsonSerializerSettings
                                 {
                                     NullValueHandling = NullValueHandling.Ignore
                                 });
 
-                                RamPos2 = RamPos2.Substring(0, RamPos2.Length - 1) + ", \"qrData\": " + datPos2 + "}";
+                                resultJson2 = resultJson2.Substring(0, resultJson2.Length - 1) + ", \"qrData\": " + qrJson2 + "}";
                             }
                             else
                             {
-                                RamPos2 = datPos2;
+                                resultJson2 = qrJson2;
                             }
 
-                            JObject jsonPos = JObject.Parse(RamPos2);
+                            JObject result2 = JObject.Parse(resultJson2);
 
-                            response = new Response(OTSApi.Func.ToInt(response.code), response.message, jsonPos);
+                            response = new Response(OTSApi.Func.ToInt(response.code), response.message, result2);
                             return Response2Json(response);
                         default: return Response2Json(new Response(7001, "Гүйлгээний хариу хүлээх хугацаа дууссан тул та төлбөр төлөгсдсөн эсхийг гараар шалгана уу?", data));
                     }
                 }
-                response = new Response(OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc);
+                response = new Response(OTSApi.Func.ToInt(otsResponse.responseCode), otsResponse.responseDesc);
             }
             catch (Exception ex)
             {
@@ -3949,11 +3949,11 @@ namespace EVTEVEX
         public string CheckQR(string qrCode, string extra, bool callDev, bool isOk = false, bool checkState = false)
         {//QrSign
             Response response = new Response(1, "255");
-            OTSApi.MAPI.Response respons = null;
+            OTSApi.MAPI.Response otsResponse = null;
 
             try
             {
-                respons = CTran.CheckQr(
+                otsResponse = CTran.CheckQr(
                    option.QrPayeeCode,
                    option.QrPosNo,
                    qrCode,
@@ -3962,25 +3962,25 @@ namespace EVTEVEX
                    "",
                    "",
                    "");
-                if ((callDev || respons.responseCode.Equals("0")) | checkState)
+                if ((callDev || otsResponse.responseCode.Equals("0")) | checkState)
                 {
                     PAX7001 message = new PAX7001();//mobileNo + " " + VatID
                     //if success
-                    if (respons.responseCode.Equals("0"))
+                    if (otsResponse.responseCode.Equals("0"))
                     {//success
                         message.Code = CUtil.GetBytes("0");
-                        message.Data = CUtil.GetBytes((string.IsNullOrEmpty(respons.mobileNo) ? "        " : respons.mobileNo) + ";" + (string.IsNullOrEmpty(respons.VatID) ? "        " : respons.VatID));
+                        message.Data = CUtil.GetBytes((string.IsNullOrEmpty(otsResponse.mobileNo) ? "        " : otsResponse.mobileNo) + ";" + (string.IsNullOrEmpty(otsResponse.VatID) ? "        " : otsResponse.VatID));
                     }
                     else
                     {
                         message.Code = CUtil.GetBytes("1");
-                        string st = OTSApi.Func.Cyr2Lat(respons.responseDesc);
+                        string st = OTSApi.Func.Cyr2Lat(otsResponse.responseDesc);
                         message.Data = CUtil.GetBytes(st);
                     }
 
                     if (isOk)
                     {
-                        respons = new OTSApi.MAPI.Response()
+                        otsResponse = new OTSApi.MAPI.Response()
                         {
                             responseCode = "0",
                             responseDesc = "Төлбөр амжилттай",
@@ -4000,7 +4000,7 @@ namespace EVTEVEX
                         //Холболтоо шалгах хэсэг
                         message.Code = CUtil.GetBytes("2");
                     }
-                    if (checkState & !callDev & respons.responseCode.Equals("41601026"))
+                    if (checkState & !callDev & otsResponse.responseCode.Equals("41601026"))
                     {
                         message.Code = CUtil.GetBytes("3");
                     }
@@ -4038,11 +4038,11 @@ namespace EVTEVEX
                                 string[] vatSub = vatData.Split(';');
                                 if (!string.IsNullOrEmpty(vatSub[0]) && OTSApi.Func.ToInt(vatSub[0]) > 0)
                                 {
-                                    respons.mobileNo = vatSub[0].ToString();
+                                    otsResponse.mobileNo = vatSub[0].ToString();
                                 }
                                 if (!string.IsNullOrEmpty(vatSub[1]) && OTSApi.Func.ToInt(vatSub[1]) > 0)
                                 {
-                                    respons.VatID = vatSub[1].ToString();
+                                    otsResponse.VatID = vatSub[1].ToString();
                                 }
                             }
                         }
@@ -4055,16 +4055,16 @@ namespace EVTEVEX
             }
             finally
             {
-                if (respons != null)
+                if (otsResponse != null)
                 {
-                    switch (respons.responseCode)
+                    switch (otsResponse.responseCode)
                     {
-                        case "0": response = new Response(OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc, respons); break;
+                        case "0": response = new Response(OTSApi.Func.ToInt(otsResponse.responseCode), otsResponse.responseDesc, otsResponse); break;
                         case "41601026":
                         case "41601029":
                         case "10011":
                         default:
-                            response = new Response(OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc);
+                            response = new Response(OTSApi.Func.ToInt(otsResponse.responseCode), otsResponse.responseDesc);
                             break;
                     }
                 }
