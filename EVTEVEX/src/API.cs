@@ -761,8 +761,8 @@ namespace EVTEVEX
                     continue;
                 using (FileStream fs = File.Create(datPath))
                 {
-                    Byte[] jsonBytes = Convert.FromBase64String(pictures[i].fileValue);
-                    fs.Write(jsonBytes, 0, jsonBytes.Length);
+                    Byte[] fileBytes = Convert.FromBase64String(pictures[i].fileValue);
+                    fs.Write(fileBytes, 0, fileBytes.Length);
                 }
                 sendPicToPos(datPath);
             }
@@ -830,8 +830,8 @@ namespace EVTEVEX
 
             using (FileStream fs = File.Create(emvEdcPath))
             {
-                Byte[] jsonBytes = Encoding.UTF8.GetBytes(sb.ToString());
-                fs.Write(jsonBytes, 0, jsonBytes.Length);
+                Byte[] fileBytes = Encoding.UTF8.GetBytes(sb.ToString());
+                fs.Write(fileBytes, 0, fileBytes.Length);
             }
 
 
@@ -878,8 +878,8 @@ namespace EVTEVEX
 
             using (FileStream fs = File.Create(emvKeyPath))
             {
-                Byte[] jsonBytes = Encoding.UTF8.GetBytes(sb.ToString());
-                fs.Write(jsonBytes, 0, jsonBytes.Length);
+                Byte[] fileBytes = Encoding.UTF8.GetBytes(sb.ToString());
+                fs.Write(fileBytes, 0, fileBytes.Length);
             }
 
 
@@ -917,8 +917,8 @@ namespace EVTEVEX
             
             using (FileStream fs = File.Create(emvAppPath))
             {
-                Byte[] jsonBytes = Encoding.UTF8.GetBytes(sb.ToString());
-                fs.Write(jsonBytes, 0, jsonBytes.Length);
+                Byte[] fileBytes = Encoding.UTF8.GetBytes(sb.ToString());
+                fs.Write(fileBytes, 0, fileBytes.Length);
             }
 
 
@@ -971,8 +971,8 @@ namespace EVTEVEX
 
             using (FileStream fs = File.Create(emvClssPath))
             {
-                Byte[] jsonBytes = Encoding.UTF8.GetBytes(sb.ToString());
-                fs.Write(jsonBytes, 0, jsonBytes.Length);
+                Byte[] fileBytes = Encoding.UTF8.GetBytes(sb.ToString());
+                fs.Write(fileBytes, 0, fileBytes.Length);
             }
 
             createDatFile(exeName);
@@ -1067,8 +1067,8 @@ namespace EVTEVEX
 
             using (FileStream fs = File.Create(datPath))
             {
-                Byte[] jsonBytes = new UTF8Encoding(true).GetBytes(fileValue);
-                fs.Write(jsonBytes, 0, jsonBytes.Length);
+                Byte[] fileBytes = new UTF8Encoding(true).GetBytes(fileValue);
+                fs.Write(fileBytes, 0, fileBytes.Length);
             }
 
             string exeName = "bpa.exe";
@@ -3363,14 +3363,14 @@ namespace EVTEVEX
                         {
                             if (!string.IsNullOrEmpty(responseProfile.binFile) && !string.IsNullOrEmpty(responseProfile.binFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.binFile);
-                                File.WriteAllBytes(CConst.GetWorkingFolder()+"\\binFile.bin" , jsonBytes);
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.binFile);
+                                File.WriteAllBytes(CConst.GetWorkingFolder()+"\\binFile.bin" , fileBytes);
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.appFile) && !string.IsNullOrEmpty(responseProfile.appFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.appFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_EMV_APPS, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.appFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_EMV_APPS, fileBytes));
                      
                                 dataDep[0, 0] = CConst.FILE_EMV_APPS;
                                 dataDep[0, 1] = response.code;
@@ -3380,8 +3380,8 @@ namespace EVTEVEX
 
                             if (!string.IsNullOrEmpty(responseProfile.keyFile) && !string.IsNullOrEmpty(responseProfile.keyFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.keyFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_EMV_CAPK, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.keyFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_EMV_CAPK, fileBytes));
                       
                                 dataDep[1, 0] = CConst.FILE_EMV_CAPK;
                                 dataDep[1, 1] = response.code;
@@ -3390,8 +3390,8 @@ namespace EVTEVEX
 
                             if (!string.IsNullOrEmpty(responseProfile.errMsgHostFile) && !string.IsNullOrEmpty(responseProfile.errMsgHostFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.errMsgHostFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_ERR_HOST, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.errMsgHostFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_ERR_HOST, fileBytes));
                               
                                 dataDep[2, 0] = CConst.FILE_ERR_HOST;
                                 dataDep[2, 1] = response.code;
@@ -3400,8 +3400,8 @@ namespace EVTEVEX
 
                             if (!string.IsNullOrEmpty(responseProfile.curFile) && !string.IsNullOrEmpty(responseProfile.curFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.curFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_CFG_CURR, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.curFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_CFG_CURR, fileBytes));
                                 dataDep[4, 0] = CConst.FILE_CFG_CURR;
                                 dataDep[4, 1] = response.code;
                                 dataDep[4, 2] = response.message;
@@ -3409,8 +3409,8 @@ namespace EVTEVEX
 
                             if (!string.IsNullOrEmpty(responseProfile.tranFile) && !string.IsNullOrEmpty(responseProfile.tranFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.tranFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_CFG_TRAN, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.tranFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_CFG_TRAN, fileBytes));
                                 dataDep[5, 0] = CConst.FILE_CFG_TRAN;
                                 dataDep[5, 1] = response.code;
                                 dataDep[5, 2] = response.message;
@@ -3418,9 +3418,9 @@ namespace EVTEVEX
 
                             if (!string.IsNullOrEmpty(responseProfile.edcInfoFile) && !string.IsNullOrEmpty(responseProfile.edcInfoFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.edcInfoFile);
-                                File.WriteAllBytes(CConst.GetWorkingFolder()+"\\EdcInfo.dat" , jsonBytes);
-                                response = Json2Response(UploadProfile(CConst.FILE_EDC_INFO, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.edcInfoFile);
+                                File.WriteAllBytes(CConst.GetWorkingFolder()+"\\EdcInfo.dat" , fileBytes);
+                                response = Json2Response(UploadProfile(CConst.FILE_EDC_INFO, fileBytes));
                            
                                 dataDep[6, 0] = CConst.FILE_EDC_INFO;
                                 dataDep[6, 1] = response.code;
@@ -3429,8 +3429,8 @@ namespace EVTEVEX
 
                             if (!string.IsNullOrEmpty(responseProfile.picLogoFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picLogoFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_LOGO_PIC, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picLogoFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_LOGO_PIC, fileBytes));
                                 dataDep[7, 0] = CConst.FILE_LOGO_PIC;
                                 dataDep[7, 1] = response.code;
                                 dataDep[7, 2] = response.message;
@@ -3438,8 +3438,8 @@ namespace EVTEVEX
 
                             if (!string.IsNullOrEmpty(responseProfile.picProcessingFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picProcessingFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_PROCESSING_PIC, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picProcessingFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_PROCESSING_PIC, fileBytes));
                           
                                 dataDep[8, 0] = CConst.FILE_PROCESSING_PIC;
                                 dataDep[8, 1] = response.code;
@@ -3448,8 +3448,8 @@ namespace EVTEVEX
 
                             if (!string.IsNullOrEmpty(responseProfile.picErrorFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picErrorFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_ERROR_PIC, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picErrorFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_ERROR_PIC, fileBytes));
                        
                                 dataDep[9, 0] = CConst.FILE_ERROR_PIC;
                                 dataDep[9, 1] = response.code;
@@ -3458,8 +3458,8 @@ namespace EVTEVEX
 
                             if (!string.IsNullOrEmpty(responseProfile.picHeadInsertFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picHeadInsertFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_HEAD1_PIC, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picHeadInsertFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_HEAD1_PIC, fileBytes));
                              
                                 dataDep[10, 0] = CConst.FILE_HEAD1_PIC;
                                 dataDep[10, 1] = response.code;
@@ -3468,8 +3468,8 @@ namespace EVTEVEX
 
                             if (!string.IsNullOrEmpty(responseProfile.picHeadMainFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picHeadMainFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_HEADMAIN_PIC, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picHeadMainFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_HEADMAIN_PIC, fileBytes));
                                
                                 dataDep[11, 0] = CConst.FILE_HEADMAIN_PIC;
                                 dataDep[11, 1] = response.code;
@@ -3478,8 +3478,8 @@ namespace EVTEVEX
 
                             if (!string.IsNullOrEmpty(responseProfile.picHeadHolderFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picHeadHolderFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_HEAD2_PIC, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picHeadHolderFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_HEAD2_PIC, fileBytes));
                                 
                                 dataDep[12, 0] = CConst.FILE_HEAD2_PIC;
                                 dataDep[12, 1] = response.code;
