@@ -35,12 +35,12 @@ namespace EVTEVEX
             this.useSSL = useSSL;
 
             logPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string path = logPath + "\\hostcertname.txt";
-            string path2 = logPath + "\\hostcert.cer";
-            if (File.Exists(path) && File.Exists(path2))
+            string certNamePath = logPath + "\\hostcertname.txt";
+            string certPath = logPath + "\\hostcert.cer";
+            if (File.Exists(certNamePath) && File.Exists(certPath))
             {
-                this.certName = System.IO.File.ReadAllText(path);
-                this.cert = System.IO.File.ReadAllText(path2);
+                this.certName = System.IO.File.ReadAllText(certNamePath);
+                this.cert = System.IO.File.ReadAllText(certPath);
             }
             else
             {
@@ -221,7 +221,7 @@ namespace EVTEVEX
         public bool CheckCertName()
         {
             bool isMatch = false;
-            string getDataSourceFromSet = string.Empty;
+            string commonName = string.Empty;
 
             X509Certificate2 certFile = new X509Certificate2(System.Text.Encoding.ASCII.GetBytes(this.cert));
 
@@ -240,13 +240,13 @@ namespace EVTEVEX
 
                     if (item[0].Trim().Equals("CN"))
                     {
-                        getDataSourceFromSet = item[1];
+                        commonName = item[1];
                     }
 
                 }
             }
 
-            if (getDataSourceFromSet == this.certName)
+            if (commonName == this.certName)
             {
                 isMatch = true;
             }
