@@ -26,7 +26,7 @@ namespace EVTEVEX
             this.operCodeFont = "16002081";
         }
 
-        public bool AcceptAllCertifications(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        public bool ValidateServerCertificate(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             return sslPolicyErrors == SslPolicyErrors.None;
         }
@@ -36,7 +36,7 @@ namespace EVTEVEX
             string sendData = "[" + flag + "]";
             byte[] data = Encoding.UTF8.GetBytes(sendData);
 
-            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
+            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
@@ -50,22 +50,22 @@ namespace EVTEVEX
             req.Headers.Add("Cookie", "NESSESSION=" + cookie);
             req.Headers.Add("op", operCode);
 
-            Stream _writeData = req.GetRequestStream();
-            _writeData.Write(data, 0, data.Length);
+            Stream requestStream = req.GetRequestStream();
+            requestStream.Write(data, 0, data.Length);
 
-            _writeData.Flush();
-            _writeData.Close();
+            requestStream.Flush();
+            requestStream.Close();
 
-            HttpWebResponse _serverResData = (HttpWebResponse)req.GetResponse();
+            HttpWebResponse webResp = (HttpWebResponse)req.GetResponse();
 
             string result = "";
 
-            using (var sr = new StreamReader(_serverResData.GetResponseStream(), Encoding.UTF8))
+            using (var sr = new StreamReader(webResp.GetResponseStream(), Encoding.UTF8))
             {
                 result = sr.ReadToEnd();
             }
 
-            if (_serverResData.StatusCode == HttpStatusCode.OK)
+            if (webResp.StatusCode == HttpStatusCode.OK)
             {
                 if (result.StartsWith("\""))
                     result = result.Substring(1);
@@ -78,10 +78,10 @@ namespace EVTEVEX
                     return;
                 }
 
-                IpposPicture filedata = JsonConvert.DeserializeObject<IpposPicture>(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-                if (filedata != null)
+                IpposPicture file = JsonConvert.DeserializeObject<IpposPicture>(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+                if (file != null)
                 {
-                    byte[] fileData = Convert.FromBase64String(filedata.fileValue);
+                    byte[] fileData = Convert.FromBase64String(file.fileValue);
                     File.WriteAllBytes(CConst.GetWorkingFolder() + "\\" + posName, fileData);
                 }
             }           
@@ -103,22 +103,22 @@ namespace EVTEVEX
             req.Headers.Add("Cookie", "NESSESSION=" + cookie);
             req.Headers.Add("op", operCodeFont);
 
-            Stream _writeData = req.GetRequestStream();
-            _writeData.Write(data, 0, data.Length);
+            Stream requestStream = req.GetRequestStream();
+            requestStream.Write(data, 0, data.Length);
 
-            _writeData.Flush();
-            _writeData.Close();
+            requestStream.Flush();
+            requestStream.Close();
 
-            HttpWebResponse _serverResData = (HttpWebResponse)req.GetResponse();
+            HttpWebResponse webResp = (HttpWebResponse)req.GetResponse();
 
             string result = "";
 
-            using (var sr = new StreamReader(_serverResData.GetResponseStream(), Encoding.UTF8))
+            using (var sr = new StreamReader(webResp.GetResponseStream(), Encoding.UTF8))
             {
                 result = sr.ReadToEnd();
             }
 
-            if (_serverResData.StatusCode == HttpStatusCode.OK)
+            if (webResp.StatusCode == HttpStatusCode.OK)
             {
                 if (result.StartsWith("\""))
                     result = result.Substring(1);
@@ -131,10 +131,10 @@ namespace EVTEVEX
                     return;
                 }
 
-                IpposPicture filedata = JsonConvert.DeserializeObject<IpposPicture>(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-                if (filedata != null)
+                IpposPicture file = JsonConvert.DeserializeObject<IpposPicture>(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+                if (file != null)
                 {
-                    byte[] fileData = Convert.FromBase64String(filedata.fileValue);
+                    byte[] fileData = Convert.FromBase64String(file.fileValue);
                     File.WriteAllBytes(CConst.GetWorkingFolder() + "\\" + fontName, fileData);
                 }
             }
