@@ -3957,7 +3957,7 @@ namespace EVTEVEX
                    option.QrPayeeCode,
                    option.QrPosNo,
                    qrCode,
-                   1,
+                   (int)CConst.e3065Mode.eCheck,
                    1,
                    "",
                    "",
