@@ -51,8 +51,8 @@ namespace EVTEVEX
         }
 
         public static string gValidationMsg = "Шаардлагатай мэдээлэл дутуу байна.";
-        public static string gWorngTAMsg = "Гүйлгээний дүн буруу байна!";
-        public static string gWorngCIMsg = "Гар утасны дугаар буруу байна!";
+        public static string gWrongTAMsg = "Гүйлгээний дүн буруу байна!";
+        public static string gWrongCIMsg = "Гар утасны дугаар буруу байна!";
 
         public static string gAppTitle = "ipPOS";
 
