@@ -77,9 +77,9 @@ namespace EVTEVEX
         }
 
 
-        private API(string merchId, string termNo, bool merchNoSend = false)
+        private API(string merchId, string termNo, bool termNoSend = false)
         {
-            sendTermNo = merchNoSend;
+            sendTermNo = termNoSend;
 
             card = new CardHost(option.CardHostIp, option.CardHostPort, SSL);
 
@@ -113,7 +113,7 @@ namespace EVTEVEX
         }
 
 
-        private API(string merchId, string termNo, string host, int port, bool merchNoSend = false)
+        private API(string merchId, string termNo, string host, int port, bool termNoSend = false)
         {
             option.CardHostMI = merchId;
             option.CardHostTN = termNo;
@@ -125,7 +125,7 @@ namespace EVTEVEX
 
             option.Save();
 
-            sendTermNo = merchNoSend;
+            sendTermNo = termNoSend;
 
             card = new CardHost(option.CardHostIp, option.CardHostPort, SSL);
 
@@ -286,13 +286,13 @@ namespace EVTEVEX
             if (strArr.Length != 4)
                 return false;
 
-            short j = 255;
+            short maxOctet = 255;
             foreach (string str in strArr)
             {
                 if (str.Length > 3)
                     return false;
 
-                if (int.Parse(str) > j)
+                if (int.Parse(str) > maxOctet)
                     return false;
             }
             return true;
