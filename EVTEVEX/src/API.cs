@@ -3327,7 +3327,7 @@ namespace EVTEVEX
         public string DownloadProfile(bool isUploadFile2Device = true)
         {
             Response response = new Response();
-            object[,] dataDep = new object[13, 3];
+            object[,] uploads = new object[13, 3];
             try
             {
                 response = CTran.Excute2Nes(option.IpPosUrl, option.IpPosCookie, option.IpPosCompany, option.IpPosOper, option.IpPosRole, option.CardHostMI, option.CardHostTN);
@@ -3372,9 +3372,9 @@ namespace EVTEVEX
                                 byte[] fileBytes = Convert.FromBase64String(responseProfile.appFile);
                                 response = Json2Response(UploadProfile(CConst.FILE_EMV_APPS, fileBytes));
                      
-                                dataDep[0, 0] = CConst.FILE_EMV_APPS;
-                                dataDep[0, 1] = response.code;
-                                dataDep[0, 2] = response.message;
+                                uploads[0, 0] = CConst.FILE_EMV_APPS;
+                                uploads[0, 1] = response.code;
+                                uploads[0, 2] = response.message;
 
                             }
 
@@ -3383,9 +3383,9 @@ namespace EVTEVEX
                                 byte[] fileBytes = Convert.FromBase64String(responseProfile.keyFile);
                                 response = Json2Response(UploadProfile(CConst.FILE_EMV_CAPK, fileBytes));
                       
-                                dataDep[1, 0] = CConst.FILE_EMV_CAPK;
-                                dataDep[1, 1] = response.code;
-                                dataDep[1, 2] = response.message;
+                                uploads[1, 0] = CConst.FILE_EMV_CAPK;
+                                uploads[1, 1] = response.code;
+                                uploads[1, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.errMsgHostFile) && !string.IsNullOrEmpty(responseProfile.errMsgHostFileName))
@@ -3393,27 +3393,27 @@ namespace EVTEVEX
                                 byte[] fileBytes = Convert.FromBase64String(responseProfile.errMsgHostFile);
                                 response = Json2Response(UploadProfile(CConst.FILE_ERR_HOST, fileBytes));
                               
-                                dataDep[2, 0] = CConst.FILE_ERR_HOST;
-                                dataDep[2, 1] = response.code;
-                                dataDep[2, 2] = response.message;
+                                uploads[2, 0] = CConst.FILE_ERR_HOST;
+                                uploads[2, 1] = response.code;
+                                uploads[2, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.curFile) && !string.IsNullOrEmpty(responseProfile.curFileName))
                             {
                                 byte[] fileBytes = Convert.FromBase64String(responseProfile.curFile);
                                 response = Json2Response(UploadProfile(CConst.FILE_CFG_CURR, fileBytes));
-                                dataDep[4, 0] = CConst.FILE_CFG_CURR;
-                                dataDep[4, 1] = response.code;
-                                dataDep[4, 2] = response.message;
+                                uploads[4, 0] = CConst.FILE_CFG_CURR;
+                                uploads[4, 1] = response.code;
+                                uploads[4, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.tranFile) && !string.IsNullOrEmpty(responseProfile.tranFileName))
                             {
                                 byte[] fileBytes = Convert.FromBase64String(responseProfile.tranFile);
                                 response = Json2Response(UploadProfile(CConst.FILE_CFG_TRAN, fileBytes));
-                                dataDep[5, 0] = CConst.FILE_CFG_TRAN;
-                                dataDep[5, 1] = response.code;
-                                dataDep[5, 2] = response.message;
+                                uploads[5, 0] = CConst.FILE_CFG_TRAN;
+                                uploads[5, 1] = response.code;
+                                uploads[5, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.edcInfoFile) && !string.IsNullOrEmpty(responseProfile.edcInfoFileName))
@@ -3422,18 +3422,18 @@ namespace EVTEVEX
                                 File.WriteAllBytes(CConst.GetWorkingFolder()+"\\EdcInfo.dat" , fileBytes);
                                 response = Json2Response(UploadProfile(CConst.FILE_EDC_INFO, fileBytes));
                            
-                                dataDep[6, 0] = CConst.FILE_EDC_INFO;
-                                dataDep[6, 1] = response.code;
-                                dataDep[6, 2] = response.message;
+                                uploads[6, 0] = CConst.FILE_EDC_INFO;
+                                uploads[6, 1] = response.code;
+                                uploads[6, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picLogoFile))
                             {
                                 byte[] fileBytes = Convert.FromBase64String(responseProfile.picLogoFile);
                                 response = Json2Response(UploadProfile(CConst.FILE_LOGO_PIC, fileBytes));
-                                dataDep[7, 0] = CConst.FILE_LOGO_PIC;
-                                dataDep[7, 1] = response.code;
-                                dataDep[7, 2] = response.message;
+                                uploads[7, 0] = CConst.FILE_LOGO_PIC;
+                                uploads[7, 1] = response.code;
+                                uploads[7, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picProcessingFile))
@@ -3441,9 +3441,9 @@ namespace EVTEVEX
                                 byte[] fileBytes = Convert.FromBase64String(responseProfile.picProcessingFile);
                                 response = Json2Response(UploadProfile(CConst.FILE_PROCESSING_PIC, fileBytes));
                           
-                                dataDep[8, 0] = CConst.FILE_PROCESSING_PIC;
-                                dataDep[8, 1] = response.code;
-                                dataDep[8, 2] = response.message;
+                                uploads[8, 0] = CConst.FILE_PROCESSING_PIC;
+                                uploads[8, 1] = response.code;
+                                uploads[8, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picErrorFile))
@@ -3451,9 +3451,9 @@ namespace EVTEVEX
                                 byte[] fileBytes = Convert.FromBase64String(responseProfile.picErrorFile);
                                 response = Json2Response(UploadProfile(CConst.FILE_ERROR_PIC, fileBytes));
                        
-                                dataDep[9, 0] = CConst.FILE_ERROR_PIC;
-                                dataDep[9, 1] = response.code;
-                                dataDep[9, 2] = response.message;
+                                uploads[9, 0] = CConst.FILE_ERROR_PIC;
+                                uploads[9, 1] = response.code;
+                                uploads[9, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picHeadInsertFile))
@@ -3461,9 +3461,9 @@ namespace EVTEVEX
                                 byte[] fileBytes = Convert.FromBase64String(responseProfile.picHeadInsertFile);
                                 response = Json2Response(UploadProfile(CConst.FILE_HEAD1_PIC, fileBytes));
                              
-                                dataDep[10, 0] = CConst.FILE_HEAD1_PIC;
-                                dataDep[10, 1] = response.code;
-                                dataDep[10, 2] = response.message;
+                                uploads[10, 0] = CConst.FILE_HEAD1_PIC;
+                                uploads[10, 1] = response.code;
+                                uploads[10, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picHeadMainFile))
@@ -3471,9 +3471,9 @@ namespace EVTEVEX
                                 byte[] fileBytes = Convert.FromBase64String(responseProfile.picHeadMainFile);
                                 response = Json2Response(UploadProfile(CConst.FILE_HEADMAIN_PIC, fileBytes));
                                
-                                dataDep[11, 0] = CConst.FILE_HEADMAIN_PIC;
-                                dataDep[11, 1] = response.code;
-                                dataDep[11, 2] = response.message;
+                                uploads[11, 0] = CConst.FILE_HEADMAIN_PIC;
+                                uploads[11, 1] = response.code;
+                                uploads[11, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picHeadHolderFile))
@@ -3481,11 +3481,11 @@ namespace EVTEVEX
                                 byte[] fileBytes = Convert.FromBase64String(responseProfile.picHeadHolderFile);
                                 response = Json2Response(UploadProfile(CConst.FILE_HEAD2_PIC, fileBytes));
                                 
-                                dataDep[12, 0] = CConst.FILE_HEAD2_PIC;
-                                dataDep[12, 1] = response.code;
-                                dataDep[12, 2] = response.message;
+                                uploads[12, 0] = CConst.FILE_HEAD2_PIC;
+                                uploads[12, 1] = response.code;
+                                uploads[12, 2] = response.message;
                             }
-                            response = new Response(0, "Successful", dataDep);
+                            response = new Response(0, "Successful", uploads);
                         }
                         else
                         {
