@@ -31,9 +31,9 @@ namespace EVTEVEX
             return sslPolicyErrors == SslPolicyErrors.None;
         }
 
-        public void getBinFile(string flag)
+        public void getBinFile(string posType)
         {
-            string sendData = "[" + flag + "]";
+            string sendData = "[" + posType + "]";
             byte[] data = Encoding.UTF8.GetBytes(sendData);
 
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
