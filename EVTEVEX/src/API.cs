@@ -23,7 +23,6 @@ namespace EVTEVEX
     {
 
         private static bool flagLog = true ;
-        private static int gg = 0;
 
         private Device dev;
         private CardHost card;
@@ -78,9 +77,9 @@ namespace EVTEVEX
         }
 
 
-        private API(string merchId, string termNo, bool merchNoSend = false)
+        private API(string merchId, string termNo, bool termNoSend = false)
         {
-            sendTermNo = merchNoSend;
+            sendTermNo = termNoSend;
 
             card = new CardHost(option.CardHostIp, option.CardHostPort, SSL);
 
@@ -114,7 +113,7 @@ namespace EVTEVEX
         }
 
 
-        private API(string merchId, string termNo, string host, int port, bool merchNoSend = false)
+        private API(string merchId, string termNo, string host, int port, bool termNoSend = false)
         {
             option.CardHostMI = merchId;
             option.CardHostTN = termNo;
@@ -126,7 +125,7 @@ namespace EVTEVEX
 
             option.Save();
 
-            sendTermNo = merchNoSend;
+            sendTermNo = termNoSend;
 
             card = new CardHost(option.CardHostIp, option.CardHostPort, SSL);
 
@@ -287,13 +286,13 @@ namespace EVTEVEX
             if (strArr.Length != 4)
                 return false;
 
-            short j = 255;
+            short maxOctet = 255;
             foreach (string str in strArr)
             {
                 if (str.Length > 3)
                     return false;
 
-                if (int.Parse(str) > j)
+                if (int.Parse(str) > maxOctet)
                     return false;
             }
             return true;
@@ -440,8 +439,8 @@ namespace EVTEVEX
             p.Start();
             p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
-            string std_oup = p.StandardOutput.ReadToEnd();
-            if (std_oup.Contains("exit_done"))
+            string std_out = p.StandardOutput.ReadToEnd();
+            if (std_out.Contains("exit_done"))
             {
                 response.message = "success";
                 response.code = 0;
@@ -492,8 +491,8 @@ namespace EVTEVEX
             p.Start();
             p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
-            string std_oup = p.StandardOutput.ReadToEnd();
-            if (std_oup.Contains("exit_done"))
+            string std_out = p.StandardOutput.ReadToEnd();
+            if (std_out.Contains("exit_done"))
             {
                 response.message = "success";
                 response.code = 0;
@@ -544,8 +543,8 @@ namespace EVTEVEX
             p.Start();
             p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
-            string std_oup = p.StandardOutput.ReadToEnd();
-            if (std_oup.Contains("exit_done"))
+            string std_out = p.StandardOutput.ReadToEnd();
+            if (std_out.Contains("exit_done"))
             {
                 response.message = "success";
                 response.code = 0;
@@ -596,8 +595,8 @@ namespace EVTEVEX
             p.Start();
             p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
-            string std_oup = p.StandardOutput.ReadToEnd();
-            if (std_oup.Contains("exit_done"))
+            string std_out = p.StandardOutput.ReadToEnd();
+            if (std_out.Contains("exit_done"))
             {
                 response.message = "success";
                 response.code = 0;
@@ -654,8 +653,8 @@ namespace EVTEVEX
             p.Start();
             p.BeginErrorReadLine();   // drained, so that a tool writing much to it never blocks
 
-            string std_oup = p.StandardOutput.ReadToEnd();
-            if (std_oup.Contains("exit_done"))
+            string std_out = p.StandardOutput.ReadToEnd();
+            if (std_out.Contains("exit_done"))
             {
                 response.message = "success";
                 response.code = 0;
@@ -762,8 +761,8 @@ namespace EVTEVEX
                     continue;
                 using (FileStream fs = File.Create(datPath))
                 {
-                    Byte[] jsonBytes = Convert.FromBase64String(pictures[i].fileValue);
-                    fs.Write(jsonBytes, 0, jsonBytes.Length);
+                    Byte[] fileBytes = Convert.FromBase64String(pictures[i].fileValue);
+                    fs.Write(fileBytes, 0, fileBytes.Length);
                 }
                 sendPicToPos(datPath);
             }
@@ -831,8 +830,8 @@ namespace EVTEVEX
 
             using (FileStream fs = File.Create(emvEdcPath))
             {
-                Byte[] jsonBytes = Encoding.UTF8.GetBytes(sb.ToString());
-                fs.Write(jsonBytes, 0, jsonBytes.Length);
+                Byte[] fileBytes = Encoding.UTF8.GetBytes(sb.ToString());
+                fs.Write(fileBytes, 0, fileBytes.Length);
             }
 
 
@@ -879,8 +878,8 @@ namespace EVTEVEX
 
             using (FileStream fs = File.Create(emvKeyPath))
             {
-                Byte[] jsonBytes = Encoding.UTF8.GetBytes(sb.ToString());
-                fs.Write(jsonBytes, 0, jsonBytes.Length);
+                Byte[] fileBytes = Encoding.UTF8.GetBytes(sb.ToString());
+                fs.Write(fileBytes, 0, fileBytes.Length);
             }
 
 
@@ -918,8 +917,8 @@ namespace EVTEVEX
             
             using (FileStream fs = File.Create(emvAppPath))
             {
-                Byte[] jsonBytes = Encoding.UTF8.GetBytes(sb.ToString());
-                fs.Write(jsonBytes, 0, jsonBytes.Length);
+                Byte[] fileBytes = Encoding.UTF8.GetBytes(sb.ToString());
+                fs.Write(fileBytes, 0, fileBytes.Length);
             }
 
 
@@ -972,8 +971,8 @@ namespace EVTEVEX
 
             using (FileStream fs = File.Create(emvClssPath))
             {
-                Byte[] jsonBytes = Encoding.UTF8.GetBytes(sb.ToString());
-                fs.Write(jsonBytes, 0, jsonBytes.Length);
+                Byte[] fileBytes = Encoding.UTF8.GetBytes(sb.ToString());
+                fs.Write(fileBytes, 0, fileBytes.Length);
             }
 
             createDatFile(exeName);
@@ -1068,8 +1067,8 @@ namespace EVTEVEX
 
             using (FileStream fs = File.Create(datPath))
             {
-                Byte[] jsonBytes = new UTF8Encoding(true).GetBytes(fileValue);
-                fs.Write(jsonBytes, 0, jsonBytes.Length);
+                Byte[] fileBytes = new UTF8Encoding(true).GetBytes(fileValue);
+                fs.Write(fileBytes, 0, fileBytes.Length);
             }
 
             string exeName = "bpa.exe";
@@ -1230,18 +1229,18 @@ namespace EVTEVEX
             };
 
             pAXRequest1.RRN[0] = (byte)((cur) / 100);
-            int rrn2 = 0;
+            int bcd = 0;
             int offset = 0;
 
-            for (int rrn = (cur % 100); rrn > 0; rrn /= 10)
+            for (int digits = (cur % 100); digits > 0; digits /= 10)
             {
-                int v = rrn % 10;
+                int v = digits % 10;
                 if (v < 0 || v > 9) throw new ArgumentException();
 
-                rrn2 += v << (4 * offset);
+                bcd += v << (4 * offset);
                 offset++;
             }
-            pAXRequest1.RRN[1] = (byte)(rrn2);
+            pAXRequest1.RRN[1] = (byte)(bcd);
 
 
             try
@@ -1261,14 +1260,14 @@ namespace EVTEVEX
                         };
                         Buffer.BlockCopy(reqBytes, 0, pAXRequest2.Data, 0, reqBytes.Length);
 
-                        PAXResponse2 pos = dev.Send2(6043, pAXRequest2);
-                        if (pos.ResponseCode == 0)
+                        PAXResponse2 logonResponse = dev.Send2(6043, pAXRequest2);
+                        if (logonResponse.ResponseCode == 0)
                         {
                             pAXResponse1 = dev.Send1(6042, pAXRequest1);
                         }
                         else
                         {
-                            response = Error2(pos);
+                            response = Error2(logonResponse);
                             DevScrReset();
                             return Response2Json(response);
                         }
@@ -1288,8 +1287,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -1392,18 +1389,18 @@ namespace EVTEVEX
                 ExtraData = CUtil.GetBytes(param["extra"].ToString().PadRight(64, '\0'))
             };
             pAXRequest1.RRN[0] = (byte)((cur) / 100);
-            int rrn2 = 0;
+            int bcd = 0;
             int offset = 0;
 
-            for (int rrn = (cur % 100); rrn > 0; rrn /= 10)
+            for (int digits = (cur % 100); digits > 0; digits /= 10)
             {
-                int v = rrn % 10;
+                int v = digits % 10;
                 if (v < 0 || v > 9) throw new ArgumentException();
 
-                rrn2 += v << (4 * offset);
+                bcd += v << (4 * offset);
                 offset++;
             }
-            pAXRequest1.RRN[1] = (byte)(rrn2);
+            pAXRequest1.RRN[1] = (byte)(bcd);
 
             try
             {
@@ -1422,14 +1419,14 @@ namespace EVTEVEX
                         };
                         Buffer.BlockCopy(reqBytes, 0, pAXRequest2.Data, 0, reqBytes.Length);
 
-                        PAXResponse2 pos = dev.Send2(6045, pAXRequest2);
-                        if (pos.ResponseCode == 0)
+                        PAXResponse2 logonResponse = dev.Send2(6045, pAXRequest2);
+                        if (logonResponse.ResponseCode == 0)
                         {
                             pAXResponse1 = dev.Send1(6044, pAXRequest1);
                         }
                         else
                         {
-                            response = Error2(pos);
+                            response = Error2(logonResponse);
                             DevScrReset();
                             return Response2Json(response);
                         }
@@ -1450,8 +1447,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -1568,18 +1563,18 @@ namespace EVTEVEX
                 TraceNo = CUtil.GetBytes(param["TraceNo"].ToString().PadRight(12, '\0'))
             };
             pAXRequest1.curr[0] = (byte)((cur) / 100);
-            int rrn2 = 0;
+            int bcd = 0;
             int offset = 0;
 
-            for (int rrn = (cur % 100); rrn > 0; rrn /= 10)
+            for (int digits = (cur % 100); digits > 0; digits /= 10)
             {
-                int v = rrn % 10;
+                int v = digits % 10;
                 if (v < 0 || v > 9) throw new ArgumentException();
 
-                rrn2 += v << (4 * offset);
+                bcd += v << (4 * offset);
                 offset++;
             }
-            pAXRequest1.curr[1] = (byte)(rrn2);
+            pAXRequest1.curr[1] = (byte)(bcd);
 
             try
             {
@@ -1598,27 +1593,25 @@ namespace EVTEVEX
                     };
                     Buffer.BlockCopy(reqBytes, 0, pAXRequest2.Data, 0, reqBytes.Length);
 
-                    posPaymentResponse2 pos = dev.SendPosPayment2(7101, pAXRequest2);
-                    response.code = pos.ResponseCode;
-                    if (pos.ResponseCode == 0)
+                    posPaymentResponse2 paymentResponse = dev.SendPosPayment2(7101, pAXRequest2);
+                    response.code = paymentResponse.ResponseCode;
+                    if (paymentResponse.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pos.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
-                            PAN = CUtil.GetStr(pos.PAN),
-                            CardHolder = CUtil.GetStr(pos.CardHolder),
-                            Trace = CUtil.GetStr(pos.Trace),
-                            DateTime = CUtil.GetStr(pos.DateTime),
-                            Amount = CUtil.GetStr(pos.Amount),
-                            Currency = CUtil.GetStr(pos.Currency),
-                            ApprovalCode = CUtil.GetStr(pos.ApprovalCode),
-                            TerminalID = CUtil.GetStr(pos.TerminalID),
-                            MerchantID = CUtil.GetStr(pos.MerchantID),
-                            RRN = CUtil.GetStr(pos.RRN),
-                            MobileNo = CUtil.GetStr(pos.MobileNo),
-                            VatID = CUtil.GetStr(pos.VatID),
-                            ExtraData = CUtil.GetStr(pos.ExtraData),
+                            PAN = CUtil.GetStr(paymentResponse.PAN),
+                            CardHolder = CUtil.GetStr(paymentResponse.CardHolder),
+                            Trace = CUtil.GetStr(paymentResponse.Trace),
+                            DateTime = CUtil.GetStr(paymentResponse.DateTime),
+                            Amount = CUtil.GetStr(paymentResponse.Amount),
+                            Currency = CUtil.GetStr(paymentResponse.Currency),
+                            ApprovalCode = CUtil.GetStr(paymentResponse.ApprovalCode),
+                            TerminalID = CUtil.GetStr(paymentResponse.TerminalID),
+                            MerchantID = CUtil.GetStr(paymentResponse.MerchantID),
+                            RRN = CUtil.GetStr(paymentResponse.RRN),
+                            MobileNo = CUtil.GetStr(paymentResponse.MobileNo),
+                            VatID = CUtil.GetStr(paymentResponse.VatID),
+                            ExtraData = CUtil.GetStr(paymentResponse.ExtraData),
                         };
 
                         response.data = responsePurchase;
@@ -1628,13 +1621,13 @@ namespace EVTEVEX
                     {
                         ResponseError responseError = new ResponseError()
                         {
-                            responseCode = pos.ResponseCode.ToString(),
-                            dateTime = CUtil.GetStr(pos.DateTime),
-                            terminalId = CUtil.GetStr(pos.TerminalID),
-                            merchantId = CUtil.GetStr(pos.MerchantID)
+                            responseCode = paymentResponse.ResponseCode.ToString(),
+                            dateTime = CUtil.GetStr(paymentResponse.DateTime),
+                            terminalId = CUtil.GetStr(paymentResponse.TerminalID),
+                            merchantId = CUtil.GetStr(paymentResponse.MerchantID)
                         };
                         response.data = responseError;
-                        response.message = CUtil.GetStr(pos.ErrorMessage);
+                        response.message = CUtil.GetStr(paymentResponse.ErrorMessage);
                     }
                 }
                 else
@@ -1659,7 +1652,6 @@ namespace EVTEVEX
 
         bool setTermNo(string TermNo)
         {
-            Response response = new Response();
             PAXRequest1 pAXReq1 = new PAXRequest1();
 
             pAXReq1.Amount = CUtil.GetBytes(TermNo.PadRight(12, '0'));
@@ -1720,11 +1712,11 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    ResponseTermNo responseError = new ResponseTermNo()
+                    ResponseTermNo responseTermNo = new ResponseTermNo()
                     {
                         TerminalNo = CUtil.GetStr(pAXResponse2.TerminalID),
                     };
-                    response.data = responseError;
+                    response.data = responseTermNo;
                 }
                 else
                 {
@@ -1755,11 +1747,11 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    ResponseSerialNo responseError = new ResponseSerialNo()
+                    ResponseSerialNo responseSerialNo = new ResponseSerialNo()
                     {
                         SerialNo = CUtil.GetStr(pAXResponse2.VatID),
                     };
-                    response.data = responseError;
+                    response.data = responseSerialNo;
                 }
                 else
                 {
@@ -1845,8 +1837,6 @@ namespace EVTEVEX
                     {
                         if (pAXResponse2.ResponseCode == 0)
                         {
-                            string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                             ResponsePurchase responsePurchase = new ResponsePurchase()
                             {
                                 PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -1935,8 +1925,6 @@ namespace EVTEVEX
                     {
                         if (pAXResponse2.ResponseCode == 0)
                         {
-                            string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                             ResponsePurchase responsePurchase = new ResponsePurchase()
                             {
                                 PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2089,14 +2077,14 @@ namespace EVTEVEX
                             };
                             Buffer.BlockCopy(reqBytes, 0, pAXRequest2.Data, 0, reqBytes.Length);
 
-                            PAXResponse2 pos = dev.Send2(6001, pAXRequest2);
-                            if (pos.ResponseCode == 0)
+                            PAXResponse2 logonResponse = dev.Send2(6001, pAXRequest2);
+                            if (logonResponse.ResponseCode == 0)
                             {
                                 pAXResponse1 = dev.Send1(6000, pAXRequest1);
                             }
                             else
                             {
-                                response = Error2(pos);
+                                response = Error2(logonResponse);
                                 DevScrReset();
                                 return Response2Json(response);
                             }
@@ -2118,8 +2106,6 @@ namespace EVTEVEX
                         response.code = pAXResponse2.ResponseCode;
                         if (pAXResponse2.ResponseCode == 0)
                         {
-                            string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                             ResponsePurchase responsePurchase = new ResponsePurchase()
                             {
                                 PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2248,8 +2234,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2366,8 +2350,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2446,8 +2428,6 @@ namespace EVTEVEX
                 PAXResponse2 pAXResponse2 = dev.Send3(6040, pAXRequest1);
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                     ResponsePurchase responsePurchase = new ResponsePurchase()
                     {
                         PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2527,18 +2507,18 @@ namespace EVTEVEX
                     ExtraData = CUtil.GetBytes(extra.PadRight(64, '\0')),
                 };
                 pAXRequest1.RRN[0] = (byte)((ccyTmp) / 100);
-                int rrn2 = 0;
+                int bcd = 0;
                 int offset = 0;
 
-                for (int rrn = (ccyTmp % 100); rrn > 0; rrn /= 10)
+                for (int digits = (ccyTmp % 100); digits > 0; digits /= 10)
                 {
-                    int v = rrn % 10;
+                    int v = digits % 10;
                     if (v < 0 || v > 9) throw new ArgumentException();
 
-                    rrn2 += v << (4 * offset);
+                    bcd += v << (4 * offset);
                     offset++;
                 }
-                pAXRequest1.RRN[1] = (byte)(rrn2);
+                pAXRequest1.RRN[1] = (byte)(bcd);
 
                 PAXResponse1 pAXResponse1 = dev.Send1(6022, pAXRequest1);
                 if (pAXResponse1.ResponseCode == 0)
@@ -2557,8 +2537,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -2924,8 +2902,6 @@ namespace EVTEVEX
                         response.code = pAXResponse2.ResponseCode;
                         if (pAXResponse2.ResponseCode == 0)
                         {
-                            string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                             settle.DateTime = CUtil.GetStr(pAXResponse2.DateTime);
                             settle.merchantId = CUtil.GetStr(pAXResponse2.MerchantID);
                             settle.terminalId = CUtil.GetStr(pAXResponse2.TerminalID);
@@ -2986,11 +2962,6 @@ namespace EVTEVEX
 
                 PAXResponse1 pAXResponse1 = dev.Send1(6024, pAXRequest1);
 
-                string jsonStr = JsonConvert.SerializeObject(pAXRequest1, Formatting.None,
-                new JsonSerializerSettings
-                {
-                    NullValueHandling = NullValueHandling.Ignore
-                });
                 if (pAXResponse1.ResponseCode == 0)
                 {
                     byte[] bytes = card.Send(pAXResponse1.Data, pAXResponse1.DataSize);
@@ -3007,12 +2978,8 @@ namespace EVTEVEX
 
                     response.code = pAXResponse2.ResponseCode;
 
-                    string binStr = Convert.ToBase64String(pAXResponse2.ExtraData, 0, 256);
-
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -3103,12 +3070,8 @@ namespace EVTEVEX
 
                     response.code = pAXResponse2.ResponseCode;
 
-                    string binStr = Convert.ToBase64String(pAXResponse2.ExtraData, 0, 256);
-
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -3182,7 +3145,6 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    string amountStr = CUtil.GetStr(pAXResponse2.Amount);
                     ResponsePurchase responsePurchase = new ResponsePurchase()
                     {
                         PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -3233,7 +3195,6 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    string amountStr = CUtil.GetStr(pAXResponse2.Amount);
                     ResponsePurchase responsePurchase = new ResponsePurchase()
                     {
                         PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -3316,8 +3277,6 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        string amountStr = CUtil.GetStr(pAXResponse2.Amount);
-
                         ResponsePurchase responsePurchase = new ResponsePurchase()
                         {
                             PAN = CUtil.GetStr(pAXResponse2.PAN),
@@ -3368,7 +3327,7 @@ namespace EVTEVEX
         public string DownloadProfile(bool isUploadFile2Device = true)
         {
             Response response = new Response();
-            object[,] dataDep = new object[13, 3];
+            object[,] uploads = new object[13, 3];
             try
             {
                 response = CTran.Excute2Nes(option.IpPosUrl, option.IpPosCookie, option.IpPosCompany, option.IpPosOper, option.IpPosRole, option.CardHostMI, option.CardHostTN);
@@ -3380,12 +3339,12 @@ namespace EVTEVEX
                     if (responseProfile != null)
                     {
                         option.CardHostIp = responseProfile.cardHostIp;
-                        option.CardHostPort = (int)OTSApi.Func.ToInt(responseProfile.cardHostPort);
+                        option.CardHostPort = OTSApi.Func.ToInt(responseProfile.cardHostPort);
                         OTSApi.CApi.gPbKA = option.OtsKey = responseProfile.qrHostPublicKey;
                         OTSApi.CApi.gUrlOts = option.OtsUrl = responseProfile.qrHostUrl;
-                        option.QrCheckCount = (int)OTSApi.Func.ToInt(responseProfile.qrCheckCount);
-                        option.QrCheckInterval = (int)OTSApi.Func.ToInt(responseProfile.qrCheckWaitSeconds);
-                        option.QrTimeOut = (int)OTSApi.Func.ToInt(responseProfile.qrDisplayTimeOut);
+                        option.QrCheckCount = OTSApi.Func.ToInt(responseProfile.qrCheckCount);
+                        option.QrCheckInterval = OTSApi.Func.ToInt(responseProfile.qrCheckWaitSeconds);
+                        option.QrTimeOut = OTSApi.Func.ToInt(responseProfile.qrDisplayTimeOut);
                         option.TalnevanVatPass = responseProfile.cardVatPassword;
                         option.TalnevanVatUrl = responseProfile.cardVatUrl;
                         option.TalnevanVatUser = responseProfile.cardVatUserName;
@@ -3404,129 +3363,129 @@ namespace EVTEVEX
                         {
                             if (!string.IsNullOrEmpty(responseProfile.binFile) && !string.IsNullOrEmpty(responseProfile.binFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.binFile);
-                                File.WriteAllBytes(CConst.GetWorkingFolder()+"\\binFile.bin" , jsonBytes);
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.binFile);
+                                File.WriteAllBytes(CConst.GetWorkingFolder()+"\\binFile.bin" , fileBytes);
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.appFile) && !string.IsNullOrEmpty(responseProfile.appFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.appFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_EMV_APPS, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.appFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_EMV_APPS, fileBytes));
                      
-                                dataDep[0, 0] = CConst.FILE_EMV_APPS;
-                                dataDep[0, 1] = response.code;
-                                dataDep[0, 2] = response.message;
+                                uploads[0, 0] = CConst.FILE_EMV_APPS;
+                                uploads[0, 1] = response.code;
+                                uploads[0, 2] = response.message;
 
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.keyFile) && !string.IsNullOrEmpty(responseProfile.keyFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.keyFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_EMV_CAPK, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.keyFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_EMV_CAPK, fileBytes));
                       
-                                dataDep[1, 0] = CConst.FILE_EMV_CAPK;
-                                dataDep[1, 1] = response.code;
-                                dataDep[1, 2] = response.message;
+                                uploads[1, 0] = CConst.FILE_EMV_CAPK;
+                                uploads[1, 1] = response.code;
+                                uploads[1, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.errMsgHostFile) && !string.IsNullOrEmpty(responseProfile.errMsgHostFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.errMsgHostFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_ERR_HOST, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.errMsgHostFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_ERR_HOST, fileBytes));
                               
-                                dataDep[2, 0] = CConst.FILE_ERR_HOST;
-                                dataDep[2, 1] = response.code;
-                                dataDep[2, 2] = response.message;
+                                uploads[2, 0] = CConst.FILE_ERR_HOST;
+                                uploads[2, 1] = response.code;
+                                uploads[2, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.curFile) && !string.IsNullOrEmpty(responseProfile.curFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.curFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_CFG_CURR, jsonBytes));
-                                dataDep[4, 0] = CConst.FILE_CFG_CURR;
-                                dataDep[4, 1] = response.code;
-                                dataDep[4, 2] = response.message;
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.curFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_CFG_CURR, fileBytes));
+                                uploads[4, 0] = CConst.FILE_CFG_CURR;
+                                uploads[4, 1] = response.code;
+                                uploads[4, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.tranFile) && !string.IsNullOrEmpty(responseProfile.tranFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.tranFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_CFG_TRAN, jsonBytes));
-                                dataDep[5, 0] = CConst.FILE_CFG_TRAN;
-                                dataDep[5, 1] = response.code;
-                                dataDep[5, 2] = response.message;
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.tranFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_CFG_TRAN, fileBytes));
+                                uploads[5, 0] = CConst.FILE_CFG_TRAN;
+                                uploads[5, 1] = response.code;
+                                uploads[5, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.edcInfoFile) && !string.IsNullOrEmpty(responseProfile.edcInfoFileName))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.edcInfoFile);
-                                File.WriteAllBytes(CConst.GetWorkingFolder()+"\\EdcInfo.dat" , jsonBytes);
-                                response = Json2Response(UploadProfile(CConst.FILE_EDC_INFO, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.edcInfoFile);
+                                File.WriteAllBytes(CConst.GetWorkingFolder()+"\\EdcInfo.dat" , fileBytes);
+                                response = Json2Response(UploadProfile(CConst.FILE_EDC_INFO, fileBytes));
                            
-                                dataDep[6, 0] = CConst.FILE_EDC_INFO;
-                                dataDep[6, 1] = response.code;
-                                dataDep[6, 2] = response.message;
+                                uploads[6, 0] = CConst.FILE_EDC_INFO;
+                                uploads[6, 1] = response.code;
+                                uploads[6, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picLogoFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picLogoFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_LOGO_PIC, jsonBytes));
-                                dataDep[7, 0] = CConst.FILE_LOGO_PIC;
-                                dataDep[7, 1] = response.code;
-                                dataDep[7, 2] = response.message;
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picLogoFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_LOGO_PIC, fileBytes));
+                                uploads[7, 0] = CConst.FILE_LOGO_PIC;
+                                uploads[7, 1] = response.code;
+                                uploads[7, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picProcessingFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picProcessingFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_PROCESSING_PIC, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picProcessingFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_PROCESSING_PIC, fileBytes));
                           
-                                dataDep[8, 0] = CConst.FILE_PROCESSING_PIC;
-                                dataDep[8, 1] = response.code;
-                                dataDep[8, 2] = response.message;
+                                uploads[8, 0] = CConst.FILE_PROCESSING_PIC;
+                                uploads[8, 1] = response.code;
+                                uploads[8, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picErrorFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picErrorFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_ERROR_PIC, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picErrorFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_ERROR_PIC, fileBytes));
                        
-                                dataDep[9, 0] = CConst.FILE_ERROR_PIC;
-                                dataDep[9, 1] = response.code;
-                                dataDep[9, 2] = response.message;
+                                uploads[9, 0] = CConst.FILE_ERROR_PIC;
+                                uploads[9, 1] = response.code;
+                                uploads[9, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picHeadInsertFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picHeadInsertFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_HEAD1_PIC, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picHeadInsertFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_HEAD1_PIC, fileBytes));
                              
-                                dataDep[10, 0] = CConst.FILE_HEAD1_PIC;
-                                dataDep[10, 1] = response.code;
-                                dataDep[10, 2] = response.message;
+                                uploads[10, 0] = CConst.FILE_HEAD1_PIC;
+                                uploads[10, 1] = response.code;
+                                uploads[10, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picHeadMainFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picHeadMainFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_HEADMAIN_PIC, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picHeadMainFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_HEADMAIN_PIC, fileBytes));
                                
-                                dataDep[11, 0] = CConst.FILE_HEADMAIN_PIC;
-                                dataDep[11, 1] = response.code;
-                                dataDep[11, 2] = response.message;
+                                uploads[11, 0] = CConst.FILE_HEADMAIN_PIC;
+                                uploads[11, 1] = response.code;
+                                uploads[11, 2] = response.message;
                             }
 
                             if (!string.IsNullOrEmpty(responseProfile.picHeadHolderFile))
                             {
-                                byte[] jsonBytes = Convert.FromBase64String(responseProfile.picHeadHolderFile);
-                                response = Json2Response(UploadProfile(CConst.FILE_HEAD2_PIC, jsonBytes));
+                                byte[] fileBytes = Convert.FromBase64String(responseProfile.picHeadHolderFile);
+                                response = Json2Response(UploadProfile(CConst.FILE_HEAD2_PIC, fileBytes));
                                 
-                                dataDep[12, 0] = CConst.FILE_HEAD2_PIC;
-                                dataDep[12, 1] = response.code;
-                                dataDep[12, 2] = response.message;
+                                uploads[12, 0] = CConst.FILE_HEAD2_PIC;
+                                uploads[12, 1] = response.code;
+                                uploads[12, 2] = response.message;
                             }
-                            response = new Response(0, "Successful", dataDep);
+                            response = new Response(0, "Successful", uploads);
                         }
                         else
                         {
@@ -3578,9 +3537,9 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    ResponseClear responseError = new ResponseClear();
+                    ResponseClear responseClear = new ResponseClear();
 
-                    response.data = responseError;
+                    response.data = responseClear;
                     response.message = String.Format("{0} файл амжиллтай шарж дууслаа.", fileName);
                 }
                 else
@@ -3629,9 +3588,9 @@ namespace EVTEVEX
                 response.code = pAXResponse2.ResponseCode;
                 if (pAXResponse2.ResponseCode == 0)
                 {
-                    ResponseClear responseError = new ResponseClear();
+                    ResponseClear responseClear = new ResponseClear();
 
-                    response.data = responseError;
+                    response.data = responseClear;
                     response.message = String.Format("{0} файл амжиллтай шарж дууслаа.", fileName);
                 }
                 else
@@ -3679,9 +3638,9 @@ namespace EVTEVEX
                     response.code = pAXResponse2.ResponseCode;
                     if (pAXResponse2.ResponseCode == 0)
                     {
-                        ResponseClear responseError = new ResponseClear();
+                        ResponseClear responseClear = new ResponseClear();
 
-                        response.data = responseError;
+                        response.data = responseClear;
                         response.message = string.Format("{0} файл амжиллтай шарж дууслаа.", fileName);
                     }
                     else
@@ -3724,7 +3683,7 @@ namespace EVTEVEX
 
                     if (pAXResponse2.ResponseCode != 0)
                     {
-                        response.code = (int)pAXResponse2.ResponseCode;
+                        response.code = pAXResponse2.ResponseCode;
                         response.message = "No transaction is available";
                         return Response2Json(response);
                     }
@@ -3786,7 +3745,7 @@ namespace EVTEVEX
 
                     if (pAXResponse2.ResponseCode != 0)
                     {
-                        response.code = (int)pAXResponse2.ResponseCode;
+                        response.code = pAXResponse2.ResponseCode;
                         response.message = "No transaction is available";
                         return Response2Json(response);
                     }
@@ -3830,7 +3789,7 @@ namespace EVTEVEX
             string traceNo = DateTime.Now.ToString("yyyyMMddHHmmssff");
             try
             {
-                OTSApi.MAPI.Response respons = CTran.CreateQr(
+                OTSApi.MAPI.Response otsResponse = CTran.CreateQr(
                    traceNo,
                     option.QrPayeeCode,
                    option.QrPosNo,
@@ -3842,11 +3801,11 @@ namespace EVTEVEX
                    "",
                    "",
                    "");
-                if (respons.responseCode.Equals("0"))
+                if (otsResponse.responseCode.Equals("0"))
                 {
 
                     ResponseQrPurchase data = JsonConvert.DeserializeObject<ResponseQrPurchase>(
-                      respons.responseData.ToString(),
+                      otsResponse.responseData.ToString(),
                       new JsonSerializerSettings
                       {
                           NullValueHandling = NullValueHandling.Ignore
@@ -3864,7 +3823,6 @@ namespace EVTEVEX
                     System.Buffer.BlockCopy(pAX7000.Amount, 0, _buffer, 1, 12);
                     System.Buffer.BlockCopy(pAX7000.Currency, 0, _buffer, 13, 3);
                     System.Buffer.BlockCopy(pAX7000.QrData, 0, _buffer, 16, pAX7000.QrData.Length);
-                    OTSApi.Func.ByteToString(_buffer, 0, _buffer.Length);
 
                     //send data to pos
                     dev.Send(7000, _buffer);
@@ -3911,59 +3869,59 @@ namespace EVTEVEX
                     switch (response.code)
                     {
                         case 0:
-                            string datPos = JsonConvert.SerializeObject(data, Formatting.None,
+                            string qrJson = JsonConvert.SerializeObject(data, Formatting.None,
                             new JsonSerializerSettings
                             {
                                 NullValueHandling = NullValueHandling.Ignore
                             });
 
-                            string RamPos = JsonConvert.SerializeObject(response.data, Formatting.None,
+                            string resultJson = JsonConvert.SerializeObject(response.data, Formatting.None,
                                 new JsonSerializerSettings
                                 {
                                     NullValueHandling = NullValueHandling.Ignore
                                 });
 
-                            RamPos = RamPos.Substring(0, RamPos.Length - 1) + ", \"qrData\": " + datPos + "}";
+                            resultJson = resultJson.Substring(0, resultJson.Length - 1) + ", \"qrData\": " + qrJson + "}";
 
-                            JObject jsonPos2 = JObject.Parse(RamPos);
+                            JObject result = JObject.Parse(resultJson);
 
-                            response = new Response((int)OTSApi.Func.ToInt(response.code), response.message, jsonPos2);
+                            response = new Response(OTSApi.Func.ToInt(response.code), response.message, result);
                             return Response2Json(response);
 
                         case 55: return Response2Json(new Response(55, "QR цуцлав.", data));
                         case 1: return Response2Json(new Response(97, "QR цуцлагдлаа."));
                         case 60001983:
 
-                            string datPos2 = JsonConvert.SerializeObject(data, Formatting.None,
+                            string qrJson2 = JsonConvert.SerializeObject(data, Formatting.None,
                             new JsonSerializerSettings
                             {
                                 NullValueHandling = NullValueHandling.Ignore
                             });
 
-                            string RamPos2;
+                            string resultJson2;
                             if (response.data != null)
                             {
-                                RamPos2 = JsonConvert.SerializeObject(response.data, Formatting.None,
+                                resultJson2 = JsonConvert.SerializeObject(response.data, Formatting.None,
                                 new JsonSerializerSettings
                                 {
                                     NullValueHandling = NullValueHandling.Ignore
                                 });
 
-                                RamPos2 = RamPos2.Substring(0, RamPos2.Length - 1) + ", \"qrData\": " + datPos2 + "}";
+                                resultJson2 = resultJson2.Substring(0, resultJson2.Length - 1) + ", \"qrData\": " + qrJson2 + "}";
                             }
                             else
                             {
-                                RamPos2 = datPos2;
+                                resultJson2 = qrJson2;
                             }
 
-                            JObject jsonPos = JObject.Parse(RamPos2);
+                            JObject result2 = JObject.Parse(resultJson2);
 
-                            response = new Response((int)OTSApi.Func.ToInt(response.code), response.message, jsonPos);
+                            response = new Response(OTSApi.Func.ToInt(response.code), response.message, result2);
                             return Response2Json(response);
                         default: return Response2Json(new Response(7001, "Гүйлгээний хариу хүлээх хугацаа дууссан тул та төлбөр төлөгсдсөн эсхийг гараар шалгана уу?", data));
                     }
                 }
-                response = new Response((int)OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc);
+                response = new Response(OTSApi.Func.ToInt(otsResponse.responseCode), otsResponse.responseDesc);
             }
             catch (Exception ex)
             {
@@ -3991,38 +3949,38 @@ namespace EVTEVEX
         public string CheckQR(string qrCode, string extra, bool callDev, bool isOk = false, bool checkState = false)
         {//QrSign
             Response response = new Response(1, "255");
-            OTSApi.MAPI.Response respons = null;
+            OTSApi.MAPI.Response otsResponse = null;
 
             try
             {
-                respons = CTran.CheckQr(
+                otsResponse = CTran.CheckQr(
                    option.QrPayeeCode,
                    option.QrPosNo,
                    qrCode,
-                   1,
+                   (int)CConst.e3065Mode.eCheck,
                    1,
                    "",
                    "",
                    "");
-                if ((callDev || respons.responseCode.Equals("0")) | checkState)
+                if ((callDev || otsResponse.responseCode.Equals("0")) | checkState)
                 {
                     PAX7001 message = new PAX7001();//mobileNo + " " + VatID
                     //if success
-                    if (respons.responseCode.Equals("0"))
+                    if (otsResponse.responseCode.Equals("0"))
                     {//success
                         message.Code = CUtil.GetBytes("0");
-                        message.Data = CUtil.GetBytes((string.IsNullOrEmpty(respons.mobileNo) ? "        " : respons.mobileNo) + ";" + (string.IsNullOrEmpty(respons.VatID) ? "        " : respons.VatID));
+                        message.Data = CUtil.GetBytes((string.IsNullOrEmpty(otsResponse.mobileNo) ? "        " : otsResponse.mobileNo) + ";" + (string.IsNullOrEmpty(otsResponse.VatID) ? "        " : otsResponse.VatID));
                     }
                     else
                     {
                         message.Code = CUtil.GetBytes("1");
-                        string st = OTSApi.Func.Cyr2Lat(respons.responseDesc);
+                        string st = OTSApi.Func.Cyr2Lat(otsResponse.responseDesc);
                         message.Data = CUtil.GetBytes(st);
                     }
 
                     if (isOk)
                     {
-                        respons = new OTSApi.MAPI.Response()
+                        otsResponse = new OTSApi.MAPI.Response()
                         {
                             responseCode = "0",
                             responseDesc = "Төлбөр амжилттай",
@@ -4042,7 +4000,7 @@ namespace EVTEVEX
                         //Холболтоо шалгах хэсэг
                         message.Code = CUtil.GetBytes("2");
                     }
-                    if (checkState & !callDev & respons.responseCode.Equals("41601026"))
+                    if (checkState & !callDev & otsResponse.responseCode.Equals("41601026"))
                     {
                         message.Code = CUtil.GetBytes("3");
                     }
@@ -4050,7 +4008,6 @@ namespace EVTEVEX
                     byte[] bufferSend = new byte[message.Code.Length + (message.Data.Length > 10 ? 10 : message.Data.Length)];
                     Buffer.BlockCopy(message.Code, 0, bufferSend, 0, 1);
                     Buffer.BlockCopy(message.Data, 0, bufferSend, 1, message.Data.Length > 10 ? 10 : message.Data.Length);
-                    OTSApi.Func.ByteToString(bufferSend, 0, bufferSend.Length);
 
                     //send data to pos
                     byte[] QrSign = dev.Send(7001, bufferSend);
@@ -4081,11 +4038,11 @@ namespace EVTEVEX
                                 string[] vatSub = vatData.Split(';');
                                 if (!string.IsNullOrEmpty(vatSub[0]) && OTSApi.Func.ToInt(vatSub[0]) > 0)
                                 {
-                                    respons.mobileNo = vatSub[0].ToString();
+                                    otsResponse.mobileNo = vatSub[0].ToString();
                                 }
                                 if (!string.IsNullOrEmpty(vatSub[1]) && OTSApi.Func.ToInt(vatSub[1]) > 0)
                                 {
-                                    respons.VatID = vatSub[1].ToString();
+                                    otsResponse.VatID = vatSub[1].ToString();
                                 }
                             }
                         }
@@ -4098,16 +4055,16 @@ namespace EVTEVEX
             }
             finally
             {
-                if (respons != null)
+                if (otsResponse != null)
                 {
-                    switch (respons.responseCode)
+                    switch (otsResponse.responseCode)
                     {
-                        case "0": response = new Response((int)OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc, respons); break;
+                        case "0": response = new Response(OTSApi.Func.ToInt(otsResponse.responseCode), otsResponse.responseDesc, otsResponse); break;
                         case "41601026":
                         case "41601029":
                         case "10011":
                         default:
-                            response = new Response((int)OTSApi.Func.ToInt(respons.responseCode), respons.responseDesc);
+                            response = new Response(OTSApi.Func.ToInt(otsResponse.responseCode), otsResponse.responseDesc);
                             break;
                     }
                 }
@@ -4170,13 +4127,13 @@ namespace EVTEVEX
                                     code = vatOts.code,
                                     msg = vatOts.msg,
                                     email = vatOts.email,
-                                    isSendEmail = (int)OTSApi.Func.ToInt(vatOts.isSendEmail)
+                                    isSendEmail = OTSApi.Func.ToInt(vatOts.isSendEmail)
                                 };
 
                         }
 
                     }
-                    response = new Response((int)OTSApi.Func.ToInt(resMonpay.responseCode), resMonpay.responseDesc, vatps);
+                    response = new Response(OTSApi.Func.ToInt(resMonpay.responseCode), resMonpay.responseDesc, vatps);
                 }
                 else if (flag.Equals(2))
                 {
@@ -4369,19 +4326,19 @@ namespace EVTEVEX
         }
         private static Response Error1(PAXResponse1 response)
         {
-            return new Response((int)response.ResponseCode, CUtil.GetStr(response.ErrorMessage));
+            return new Response(response.ResponseCode, CUtil.GetStr(response.ErrorMessage));
         }
         private static Response Error2(PAXResponse2 response)
         {
-            return new Response((int)response.ResponseCode, CUtil.GetStr(response.ErrorMessage), CUtil.GetStr(response.PAN));
+            return new Response(response.ResponseCode, CUtil.GetStr(response.ErrorMessage), CUtil.GetStr(response.PAN));
         }
         private static Response ErrorPosPayment2(posPaymentResponse2 response)
         {
-            return new Response((int)response.ResponseCode, CUtil.GetStr(response.ErrorMessage), CUtil.GetStr(response.PAN));
+            return new Response(response.ResponseCode, CUtil.GetStr(response.ErrorMessage), CUtil.GetStr(response.PAN));
         }
         private static Response ErrorPosPayment1(posPaymentResponse1 response)
         {
-            return new Response((int)response.ResponseCode, CUtil.GetStr(response.ErrorMessage));
+            return new Response(response.ResponseCode, CUtil.GetStr(response.ErrorMessage));
         }
         private Response ErrorEx(Exception ex, bool withDevScrReset = true)
         {
